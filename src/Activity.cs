@@ -14,7 +14,7 @@ namespace FtpBuilder;
 /// <param name="GradePercent">Average grade of the activity, when known.</param>
 public sealed record Activity(
     DateOnly Date, long StartEpoch, string Name, int Seconds, int? Np, string Source,
-    long? StravaId, string? LocalId = null, int? StoredTss = null,
+    long? StravaId = null, string? LocalId = null, int? StoredTss = null,
     string Sport = "ride", double? PaceSecondsPerKm = null, int? RunTss = null,
     string? RunLoadSource = null, double? GradePercent = null)
 {

@@ -2,8 +2,6 @@ namespace FtpBuilder;
 
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using FtpBuilder.Core;
-using FtpBuilder.Tcx;
 
 /// <summary>What happened — unified from the FTPBuilder history and Strava.</summary>
 public sealed class ActivityLog
@@ -55,13 +53,13 @@ public sealed class ActivityLog
                     var load = r.Sport == "run" ? RunLoad.Score(r.Summary.Seconds, r.PaceSecondsPerKm, r.GradePercent, r.Summary.AvgHr, p.RunProfile, p.MaxHr, p.RestingHr) : null;
                     // The stored local date wins. The date is derived from the start time in local
                     // time only when the stored date is missing or is not in yyyy-MM-dd form.
-                    var date = r.Date != null && DateOnly.TryParseExact(r.Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, out var parsed)
+                    var date = r.Date != null && DateOnly.TryParseExact(r.Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsed)
                         ? parsed : DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeSeconds(r.StartEpoch).LocalDateTime);
                     return new Activity(date, r.StartEpoch, r.Title, r.Summary.Seconds,
                         r.Sport == "ride" && r.Summary.NormalizedPower > 0 ? r.Summary.NormalizedPower : null,
                         SourceName(r), r.StravaActivityId, r.Id,
                         r.Summary.NormalizedPower <= 0 && r.Source is not null and not "ftpbuilder" && r.Summary.Tss > 0 ? r.Summary.Tss : null,
-                        r.Sport, r.PaceSecondsPerKm, load?.Score, load?.Source, r.GradePercent);
+                        r.Sport, r.PaceSecondsPerKm, load?.Load, load?.Source, r.GradePercent);
                 });
                 _lastRunProfile = profileKey;
                 _historyVersion = _history.Version;
@@ -224,7 +222,7 @@ public sealed class ActivityLog
             var run = RunWorkoutLibrary.Find(name);
             return run == null ? null : FtpBuilder.Completion.BestRun(run, On(date), Core.Settings.Profile.RunProfile.ThresholdPace);
         }
-        var workout = Workouts.Find(name);
+        var workout = Core.Workouts.Find(name);
         // Only ride workouts are scored by power, and any other sport yields null.
         return workout is not { Sport: "ride" } ? null : FtpBuilder.Completion.Best(workout, On(date), ftp);
     }

@@ -239,8 +239,7 @@ internal sealed class CoachPlanEdits
                         Write(week, selected, previous.Select(s =>
                         {
                             if (s.Sport != "run") return s;
-                            s.Name = easier.Id;
-                            return s;
+                            return s with { Name = easier.Id };
                         }));
                         // An eased day goes back in the list so it can be eased again if the week
                         // is still too long.
@@ -261,8 +260,8 @@ internal sealed class CoachPlanEdits
             available is not ("none" or "ride" or "run")) return null;
 
         var plan = before.CopyForEdit();
-        var startIndex = first.week * 7 + first.day;
-        var endIndex = last.week * 7 + last.day;
+        var startIndex = first.Week * 7 + first.Day;
+        var endIndex = last.Week * 7 + last.Day;
         var length = plan.Weeks.Count * 7;
         // Illness and injury get a 7-day soft return afterwards. Other reasons get 3 days.
         var longBreak = reason is "illness" or "injury";
@@ -302,7 +301,7 @@ internal sealed class CoachPlanEdits
         var lastAffected = Math.Min(length - 1, endIndex + (longBreak ? 7 : 3));
         // Any week whose running dropped against the old plan is flagged as a coach break, so it
         // does not set the growth baseline.
-        for (var week = first.week; week <= lastAffected / 7; week++)
+        for (var week = first.Week; week <= lastAffected / 7; week++)
             if (RunVolume(plan.Weeks[week]).Seconds < RunVolume(before.Weeks[week]).Seconds)
                 plan.Weeks[week].CoachBreak = true;
 
@@ -331,24 +330,24 @@ internal sealed class CoachPlanEdits
         if (before.Locate(from) is not { } restart || request.Sport is not ("ride" or "run" or "both")) return null;
         var plan = before.CopyForEdit();
         var wanted = request.Clone();
-        var weeks = plan.Weeks.Count - restart.week;
+        var weeks = plan.Weeks.Count - restart.Week;
         if (weeks > 24) return null;
         // Without an event the generator gets at least 2 weeks. Extra weeks are ignored, because
         // only the remaining weeks are copied.
         wanted.Weeks = request.EventDay is not null ? weeks : Math.Max(2, weeks);
         if (request.EventDay is { } eventDay &&
-            (eventDay is < 0 or > 6 || weeks == 1 && eventDay < restart.day)) return null;
+            (eventDay is < 0 or > 6 || weeks == 1 && eventDay < restart.Day)) return null;
         wanted.RampTest = false;
         var generated = PlanGenerator.Generate(wanted, true, null);
-        if (generated.Weeks.Count < plan.Weeks.Count - restart.week) return null;
+        if (generated.Weeks.Count < plan.Weeks.Count - restart.Week) return null;
 
-        var start = restart.week * 7 + restart.day;
+        var start = restart.Week * 7 + restart.Day;
         var length = plan.Weeks.Count * 7;
         for (var n = start; n < length; n++)
         {
             if (IsMarkedDone(plan, n)) continue;
             var week = plan.Weeks[n / 7];
-            var offset = n / 7 - restart.week;
+            var offset = n / 7 - restart.Week;
             var source = generated.Weeks[offset];
             Write(week, n % 7, source.SessionsOf(n % 7));
             // The label is taken at each week start. It is also taken on the restart day when that

@@ -167,10 +167,10 @@ public static class Export
     public static byte[] Fit(Workout workout, DateTimeOffset created)
         => FitFile(workout.Name, sport: 2, FitSteps(workout), created);
 
-    public static byte[] Fit(RunWorkout workout, int? threshold, DateTimeOffset created)
-        => FitFile(workout.Name, sport: 1, RunFitSteps(workout, threshold), created);
+    public static byte[] Fit(RunWorkout workout, int? threshold = null, DateTimeOffset time = default)
+        => FitFile(workout.Name, sport: 1, RunFitSteps(workout, threshold), time);
 
-    internal static FitStep[] RunFitSteps(RunWorkout workout, int? threshold)
+    internal static FitStep[] RunFitSteps(RunWorkout workout, int? threshold = null)
     {
         // A fixed-distance run needs a threshold pace, or it cannot convert the time-based steps.
         if ((threshold is not > 0) && workout.FixedMeters > 0)

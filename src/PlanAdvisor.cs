@@ -28,7 +28,7 @@ public static class PlanAdvisor
         var advice = new List<Advice>();
         if (plan.Locate(today) is not { } at)
             return advice;
-        var week = plan.Weeks[at.week];
+        var week = plan.Weeks[at.Week];
         var ridden = PlanRepo.Ridden();
 
         // A low recovery day is not a reason to skip training: swap today's key session for an easier one.
@@ -36,7 +36,7 @@ public static class PlanAdvisor
         // Wellness from yesterday still counts, so a reading taken late the day before can trigger
         // the swap.
         if (wellness is { LowSignal: true } && wellness.Date >= today.AddDays(-1) &&
-            week.Sport(at.day) == "ride" && Core.Workouts.Find(week.Days[at.day]) is { } today0 && IsKey(today0))
+            week.Sport(at.Day) == "ride" && Core.Workouts.Find(week.Days[at.Day]) is { } today0 && IsKey(today0))
         {
             // A ride of five minutes or more today means the session is already under way or done,
             // so no swap is offered.
@@ -68,7 +68,7 @@ public static class PlanAdvisor
                         {
                             // The closure captures at, so it writes to the day the advice was
                             // built for even if applied later.
-                            plan.Weeks[at.week].Days[at.day] = lighter.Name; Core.Plans.SaveChange();
+                            plan.Weeks[at.Week].Days[at.Day] = lighter.Name; Core.Plans.SaveChange();
                         }));
                 }
             }
@@ -76,11 +76,11 @@ public static class PlanAdvisor
 
         // CATCH UP. A key session earlier this week that was missed moves to a later day
         // that is free or holds an easier session.
-        for (var d = at.day - 1; d >= 0; d--)
+        for (var d = at.Day - 1; d >= 0; d--)
         {
             // Only sessions with no second session on their day are moved; the loop walks back
             // from yesterday and stops after the first one handled.
-            if (IsMissed(at.week, d) && IsKey(Workout(d)) && week.Days2[d] == null)
+            if (IsMissed(at.Week, d) && IsKey(Workout(d)) && week.Days2[d] == null)
             {
                 var id = Workout(d);
                 var ridToday = Core.Activities.On(today).Any(r => r.Sport == "ride" && r.Seconds >= 5 * 60);
@@ -90,8 +90,8 @@ public static class PlanAdvisor
                     .FirstOrDefault(-1);
                 // Candidates run from today to the end of the week; today is excluded once a ride
                 // is logged.
-                var into = Enumerable.Range(at.day, 7 - at.day)
-                    .Where(i => i != at.day || !ridToday)
+                var into = Enumerable.Range(at.Day, 7 - at.Day)
+                    .Where(i => i != at.Day || !ridToday)
                     .Where(i => !Due(i))
                     .Where(i => week.Days[i] == null || !(IsKey(Workout(i)) || i == longest || Workout(i)?.RampTest == true))
                     .OrderBy(i => week.Days[i] != null ? 1 : 0)
@@ -104,10 +104,10 @@ public static class PlanAdvisor
                 var occupant = week.Days[to];
                 // Copied into locals so the closure moves the day chosen now, not a later loop
                 // value.
-                var weekIndex = at.week;
+                var weekIndex = at.Week;
                 var source = d;
                 advice.Add(new Advice(
-                    $"move:{plan.Id}:{at.week}:{d}",
+                    $"move:{plan.Id}:{at.Week}:{d}",
                     L.T("Catch up on {0}", id!.Name),
                     L.T("You missed it on {0}. Move it to {1}", L.DayTo(d), L.DayTo(to)) +
                     (occupant == null ? L.T(", which is a rest day.") : L.T(" in place of {0}, which is an easier session.", occupant)),
@@ -131,10 +131,10 @@ public static class PlanAdvisor
         int missed = 0, done = 0;
         // Counts only scheduled days in the seven days before today that the plan covers.
         for (int i = 1; i <= 7; i++)
-            if (plan.Locate(today.AddDays(-i)) is { } p && plan.Weeks[p.week].Days[p.day] is not null)
+            if (plan.Locate(today.AddDays(-i)) is { } p && plan.Weeks[p.Week].Days[p.Day] is not null)
             {
-                missed += IsMissed(p.week, p.day) ? 1 : 0;
-                if (!IsMissed(p.week, p.day)) done++;
+                missed += IsMissed(p.Week, p.Day) ? 1 : 0;
+                if (!IsMissed(p.Week, p.Day)) done++;
             }
         // Two missed and two done qualifies (4 >= 4); two missed and three done does not.
         if (missed >= 2 && missed * 2 >= missed + done)
@@ -142,7 +142,7 @@ public static class PlanAdvisor
             var changes = new List<(int day, string from, string to)>();
             // Ramp tests are never lightened, and today is left alone once a ride is logged.
             for (int i = 0; i < 7; i++)
-                if (Workout(i) is { RampTest: false } wo && i >= at.day && (i != at.day ||
+                if (Workout(i) is { RampTest: false } wo && i >= at.Day && (i != at.Day ||
                         !Core.Activities.On(today).Any(r => r.Sport == "ride" && r.Seconds >= 5 * 60)))
                 {
                     var e = PlanGenerator.Easier(wo);
@@ -150,9 +150,9 @@ public static class PlanAdvisor
                 }
             if (changes.Count > 0)
             {
-                var wi = at.week;
+                var wi = at.Week;
                 advice.Add(new Advice(
-                    $"ease:{plan.Id}:{at.week}",
+                    $"ease:{plan.Id}:{at.Week}",
                     L.T("Ease back in"),
                     L.T("You missed {0} of the last {1} sessions. Jumping straight back to the full load is how people get tired or hurt. Make the rest of this week lighter: {2}.",
                         missed, missed + done, string.Join(", ", changes.Select(c => L.T("{0}: {1} instead of {2}", L.LongDay(c.day), c.to, c.from)))),
@@ -166,18 +166,18 @@ public static class PlanAdvisor
 
             // Or, instead of changing the sessions: put the whole plan back a week.
             // Not when the plan ends in an event week.
-            if ((plan.Weeks.Count == 0 || plan.Weeks[^1].Label != "Event week") && at.week > 0 && plan.StartDate() is { } start)
+            if ((plan.Weeks.Count == 0 || plan.Weeks[^1].Label != "Event week") && at.Week > 0 && plan.StartDate() is { } start)
                 advice.Add(new Advice(
-                    $"repeat:{plan.Id}:{at.week}",
-                    L.T("Repeat week {0}", at.week),
-                    L.T("Push the plan back by one week: this week you ride week {0} again ({1}) and the plan ends a week later.", at.week, L.WeekLabel(plan.Weeks[at.week - 1].Label)),
+                    $"repeat:{plan.Id}:{at.Week}",
+                    L.T("Repeat week {0}", at.Week),
+                    L.T("Push the plan back by one week: this week you ride week {0} again ({1}) and the plan ends a week later.", at.Week, L.WeekLabel(plan.Weeks[at.Week - 1].Label)),
                     L.T("Push the plan back a week"),
                     () =>
                     {
                         // Moving the start by seven days puts today in the previous week again, so
                         // that week's done marks are cleared below.
                         plan.Start = start.AddDays(7).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                        plan.Done.RemoveAll(key => key.StartsWith($"{at.week - 1}:"));
+                        plan.Done.RemoveAll(key => key.StartsWith($"{at.Week - 1}:"));
                         Core.Plans.SaveChange();
                     }));
         }

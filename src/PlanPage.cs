@@ -337,7 +337,7 @@ public sealed class PlanPage : AppPage
     private static void Ride(Workout workout)
     {
         // Only one ride at a time: a running engine keeps its workout.
-        if (Core.Engine.State != EngineState.Idle) { Core.Message(L.T("Finish the current ride first")); return; }
+        if (Core.Engine.State != RideState.Idle) { Core.Message(L.T("Finish the current ride first")); return; }
         Core.Engine.Selected = workout;
         Core.Navigate(Tab.Trainer);
     }

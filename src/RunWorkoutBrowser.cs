@@ -1,5 +1,4 @@
 using System.IO;
-using Core;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Automation;
@@ -20,7 +19,7 @@ public sealed class RunWorkoutBrowser : ContentControl
 		_search = new TextBox { Width = 280 };
 		_results = new ContentControl();
 		_pick = pick;
-		_threshold = Settings.Profile.RunProfile.ThresholdPace;
+		_threshold = Core.Settings.Profile.RunProfile.ThresholdPace;
 		AutomationProperties.SetName(_search, L.T("Search"));
 		_search.TextChanged += (_, _) => Rebuild();
 		Content = Ui.Col(8,
@@ -31,7 +30,7 @@ public sealed class RunWorkoutBrowser : ContentControl
 	public void Refresh()
 	{
 		// Rebuilds only when the threshold pace in the profile has changed since the last build.
-		var t = Settings.Profile.RunProfile.ThresholdPace; if (t == _threshold) return;
+		var t = Core.Settings.Profile.RunProfile.ThresholdPace; if (t == _threshold) return;
 		_threshold = t; Rebuild();
 	}
 	void Rebuild()
@@ -105,9 +104,9 @@ public sealed class RunWorkoutBrowser : ContentControl
 	}
 	internal static void Show(RunWorkout workout, int? threshold, Window owner)
 	{
-		Account.Events.RunWorkoutOpened();
+		Core.Account.Events.RunWorkoutOpened();
 		var dialog = new Window { Title = workout.DisplayName, Owner = owner, Width = 650, Height = 680, Background = Theme.Bg, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
-		var message = Ui.Muted();
+		var message = Ui.Muted("");
 		var export = Ui.Btn(L.T("Save .zwo (Zwift)"), () => Save(workout, threshold, "zwo", dialog, message), false);
 		// A fixed-distance workout can only be exported once a threshold pace is known. Timed
 		// workouts can be exported without one.
@@ -150,9 +149,9 @@ public sealed class RunWorkoutBrowser : ContentControl
 			// text.
 			if (format == "fit") File.WriteAllBytes(dialog.FileName, Export.Fit(workout, threshold, DateTimeOffset.UtcNow));
 			else File.WriteAllText(dialog.FileName, Export.Zwo(workout, threshold));
-			Account.Events.RunWorkoutExported(format);
+			Core.Account.Events.RunWorkoutExported(format);
 			message.Text = L.T("Saved: {0}", Path.GetFileName(dialog.FileName));
 		}
-		catch (Exception ex) { Account.Events.RunWorkoutExportFailed(format, ex); message.Text = L.T("Could not save the file: {0}", ex.Message); }
+		catch (Exception ex) { Core.Account.Events.RunWorkoutExportFailed(format, ex); message.Text = L.T("Could not save the file: {0}", ex.Message); }
 	}
 }

@@ -31,7 +31,7 @@ public static class RunWorkoutLibrary
     /// and leaves Seconds at 0.
     /// </summary>
     private static RunStep Step(int seconds, int pace, string kind = "Run", int grade = 0)
-        => new(Seconds: seconds, Meters: 0, Pace: pace, Grade: grade, Kind: kind);
+        => new(Seconds: seconds, Meters: 0, PacePercent: pace, Grade: grade, Kind: kind);
 
     private static IReadOnlyList<RunWorkout> Build()
     {

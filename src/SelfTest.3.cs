@@ -71,7 +71,7 @@ public static partial class SelfTest
         // targets.
         Check(Export.RunFitSteps(easy).All(s => s.TargetType == 2 && s.DurationType == 0),
             "no threshold pace: time-based steps are open");
-        Check(Export.Fit(easy, timestamp: FixedTime).Length > 0,
+        Check(Export.Fit(easy, time: FixedTime).Length > 0,
             "FIT without threshold pace is written");
         bool missingPace = false;
         // A distance step cannot be converted without a pace, so this must throw rather than write

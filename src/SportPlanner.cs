@@ -867,13 +867,13 @@ public static class SportPlanner
 			return RunGoalName(r.RunGoal);
 		if (hasRide && !hasRun)
 			return PlanGenerator.GoalName(r.Goal);
-		var sport = r.RunGoal != RunGoal.None ? RunGoalName(r.RunGoal) : PlanGenerator.GoalName(r.Goal);
+		var sport = r.RunGoal != RunGoal.Fitness ? RunGoalName(r.RunGoal) : PlanGenerator.GoalName(r.Goal);
 		return L.T("{0} (ride + run)", sport);
 	}
 
 	static string Hint(PlanRequest r, bool hasRide, bool hasRun)
 	{
-		if (!hasRun || (hasRide && r.RunGoal == RunGoal.None))
+		if (!hasRun || (hasRide && r.RunGoal == RunGoal.Fitness))
 			return PlanGenerator.GoalHint(r.Goal);
 		return RunGoalHint(r.RunGoal);
 	}

@@ -1,9 +1,9 @@
 namespace FtpBuilder;
 
-public sealed record Sample(int Pos, int? Power, int? Hr, int? Cadence, double Distance);
+public sealed record Sample(int Pos, int? Power, int? Hr = null, int? Cadence = null, double Distance = 0);
 
 public sealed record Summary(int Seconds, int AvgPower, int NormalizedPower, int MaxPower,
-    int? AvgHr, int? MaxHr, int? AvgCadence, int Kj, int Tss, double DistanceKm,
+    int? AvgHr = null, int? MaxHr = null, int? AvgCadence = null, int Kj = 0, int Tss = 0, double DistanceKm = 0,
     int[]? PowerZones = null, int[]? HrZones = null, IntervalSummary? Intervals = null);
 
 /// <summary>

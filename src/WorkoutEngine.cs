@@ -419,7 +419,7 @@ public sealed partial class WorkoutEngine
         double km = _distance / 1000;
         int[] pzOut = pz;
         int[]? hzOut = hz;
-        var steps = Workout is null ? null : IntervalReport.Analyze(Workout, powers, Ftp, live: true, Samples.Select(s => s.Pos).ToList());
+        var steps = Workout is null ? null : IntervalReport.Analyze(Workout, powers, Ftp, exact: true, Samples.Select(s => s.Pos).ToList());
         return new Summary(id, avgPower, npRound, maxPower, avgHr, maxHr, avgCadence,
                            kj, tss, km, pzOut, hzOut, steps?.ToSummary(Samples.Select(s => s.Hr).ToList()));
     }

@@ -126,7 +126,7 @@ public static class WorkoutLibrary
     private static void AddSet(List<Workout> list, string category, string name,
         string description, Step[] main)
     {
-        var compact = WarmUp().Concat(main).Append(CoolDown()).ToList();
+        var compact = new[] { WarmUp() }.Concat(main).Append(CoolDown()).ToList();
         int compactSeconds = compact.Sum(s => s.Duration);
         list.Add(new Workout(name, description, compact) { Category = category });
 
@@ -134,7 +134,7 @@ public static class WorkoutLibrary
         {
             int endurance = minutes * Min - compactSeconds;
             if (endurance < 15 * Min) continue;
-            var long_ = WarmUp().Concat(main).Append(Steady(endurance, 0.65))
+            var long_ = new[] { WarmUp() }.Concat(main).Append(Steady(endurance, 0.65))
                 .Append(CoolDown()).ToList();
             list.Add(new Workout($"{name} + Endurance {Clock(minutes)}",
                 description + $" Then endurance riding at 65% FTP to make it a {Clock(minutes)} ride.",
