@@ -300,14 +300,14 @@ public partial class App : Application
         var steps = new[] { "sport", "goal", "event", "races", "experience", "week", "time", "length", "review" };
         for (var i = 0; i < steps.Length; i++)
         {
-            planPage.DemoWizard(i, "ride", polish: true);
+            planPage.DemoWizard(i, "ride", eventPlan: true);
             await Save("plan-wizard-" + steps[i]);
         }
         planPage.DemoHome();
         var steps2 = new[] { "sport", "goal", "races", "experience", "week", "time", "length", "review" };
         for (var i = 0; i < steps2.Length; i++)
         {
-            planPage.DemoWizard(i, "both", polish: false);
+            planPage.DemoWizard(i, "both", eventPlan: false);
             await Save("plan-wizard-both-" + steps2[i]);
         }
         planPage.DemoCreate();

@@ -71,7 +71,7 @@ internal static class RacePageUi
 	private static async Task<bool> Save(object edit, long version, Action<AccountClient.RaceConflict> review)
 	{
 		var session = Core.Account.SessionVersion;
-		try { return await Core.Account.ChangeRaceAsync(edit, version, "rider", review); }
+		try { return await Core.Account.ChangeRaceAsync(edit, version, "rider", review) == ""; }
 		catch (Exception error)
 		{
 			// A changed session version means the failed write belongs to an earlier session, so
