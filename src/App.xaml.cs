@@ -31,8 +31,7 @@ public partial class App : Application
         {
             if (e.Args[i] == "--data") dataDir = e.Args[i + 1];
             if (e.Args[i] == "--screenshots") screenshots = e.Args[i + 1];
-            // The pattern binds as (== "--lang" && is "pl") or "en"; a bare "en" argument anywhere
-            // before the last one also sets lang to whatever follows it.
+            // "or" combines the two patterns, so the value must be "pl" or "en"; anything else is ignored.
             if (e.Args[i] == "--lang" && e.Args[i + 1] is "pl" or "en") lang = e.Args[i + 1];
         }
         // Build tools run before anything is opened (no locks, no folder).

@@ -113,54 +113,6 @@ public sealed class StravaClient
 }
 
 // ---- window (issue 7) ----
-public abstract class AppPage : UserControl
-{
-    protected abstract string Signature();
-    protected abstract UIElement Build();
-    protected Action? Update { get; set; }
-    public static (UIElement Card, Action Refresh) StravaUpload(string? rideId) => throw new NotImplementedException();
-}
-public sealed class MainWindow : Window
-{
-    public static readonly string[] PageNames = [];
-    public void Navigate(int page) => throw new NotImplementedException();
-    public void ScrollToEnd() => throw new NotImplementedException();
-    public void SaveScreenshot(string path) => throw new NotImplementedException();
-    public PlanPage Plan => throw new NotImplementedException();
-}
-public static class Tab { public const int Plan = 3; public const int Trainer = 1; }
-public static class Theme
-{
-    public static Brush Text => throw new NotImplementedException();
-    public static Brush Muted => throw new NotImplementedException();
-    public static Brush Panel => throw new NotImplementedException();
-    public static Brush Card => throw new NotImplementedException();
-    public static Brush Bg => throw new NotImplementedException();
-    public static Brush Line => throw new NotImplementedException();
-    public static Brush Accent => throw new NotImplementedException();
-    public static Brush Good => throw new NotImplementedException();
-    public static Brush Warn => throw new NotImplementedException();
-    public static Brush Off => throw new NotImplementedException();
-    public static Brush Error => throw new NotImplementedException();
-    public static Brush Strava => throw new NotImplementedException();
-    public static Brush B(string hex) => throw new NotImplementedException();
-    public static Brush Zone(double share) => throw new NotImplementedException();
-    public static Brush Category(string category) => throw new NotImplementedException();
-}
-public sealed class DashboardPage : AppPage
-{
-    protected override string Signature() => throw new NotImplementedException();
-    protected override UIElement Build() => throw new NotImplementedException();
-    public static UIElement? IntervalsLine(Workout planned, Activity ride, int ftp) => throw new NotImplementedException();
-}
-public static class ExportUi
-{
-    public static void SaveWorkout(Workout w) => throw new NotImplementedException();
-    public static void SaveCalendar(TrainingPlan p) => throw new NotImplementedException();
-    public static void CopyCalendarLink() => throw new NotImplementedException();
-    public static void NewCalendarLink() => throw new NotImplementedException();
-}
-public static class IconTool { public static void Write(string path) => throw new NotImplementedException(); }
 
 // ---- coach (issue 6) ----
 public static class Coach
