@@ -59,7 +59,7 @@ public static class Theme
     {
         var resources = Application.Current.Resources;
         if (resources.Contains("Primary")) return;
-        resources[typeof(Button)] = ButtonStyle(Panel, Text, FontWeights.Normal, HorizontalAlignment.Center);
+        resources[typeof(Button)] = ButtonStyle(Line, Text, FontWeights.Normal, HorizontalAlignment.Center);
         resources["Primary"] = ButtonStyle(Accent, B("#FFFFFF"), FontWeights.Bold, HorizontalAlignment.Center);
         resources["Nav"] = ButtonStyle(Brushes.Transparent, Text, FontWeights.Normal, HorizontalAlignment.Left);
         var check = new Style(typeof(CheckBox));
