@@ -78,40 +78,6 @@ public sealed class AccountClient
     internal Task<JsonElement> RequestAsync(HttpMethod method, string path, object? body = null, CancellationToken ct = default) => throw new NotImplementedException();
 }
 
-// ---- feel and Strava (issue 5) ----
-public sealed record Feel(int? Rpe, string Note, long Updated) { public bool IsEmpty => Rpe is null && Note.Length == 0; }
-public sealed class FeelRepo
-{
-    public FeelRepo(string dataDir) => throw new NotImplementedException();
-    public int Version => throw new NotImplementedException();
-    public IReadOnlyDictionary<string, Feel> All => throw new NotImplementedException();
-    public Feel? Of(string id) => throw new NotImplementedException();
-    public void Set(string id, int? rpe, string? note) => throw new NotImplementedException();
-    public void Remove(string id) => throw new NotImplementedException();
-    public void Clear() => throw new NotImplementedException();
-    public bool Apply(string id, Feel f) => throw new NotImplementedException();
-    public static Feel Normalize(int? rpe, string? note, long updated) => throw new NotImplementedException();
-    public static string Describe(int rpe) => throw new NotImplementedException();
-    public static UIElement Editor(string rideId, bool afterRide) => throw new NotImplementedException();
-}
-public sealed class StravaClient
-{
-    public sealed record UploadResult(long? ActivityId, string Message);
-    public StravaClient(Settings s) => throw new NotImplementedException();
-    public bool IsConnected => throw new NotImplementedException();
-    public bool SigningIn => throw new NotImplementedException();
-    public static bool IsConfigured => throw new NotImplementedException();
-    public Task SignInAsync() => throw new NotImplementedException();
-    public void Disconnect() => throw new NotImplementedException();
-    public void ClearAccountData() => throw new NotImplementedException();
-    public Task<UploadResult> UploadAsync(string tcxFile, string title) => throw new NotImplementedException();
-    public Task<TrainingHistory> HistoryAsync() => throw new NotImplementedException();
-    public Task<int[]> PowerAsync(long activityId) => throw new NotImplementedException();
-    public Task RefreshStatusAsync() => throw new NotImplementedException();
-    public static bool OldTokenRefused(Exception e) => throw new NotImplementedException();
-    public static bool AcceptCallback(int startedSession, int currentSession, string expectedState, string receivedState) => throw new NotImplementedException();
-}
-
 // ---- window (issue 7) ----
 public abstract class AppPage : UserControl
 {
