@@ -135,7 +135,7 @@ public sealed class BleLink
                     (Core.Engine.State is RideState.Running or RideState.Paused))
                 {
                     Core.Account.Events.Track("error",
-                        new { category = "bluetooth", message = "trainer_disconnected" });
+                        new { where = "bluetooth", code = "trainer_disconnected" });
                 }
                 ResetState();
                 Status = "Connection lost – waiting to reconnect…";

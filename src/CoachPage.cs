@@ -245,7 +245,7 @@ public sealed class CoachPage : AppPage
                 // A clear skips validation and sends a JSON null for the field.
                 if (replacement is null)
                 {
-                    Core.Account.Events.Track("error", ("coach", "invalid_tool_arguments"));
+                    Core.Account.Events.Track("error", new { where = "coach", code = "invalid_tool_arguments" });
                     Core.Message(L.T("Invalid profile change."));
                     return;
                 }
@@ -339,7 +339,7 @@ public sealed class CoachPage : AppPage
                 // Example: 7900 characters elsewhere leaves 100 for this section.
                 if (text.Length + CoachMemory.Sections.Keys.Where(key => key != section).Sum(key => Core.Settings.NoteSection(key).Length) > 8000)
                 {
-                    Core.Account.Events.Track("error", ("coach", "invalid_tool_arguments"));
+                    Core.Account.Events.Track("error", new { where = "coach", code = "invalid_tool_arguments" });
                     Core.Message(L.T("At most 8000 characters in total."));
                     return;
                 }

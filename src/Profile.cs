@@ -48,6 +48,8 @@ public sealed class Settings
     public string AccountEmail { get; set; } = "";
     public string AccountOwner { get; set; } = "";
     public string AccountToken { get; set; } = "";
+    /// <summary>The account server's address, an origin without a path.</summary>
+    public string AccountServer { get; set; } = "http://localhost:5080";
     public Dictionary<string, JsonElement> CoachProfile { get; set; } = [];
     public Dictionary<string, long> CoachNoteMarks { get; set; } = [];
     public Dictionary<string, string> CoachNoteSections { get; set; } = [];

@@ -129,7 +129,7 @@ internal static class RacePageUi
 			if (name.Text.Trim().Length == 0 || date.SelectedDate is not DateTime day ||
 				!double.TryParse(distance.Text, System.Globalization.NumberStyles.Float, L.Culture, out var km) || !double.IsFinite(km) || km is < 0.1 or > 2000)
 			{
-				Core.Account.Events.Track("error", new { area = "races", reason = "invalid_tool_arguments" });
+				Core.Account.Events.Track("error", new { where = "races", code = "invalid_tool_arguments" });
 				error.Text = L.T("Enter a race name, date, sport, type, distance and priority.");
 				return;
 			}

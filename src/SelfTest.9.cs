@@ -41,7 +41,7 @@ public static partial class SelfTest
                         RideIds.AddRange(sent.RootElement.GetProperty("items").EnumerateArray()
                             .Where(i => i.GetProperty("kind").GetString() == "ride")
                             .Select(i => i.GetProperty("id").GetString()!));
-                    body = JsonSerializer.Serialize(new { items = Items, version = 1, more = false });
+                    body = JsonSerializer.Serialize(new { items = Items, cursor = 1, more = false });
                     break;
                 case "/coach/change":
                     using (var change = JsonDocument.Parse(
