@@ -126,7 +126,7 @@ internal sealed class CoachPlanEdits
     /// Days are scanned as one continuous index, week*7+day, so "adjacent" also catches hard days
     /// across a week boundary. A second session must be known, easy and at most 1800 s.
     /// </summary>
-    private IEnumerable<(string Type, int Index, string? Name)> Violations(TrainingPlan plan)
+    internal IEnumerable<(string Type, int Index, string? Name)> Violations(TrainingPlan plan)
     {
         var previousHard = false;
         for (var i = 0; i < plan.Weeks.Count * 7; i++)
@@ -183,7 +183,7 @@ internal sealed class CoachPlanEdits
     /// Rule breaks and growth overshoot already present in the old plan are tolerated. The new plan
     /// may not add a break or grow any week's overshoot.
     /// </summary>
-    private bool Valid(TrainingPlan before, TrainingPlan after)
+    internal bool Valid(TrainingPlan before, TrainingPlan after)
     {
         var allowed = Violations(before).ToHashSet();
         return Violations(after).All(allowed.Contains) &&

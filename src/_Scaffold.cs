@@ -65,7 +65,8 @@ public sealed class AccountClient
     public void TrackError(string where, Exception error, int? session = null) => throw new NotImplementedException();
     public static string DiagnosticCode(Exception error) => throw new NotImplementedException();
     public Task<string> ChangeRaceAsync(object change, long expectedVersion, string who, Action<RaceConflict>? onConflict = null) => throw new NotImplementedException();
-    public Task<bool> ChangeCoachMemoryAsync(string kind, string? section = null, string? text = null, long? guard = null, bool confirmHealth = false, Dictionary<string, JsonElement>? deletions = null, long? undoId = null) => throw new NotImplementedException();
+    public Task<bool> ChangeCoachMemoryAsync(string kind, string? section = null, string? text = null, long? guard = null, bool confirmHealth = false, Dictionary<string, JsonElement>? deletions = null, long? undoId = null,
+        string who = "rider", long? planBase = null, string? revision = null, JsonElement? edit = null) => throw new NotImplementedException();
     public Task<JsonElement> GetCoachChangesAsync(long? before) => throw new NotImplementedException();
     public Task<List<AiConnection>> ConnectionsAsync() => throw new NotImplementedException();
     public Task DisconnectAiAsync(string id) => throw new NotImplementedException();
@@ -161,30 +162,6 @@ public static class ExportUi
     public static void NewCalendarLink() => throw new NotImplementedException();
 }
 public static class IconTool { public static void Write(string path) => throw new NotImplementedException(); }
-
-// ---- coach (issue 6) ----
-public static class Coach
-{
-    public static bool DemoMode => throw new NotImplementedException();
-    public static int Version => throw new NotImplementedException();
-    public static bool Busy => throw new NotImplementedException();
-    public static string? Error => throw new NotImplementedException();
-    public static string? Partial => throw new NotImplementedException();
-    public static int? Left => throw new NotImplementedException();
-    public static int Pieces => throw new NotImplementedException();
-    public static string? Unsent { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    public static IReadOnlyList<CoachMessage> Messages => throw new NotImplementedException();
-    public static Task SendAsync(string text, string? prompt = null) => throw new NotImplementedException();
-    public static object Context() => throw new NotImplementedException();
-    public static List<string> Describe(CoachProposal p) => throw new NotImplementedException();
-    public static bool CanApply(CoachProposal p) => throw new NotImplementedException();
-    public static string Apply(CoachMessage m) => throw new NotImplementedException();
-    public static Task<string> ApplyMemoryAsync(CoachMessage m, bool confirmHealth = false) => throw new NotImplementedException();
-    public static void Reject(CoachMessage m) => throw new NotImplementedException();
-    public static void Demo(List<CoachMessage> messages, int left) => throw new NotImplementedException();
-    public static void Clear() => throw new NotImplementedException();
-    public static void Forget() => throw new NotImplementedException();
-}
 
 // ---- model (issue 2) ----
 public static class Zwo
