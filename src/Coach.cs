@@ -136,6 +136,7 @@ public static class Coach
             // The wire (the stand-in in stubs/AccountServer answers exactly this):
             //   POST {AccountServer}/coach/chat, Authorization: Bearer <account token>
             //   {"messages":[{"role":"user"|"assistant","text":"..."}],"context":{...Context()},"prompt":"plan"|"week"|"pain"|null}
+            //   (the whole conversation, oldest first, ending with the new user message; context as Context() builds it)
             // 200: newline-delimited JSON, one object a line: {"text":"..."} pieces of the reply, then
             //   {"done":true,"left":N,"proposal":{...CoachProposal in camelCase}|null}.
             // Errors are statuses: 404/501 not set up, 413 too much data, 422 refused, 429 today's messages used
@@ -354,12 +355,16 @@ public static class Coach
             m.Status = changed ? "applied" : "";
             if (!changed) return L.T("The proposal changes nothing");
             m.Lines = lines;
+            // The AI's approved changes are tracked here by name only (a plan edit's event is the server's own,
+            // which the account client tracks); the health section is reported as "private".
+            if (p.Kind == "notes") Core.Account.Events.Track("coach_notes_set", new { section = p.Section == "health" ? "private" : p.Section, who = "ai" });
+            if (p.Kind == "profile") Core.Account.Events.Track("profile_set", new { fields = p.Profile!.Keys, who = "ai" });
             return L.T(p.Kind switch { "notes" => "Coach notes updated", "profile" => "Profile updated", _ => "Plan updated" });
         }
         catch (Exception e)
         {
             m.Status = "";
-            if (session == Core.Account.SessionVersion) Core.Account.TrackError("coach", e);
+            Core.Account.TrackError("coach", e, session);
             return e.Message.Length > 0 ? L.Dynamic(e.Message) : L.T("Could not save the change");
         }
         finally { Version++; }
@@ -503,6 +508,8 @@ public static class Coach
     {
         if (c is null) return (null, "The proposal has no plan settings");
         bool[] Seven(bool[] days) => Enumerable.Range(0, 7).Select(i => days.ElementAtOrDefault(i)).ToArray();
+        // A long day that is not a training day becomes the last one, as the generator reads it.
+        int Long(bool[] days, int day) => days.ElementAtOrDefault(day) || !days.Contains(true) ? day : Array.LastIndexOf(days, true);
         var (days, runDays) = (Seven(c.Days), Seven(c.RunDays));
         if (c.Sport != "run" && !days.Contains(true) || c.Sport != "ride" && !runDays.Contains(true))
             return (null, "The proposal has no training days");
@@ -513,13 +520,13 @@ public static class Coach
         var request = new PlanRequest
         {
             Goal = Wire(c.Goal, Goal.Ftp), Level = Wire(c.Level, Level.Intermediate),
-            Days = days, LongDay = days.ElementAtOrDefault(c.LongDay) ? c.LongDay : Array.LastIndexOf(days, true),
+            Days = days, LongDay = Long(days, c.LongDay),
             WeekdayMinutes = c.WeekdayMinutes, LongMinutes = c.LongMinutes, Weeks = c.Weeks,
             RampTest = c.RampTest && c.Sport != "both", CurrentHours = c.CurrentHours, RunCurrentHours = c.RunCurrentHours,
             Sport = c.Sport, MainSport = c.MainSport, TwoSessionDays = c.TwoSessionDays,
             RunGoal = c.RunGoal switch { "5k" => RunGoal.K5, "10k" => RunGoal.K10, var goal => Wire(goal, RunGoal.Fitness) },
             RunLevel = Wire(c.RunLevel, Level.Intermediate), RunDays = runDays,
-            RunLongDay = runDays.ElementAtOrDefault(c.RunLongDay) ? c.RunLongDay : Array.LastIndexOf(runDays, true),
+            RunLongDay = Long(runDays, c.RunLongDay),
             RunWeekdayMinutes = c.RunWeekdayMinutes, RunLongMinutes = c.RunLongMinutes, StartDate = start,
         };
         if (ParseDate(c.EventDate) is { } race)
