@@ -462,15 +462,17 @@ public sealed class AccountClient
     }
 
     /// <summary>
-    /// A rider's change to the coach's memory: notes (a section's text against the version it was
-    /// loaded from), profile (field -> value or null) or undo. False when nothing changed; a
-    /// conflict with a later edit is shown and gives false.
+    /// A change to the coach's memory, the rider's or an approved AI proposal: notes (a section's text
+    /// against the version it was loaded from), profile (field -> value or null), undo, or the AI's
+    /// plan_edit (base, revision, edit). False when nothing changed; a conflict with a later edit is
+    /// shown and gives false.
     /// </summary>
     public async Task<bool> ChangeCoachMemoryAsync(string kind, string? section = null, string? text = null, long? guard = null,
-        bool confirmHealth = false, Dictionary<string, JsonElement>? deletions = null, long? undoId = null)
+        bool confirmHealth = false, Dictionary<string, JsonElement>? deletions = null, long? undoId = null,
+        string who = "rider", long? planBase = null, string? revision = null, JsonElement? edit = null)
     {
-        // {kind, confirmed:true, who:"rider", section, text, guard, confirmHealth, profile, undoId} -> {changed, docs}
-        var (conflict, reply) = await ChangeAsync(new { kind, confirmed = true, who = "rider", section, text, guard, confirmHealth, profile = deletions, undoId });
+        // {kind, confirmed:true, who, section, text, guard, confirmHealth, profile, undoId, base, revision, edit} -> {changed, docs}
+        var (conflict, reply) = await ChangeAsync(new { kind, confirmed = true, who, section, text, guard, confirmHealth, profile = deletions, undoId, @base = planBase, revision, edit });
         if (conflict)
         {
             Core.Message(L.T("Your account data changed. The coach change conflicts with a later edit."));

@@ -11,30 +11,6 @@ namespace FtpBuilder;
 
 // ---- window (issue 7) ----
 
-// ---- coach (issue 6) ----
-public static class Coach
-{
-    public static bool DemoMode => throw new NotImplementedException();
-    public static int Version => throw new NotImplementedException();
-    public static bool Busy => throw new NotImplementedException();
-    public static string? Error => throw new NotImplementedException();
-    public static string? Partial => throw new NotImplementedException();
-    public static int? Left => throw new NotImplementedException();
-    public static int Pieces => throw new NotImplementedException();
-    public static string? Unsent { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    public static IReadOnlyList<CoachMessage> Messages => throw new NotImplementedException();
-    public static Task SendAsync(string text, string? prompt = null) => throw new NotImplementedException();
-    public static object Context() => throw new NotImplementedException();
-    public static List<string> Describe(CoachProposal p) => throw new NotImplementedException();
-    public static bool CanApply(CoachProposal p) => throw new NotImplementedException();
-    public static string Apply(CoachMessage m) => throw new NotImplementedException();
-    public static Task<string> ApplyMemoryAsync(CoachMessage m, bool confirmHealth = false) => throw new NotImplementedException();
-    public static void Reject(CoachMessage m) => throw new NotImplementedException();
-    public static void Demo(List<CoachMessage> messages, int left) => throw new NotImplementedException();
-    public static void Clear() => throw new NotImplementedException();
-    public static void Forget() => throw new NotImplementedException();
-}
-
 // ---- model (issue 2) ----
 public static class Zwo
 {
