@@ -187,12 +187,6 @@ public static class Coach
 }
 
 // ---- model (issue 2) ----
-public static class Zwo
-{
-    public static Workout Parse(string xml, string fallbackName, string? file = null, bool import = false) => throw new NotImplementedException();
-}
-public static class ExportCheck { public static List<string> Run() => throw new NotImplementedException(); }
-public sealed partial class WorkoutEngine { public void Finish() => throw new NotImplementedException(); }
 
 // ---- self-test (issue 8): SelfTest*.cs are left out of the build until they compile ----
 public static class SelfTest
