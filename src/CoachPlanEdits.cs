@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("FtpBuilder.Tests")]
-
 namespace FtpBuilder;
 
 internal sealed class CoachPlanEdits

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace FtpBuilder.Tests;
 
 /// <summary>Scoring made-up rides: completion, fitness and form, interval analysis and the countdown beeps.</summary>
@@ -89,9 +87,7 @@ public class RideTests
         Assert.True(new IntervalResult(1, 59, 200, 170, 0).Hit);
     }
 
-    static IntervalBeep? Beep(IReadOnlyList<Step> steps, int position) =>
-        (IntervalBeep?)typeof(Workout).Assembly.GetType("FtpBuilder.IntervalBeeps")!
-            .GetMethod("At", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [steps, position]);
+    static IntervalBeep? Beep(IReadOnlyList<Step> steps, int position) => IntervalBeeps.At(steps, position);
 
     [Fact]
     public void CountdownBeeps()
