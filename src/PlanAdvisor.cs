@@ -198,6 +198,16 @@ public static class PlanAdvisor
         bool Due(int d) => week.Days[d] != null && (week.Sport(d) == "run" || week.Days2[d] != null);
     }
 
+    /// <summary>
+    /// What an advice key says without its plan id and date: the kind ("move", "ease", …) and its
+    /// week and day numbers, so it reads the same on any day.
+    /// </summary>
+    public sealed class Card(string key)
+    {
+        public string Kind { get; } = key.Split(':')[0];
+        public int[] At { get; } = [.. key.Split(':').Skip(2).Where(p => int.TryParse(p, out _)).Select(int.Parse)];
+    }
+
     /// <summary>Remember that the athlete dismissed this advice; only the last 40 are kept.</summary>
     public static void Dismiss(Advice advice)
     {

@@ -457,6 +457,15 @@ public static class PlanGenerator
     /// </summary>
     public static string Hours(int minutes) => $"{minutes / 60}:{minutes % 60:00} h";
 
+    /// <summary>
+    /// A hard session of either sport, by ride name or run id: a hard ride, or a run of a
+    /// demanding category, long runs included. A name in neither library is not hard.
+    /// </summary>
+    public static bool RunIsHard(string name) =>
+        WorkoutLibrary.All.FirstOrDefault(w => w.Name == name)?.Kind == Kind.Hard ||
+        RunWorkoutLibrary.Find(name)?.Category is "Tempo runs" or "Threshold runs" or "VO2max runs"
+            or "Hill repeats" or "Strides" or "Running tests" or "Long runs";
+
     public static readonly string[] DayNames = ["Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun"];
     public static readonly string[] LongDayNames = ["Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday", "Sunday"];
 }

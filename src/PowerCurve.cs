@@ -212,6 +212,12 @@ public sealed class PowerCurve
         return ftp > 0 ? (int)Math.Round(ftp) : null;
     }
 
+    /// <summary>
+    /// One day's bests, each [seconds, watts]. The date is not written out, so a saved copy reads
+    /// the same on any day.
+    /// </summary>
+    public sealed record Sample([property: System.Text.Json.Serialization.JsonIgnore] string Date, int[][] Durations);
+
     public static string Label(int seconds) =>
         seconds >= 60 ? $"{seconds / 60} min" : $"{seconds} s";
 }

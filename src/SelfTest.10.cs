@@ -4,7 +4,7 @@ public static partial class SelfTest
 {
     /// <summary>The plan requests whose built shape is checked: ride, run, combined and marathon
     /// seasons, with races early, late, before the start and beyond the planned weeks.</summary>
-    static IEnumerable<PlanRequest> ShapeRequests()
+    static IEnumerable<PlanRequest> RaceRequests()
     {
         // 5 Jan 2026 is a Monday, so any offset of 7n days from it also lands on a Monday.
         var start = new DateOnly(2026, 1, 5);
@@ -12,7 +12,7 @@ public static partial class SelfTest
         // Offsets count days from the start, and negative ones land before it: 12 gives 17 Jan
         // 2026, -3 gives 2 Jan 2026.
         Race RaceOn(int day, string sport, string type, double distance, string priority) =>
-            new(start.AddDays(day), sport, type, distance, priority);
+            new($"race-{day}", type, start.AddDays(day).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), sport, type, distance, priority);
 
         yield return new PlanRequest
         {

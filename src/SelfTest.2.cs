@@ -30,12 +30,13 @@ public static partial class SelfTest
          var s = Settings.Load(dir);
          var history = new HistoryRepo(dir);
          var sync = new ItemSync(dir, history, new WorkoutRepo(dir), new IntervalsClient(s, dir));
-         // The start time is one day back, so the ride falls inside the window the sync accepts.
-         var start = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
+         // Noon local time on a fixed day, so the ride's local date is known.
+         var start = new DateTimeOffset(new DateTime(2026, 11, 20, 12, 0, 0, DateTimeKind.Local)).ToUnixTimeSeconds();
 
          // A ride from Strava is taken into the history.
          sync.RunAsync(_ => Task.FromResult(DownloadItems("{\"strava\":{\"start\":" + start + ",\"item\":" +
-             "{\"source\":\"strava\",\"id\":\"77\",\"start\":0,\"title\":\"Afternoon Ride\",\"distance\":60000,\"duration\":3600,\"heart_rate\":120,\"np\":210,\"details\":{\"app\":\"Garmin Edge 540\",\"movingTime\":3550}}}}"))).GetAwaiter().GetResult();
+             "{\"source\":\"strava\",\"id\":\"77\",\"start\":0,\"title\":\"Afternoon Ride\",\"distance\":60000,\"duration\":3600,\"heart_rate\":120,\"np\":210,\"details\":{\"app\":\"Garmin Edge 540\",\"movingTime\":3550}}}," +
+             "\"run\":{\"start\":" + start + ",\"item\":{\"source\":\"strava\",\"sport\":\"run\",\"id\":\"78\",\"start\":7200,\"title\":\"Evening Run\",\"duration\":1800,\"pace\":300,\"grade\":2}}}"))).GetAwaiter().GetResult();
          // A Strava ride is stored under "strava-" plus its Strava id, so id 77 becomes
          // "strava-77".
          var item = history.Rides.FirstOrDefault(r => r.Id == "strava-77");
@@ -85,7 +86,8 @@ public static partial class SelfTest
                 "\"b\":{\"start\":0,\"item\":{\"kind\":\"activity\",\"source\":\"strava\",\"id\":\"77\",\"start\":0,\"updated\":4,\"feel\":\"wrong\"}}," +
                 "\"c\":{\"start\":0,\"item\":{\"kind\":\"feel\",\"source\":\"ftpbuilder\",\"id\":\"20261121-070000\",\"start\":5,\"updated\":9,\"rpe\":\"3\",\"note\":\"Wrong\"}}," +
                 "\"d\":{\"start\":0,\"item\":{\"kind\":\"activity\",\"source\":\"ftpbuilder\",\"id\":\"20261121-999999\",\"start\":5,\"updated\":9,\"feel\":\"y\"}}," +
-                "\"e\":{\"start\":0,\"item\":{\"kind\":\"feel\",\"source\":\"strava\",\"id\":\"77\",\"start\":0,\"updated\":9,\"rpe\":7,\"note\":\"Easy whole ride\"}}}"));
+                "\"e\":{\"start\":0,\"item\":{\"kind\":\"feel\",\"source\":\"strava\",\"id\":\"77\",\"start\":0,\"updated\":9,\"rpe\":4,\"note\":\"Easy whole ride\"}}," +
+                "\"f\":{\"start\":0,\"item\":{\"kind\":\"feel\",\"source\":\"ftpbuilder\",\"id\":\"odd-1\",\"start\":0,\"updated\":9,\"rpe\":3.5,\"note\":\"Odd\"}}}"));
          }).GetAwaiter().GetResult();
          // The request object is serialized to check what would go over the wire, not how it is
          // held in memory.
@@ -120,9 +122,10 @@ public static partial class SelfTest
          var race = new ItemSync(dir, history, new WorkoutRepo(dir), new IntervalsClient(s, dir), before);
          var account = new Dictionary<string, JsonElement>
          {
-            ["older-rating"] = JsonSerializer.SerializeToElement(new { kind = "feel", id = "older-rating", updated = oldTime + 1, deleted = false, feel = new { rpe = 4, note = "Newer" } }),
-            ["y"] = JsonSerializer.SerializeToElement(new { kind = "feel", id = "y", updated = clearTime + 1, deleted = false, feel = new { rpe = 8, note = "Newer" } }),
+            ["older-rating"] = JsonSerializer.SerializeToElement(new { kind = "feel", id = "older-rating", updated = oldTime + 1, deleted = false, data = new { rpe = 4, note = "Newer" } }),
+            ["y"] = JsonSerializer.SerializeToElement(new { kind = "feel", id = "y", updated = clearTime + 1, deleted = false, data = new { rpe = 8, note = "Newer" } }),
          };
+         race.RunAsync(_ => Task.FromResult(JsonSerializer.SerializeToElement(new { cursor = 1, items = account.Values, more = false }))).GetAwaiter().GetResult();
          // This download also holds an activity with a null feel and an item of an unknown kind;
          // neither may stop the sync.
          race.RunAsync(_ => Task.FromResult(DownloadItems("{\"a\":{\"start\":0,\"item\":{\"kind\":\"feel\",\"source\":\"ftpbuilder\",\"id\":\"older-rating\",\"start\":0,\"updated\":" + oldTime + ",\"rpe\":4,\"note\":\"Older\"}}," +
@@ -183,8 +186,8 @@ public static partial class SelfTest
          Equal("FTPBuilder", rides.First(a => a.LocalId == "20261121-070000").Source, "a ride from another FTPBuilder app");
          // With the switch off only the one ride not from Strava reaches the AI; with it on all 3
          // do.
-         Equal(1, log.ForAi(false, () => 0), "AI does not get Strava rides while the switch is off");
-         Equal(3, log.ForAi(true, () => 0), "with the switch on it does");
+         Equal(1, log.ForAi(false, () => log.All.Count), "AI does not get Strava rides while the switch is off");
+         Equal(3, log.ForAi(true, () => log.All.Count), "with the switch on it does");
          // The AI switch only filters what the AI sees; the rider's list is unchanged.
          Equal(3, log.All.Count, "the rider always sees every ride");
 

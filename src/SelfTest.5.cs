@@ -228,21 +228,4 @@ public static partial class SelfTest
                 }
         return rows;
     }
-
-    static bool IsHardRide(string name)
-    {
-        var w = WorkoutLibrary.All.FirstOrDefault(w => w.Name == name);
-        // Unknown names count as not hard. So do bike workouts in the Endurance, Recovery or Tests
-        // categories.
-        return w is not null && w.Category is not ("Endurance" or "Recovery" or "Tests");
-    }
-
-    static bool IsHardRun(string id)
-    {
-        var w = RunWorkoutLibrary.Find(id);
-        // The run categories listed are treated as hard, long runs included. Any other category,
-        // or an unknown id, is not hard.
-        return w is not null && w.Category is "Tempo runs" or "Threshold runs"
-            or "VO2max runs" or "Hill repeats" or "Strides" or "Running tests" or "Long runs";
-    }
 }

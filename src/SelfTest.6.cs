@@ -192,14 +192,14 @@ public static partial class SelfTest
         Check(PlanGenerator.Generate(request0).Weeks.All(week => week.DisplayOrder.Select(i => i % 7).Distinct().Count() == 7), "even a direct request with seven main-sport days leaves space for the secondary sport");
 
         // The last Sunday before the event week is a long run, the Monday after it easy.
-        TrainingPlan eventPlan = PlanGenerator.Generate(SportRequests().Single(r => r.MainSport == "run" && r.Goal == Goal.Half));
+        TrainingPlan eventPlan = PlanGenerator.Generate(SportRequests().Single(r => r.Weeks == 2));
         // Weeks[0] is taken as the week before the event week in this plan, and Weeks[1] as the
         // event week.
         Check(eventPlan.Weeks[0].Days[6]?.StartsWith("long-") ?? false, "the last Sunday before the event week is a long run");
         Equal("Easy running", RunWorkoutLibrary.Find(eventPlan.Weeks[1].Days[0])?.Category, "Monday is easy after a long Sunday before the event");
 
         // On shared days of the event week the main sport goes first and the other sport gets a short session.
-        List<PlanWeek> event2 = PlanGenerator.Generate(SportRequests().Single(r => r.Goal == Goal.Climbing && r.Sport == "both")).Weeks;
+        List<PlanWeek> event2 = PlanGenerator.Generate(SportRequests().Single(r => r.Sport == "both" && r.MainSport == "run" && r.EventDay != null)).Weeks;
         PlanWeek lastWeek = event2[^1];
         foreach (int day in new[] { 1, 3 })
         {

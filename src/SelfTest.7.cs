@@ -326,13 +326,20 @@ public static partial class SelfTest
                 new { ago = 1, hrv = 60, restingHr = 50, sleep = 28800 },
                 new { ago = 0, hrv = 48, restingHr = 57, sleep = 19800 },
             };
-            Core.Intervals.Demo(days.Select(day => new WellnessDay(
-                today.AddDays(-day.ago).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                day.hrv, day.restingHr, 11.0, day.sleep)).ToList(), "Test rider");
+            Core.Intervals.Demo(days.Select(day => new WellnessDay
+            {
+                Id = today.AddDays(-day.ago).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                Hrv = day.hrv, RestingHr = day.restingHr, HrvSdnn = 11.0, SleepSecs = day.sleep,
+            }).ToList(), "Test rider");
 
             // Cards are rebuilt from the advice keys alone, so the golden holds only what a key
             // determines.
-            var cards = PlanAdvisor.For(Core.Intervals.Most(4), today, 200)
+            var plan = new TrainingPlan
+            {
+                Id = "dashboard", Start = start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                Weeks = [.. weeks.Select(week => new PlanWeek { Label = week.label, Days = week.days })], Done = [.. done],
+            };
+            var cards = PlanAdvisor.For(plan, today, 200)
                 .Select(advice => advice.Key).ToList()
                 .Select(key => new PlanAdvisor.Card(key))
                 .ToList();
@@ -353,7 +360,7 @@ public static partial class SelfTest
                 new { age = 364, durations = new[] { new[] { 5, 900 } } },
                 new { age = 365, durations = new[] { new[] { 5, 999 } } },
                 new { age = -1, durations = new[] { new[] { 5, 999 } } },
-            }.Select(sample => new PowerCurve.Sample(today.AddDays(sample.age).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), sample.durations)).ToList();
+            }.Select(sample => new PowerCurve.Sample(today.AddDays(-sample.age).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), sample.durations)).ToList();
             // An empty bests file is written so PowerCurve starts from known data instead of
             // whatever the directory holds.
             File.WriteAllText(Path.Combine(powerDirectory, "power-curve.json"), JsonSerializer.Serialize(bests));

@@ -42,6 +42,12 @@ public sealed class PlanWeek
     /// </summary>
     public int Sessions() => Days.Count(d => d != null) + Days2.Count(d => d != null);
     /// <summary>
+    /// The week's sessions in display order: day d for a first session, 7 + d for a second one
+    /// right after it.
+    /// </summary>
+    [JsonIgnore]
+    public IEnumerable<int> DisplayOrder => Enumerable.Range(0, 7).SelectMany(d => SessionsOf(d).Select(s => s.Second ? 7 + d : d));
+    /// <summary>
     /// Every scheduled session in one day, first slot first.
     /// </summary>
     public IEnumerable<PlanSession> SessionsOf(int day)

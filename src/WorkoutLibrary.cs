@@ -21,6 +21,9 @@ public static class WorkoutLibrary
     public const string Anaerobic = "Anaerobic";
     public const string Sprint = "Sprint";
 
+    /// <summary>Tells a ride name from a run id: ride names have capitals or spaces, run ids never do.</summary>
+    public static readonly System.Text.RegularExpressions.Regex RideExercise = new(@"[A-Z\s]");
+
     /// <summary>The categories in display order.</summary>
     public static readonly string[] Categories =
         { Tests, Recovery, Endurance, Tempo, SweetSpot, Threshold, Vo2Max, Anaerobic, Sprint };

@@ -193,10 +193,3 @@ public static class Zwo
 }
 public static class ExportCheck { public static List<string> Run() => throw new NotImplementedException(); }
 public sealed partial class WorkoutEngine { public void Finish() => throw new NotImplementedException(); }
-
-// ---- self-test (issue 8): SelfTest*.cs are left out of the build until they compile ----
-public static class SelfTest
-{
-    public static void MakeTestData(string folder) => throw new NotImplementedException();
-    public static int Run(string repository, string report) => throw new NotImplementedException();
-}
