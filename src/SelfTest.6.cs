@@ -216,8 +216,8 @@ public static partial class SelfTest
             foreach (PlanWeek week in PlanGenerator.Generate(request1).Weeks)
             {
                 // The long-run day's session is the upper bound for every other run in the same
-                // week.
-                int ceiling = RunWorkoutLibrary.Find(week.Days[request1.RunLongDay]).TimedSeconds;
+                // week; an event week, with the event on that day, has none.
+                int ceiling = RunWorkoutLibrary.Find(week.Days[request1.RunLongDay] ?? "")?.TimedSeconds ?? int.MaxValue;
                 foreach ((string? name, int day) in week.Days.Select((name, i) => (name, i)).Where(s => s.name != null))
                 {
                     int seconds = RunWorkoutLibrary.Find(name).TimedSeconds;
