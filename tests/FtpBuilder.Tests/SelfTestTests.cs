@@ -7,9 +7,12 @@ public class SelfTestTests
     [Fact]
     public void ChecksWithoutCoreOrWpfPass()
     {
-        var report = Path.Combine(Repo.TempDir(), "self-test.txt");
+        var dir = Repo.TempDir();
+        var report = Path.Combine(dir, "self-test.txt");
         SelfTest.Run(Repo.Root, report);
         var text = File.ReadAllText(report);
+        Directory.Delete(dir, true);
+        var lines = text.Split('\n').Select(line => line.TrimEnd()).ToHashSet();
         string[] portable =
         [
             "race plan taper and recovery", "workout library", ".zwo reading", "export round trip", "export details",
@@ -17,7 +20,7 @@ public class SelfTestTests
             "fitness, fatigue and form", "interval analysis", "interval countdown sounds", "Polish texts",
             "usage event fields use the shared contract",
         ];
-        var failing = portable.Where(name => !text.Contains("OK    " + name + "\n")).ToList();
+        var failing = portable.Where(name => !lines.Contains("OK    " + name)).ToList();
         Assert.True(failing.Count == 0, "Not OK: " + string.Join(", ", failing) + "\n\n" + text);
     }
 }
