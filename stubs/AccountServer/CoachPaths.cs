@@ -10,7 +10,7 @@ static class CoachPaths
     const int DailyMessages = 30;
     static readonly string[] Sections = ["seasonGoal", "events", "health", "timeEquipment", "preferences", "discussion"];
     static readonly string[] ProfileDoc = ["name", "ftp", "weightKg", "maxHr", "restingHr"];
-    static readonly string[] RunProfileDoc = ["thresholdPace", "thresholdHr"];
+    static readonly string[] RunProfileDoc = ["thresholdPace"];
 
     public static void Map(WebApplication app)
     {
@@ -92,10 +92,10 @@ static class CoachPaths
         if (Find(context, "weeks") is { ValueKind: JsonValueKind.Array } weeks && weeks.GetArrayLength() > 0)
             lines.Add($"This week's load so far: {Find(weeks[weeks.GetArrayLength() - 1], "tss")} TSS over {weeks.GetArrayLength()} weeks shown.");
         if (Find(context, "recentRides") is { ValueKind: JsonValueKind.Array } rides)
-            lines.Add($"I see {rides.GetArrayLength()} recent activities.");
+            lines.Add($"Recent activities I can see: {rides.GetArrayLength()}.");
         if (Find(context, "activePlan") is { ValueKind: JsonValueKind.Object } plan && Find(plan, "days") is { ValueKind: JsonValueKind.Array } days)
         {
-            var next = days.EnumerateArray().Where(d => Str(d, "status") != "done" && Str(d, "workout") is not null).Take(3)
+            var next = days.EnumerateArray().Where(d => Str(d, "status") is not ("done" or "missed") && Str(d, "workout") is not null).Take(3)
                 .Select(d => $"{Str(d, "workout")} ({Find(d, "minutes")} min{(Str(d, "date") is { } date ? ", " + date : "")})").ToList();
             lines.Add(next.Count > 0 ? "Next in your plan: " + string.Join("; ", next) + "." : "Your active plan has nothing left to do.");
         }
@@ -167,6 +167,13 @@ static class CoachPaths
         var sections = notes["sections"] as JsonObject ?? new JsonObject();
         sections[section] = text;
         notes["sections"] = sections.DeepClone();
+        // marks: when the AI last changed each section (ms).
+        if (who != "rider")
+        {
+            var marks = notes["marks"] as JsonObject ?? new JsonObject();
+            marks[section] = NowMs;
+            notes["marks"] = marks.DeepClone();
+        }
         return Reply(Commit(a, "notes", who, [section], new() { ["notes"] = notes }));
     }
 
@@ -181,6 +188,12 @@ static class CoachPaths
         {
             var doc = ProfileDoc.Contains(p.Name) ? "profile" : RunProfileDoc.Contains(p.Name) ? "runProfile" : "coachProfile";
             var target = (JsonObject)(data.TryGetValue(doc, out var d) ? d! : data[doc] = Data(a, doc));
+            // coachProfile is {fields:{name: value}, changedAt: ms of the AI's last change}.
+            if (doc == "coachProfile")
+            {
+                if (who != "rider") target["changedAt"] = NowMs;
+                target = (JsonObject)(target["fields"] ??= new JsonObject());
+            }
             if (p.Value.ValueKind == JsonValueKind.Null) target.Remove(p.Name); else target[p.Name] = Node(p.Value);
             fields.Add(p.Name);
         }
@@ -271,7 +284,14 @@ static class CoachPaths
         if (!CanUndo(a, change)) return Fail(409, "Your account data changed. The coach change conflicts with a later edit.");
         var docs = new JsonObject();
         foreach (var (name, before) in change.Before)
-            docs[name] = SetDoc(a, name, before?.Data?.DeepClone()).Json();
+        {
+            var data = before?.Data?.DeepClone() as JsonObject ?? new JsonObject();
+            // The client applies these two field by field, so a field the change added is cleared.
+            if (name is "profile" or "runProfile")
+                foreach (var key in change.Detail.Where(k => !data.ContainsKey(k) && Data(a, name).ContainsKey(k)))
+                    data[key] = null;
+            docs[name] = SetDoc(a, name, data).Json();
+        }
         change.Undone = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return Reply(docs);
     }

@@ -17,6 +17,9 @@ static class StravaPaths
     {
         app.MapGet("/strava", (HttpContext c) => { lock (Gate) return Results.Json(new { connected = Me(c).StravaConnected }); });
 
+        // A token from the app's old direct Strava connection: this Strava never issued it.
+        app.MapPost("/strava", () => Fail(400, "Strava did not accept the connection – connect Strava again in Profile"));
+
         app.MapPost("/strava/connect", (HttpContext c, JsonElement body) =>
         {
             var redirect = Str(body, "redirect");
@@ -96,7 +99,7 @@ static class StravaPaths
             {
                 var a = Me(c);
                 if (!a.StravaConnected) return Fail(403, "Connect your Strava account in the Profile tab first");
-                return Results.Json(new { activities = a.Uploads.Select(u => new { u.Id, name = u.Title, u.StartEpoch, u.Seconds, sport = "ride" }) });
+                return Results.Json(new { rides = a.Uploads.Select(u => new { u.Id, name = u.Title, start = u.StartEpoch, u.Seconds }) });
             }
         });
 
