@@ -260,7 +260,7 @@ static class CoachPaths
         var plans = Data(a, "plans");
         var active = plans["plans"]?.AsArray().FirstOrDefault(p => (string?)p?["id"] == (string?)plans["activeId"]);
         if (active is null || !DateOnly.TryParse((string?)active["start"], out var start))
-            return Fail(409, "There is no active plan to change");
+            return Fail(400, "There is no active plan to change");
         for (var day = from; day <= to; day = day.AddDays(1))
         {
             int n = day.DayNumber - start.DayNumber;
@@ -286,6 +286,7 @@ static class CoachPaths
         foreach (var (name, before) in change.Before)
         {
             var data = before?.Data?.DeepClone() as JsonObject ?? new JsonObject();
+            if (name == "notes") data["text"] ??= "";
             // The client applies these two field by field, so a field the change added is cleared.
             if (name is "profile" or "runProfile")
                 foreach (var key in change.Detail.Where(k => !data.ContainsKey(k) && Data(a, name).ContainsKey(k)))
