@@ -230,7 +230,7 @@ public static partial class SelfTest
                 {
                     // At 20 weekday minutes, every run except the long one is one of these two
                     // easy sessions.
-                    Check(week.Days.Where((n, d) => n != null && d != request1.RunLongDay).All(n => n is "extensive-easy" or "Steady easy 20"), "a 20-minute weekday replaces the proposed key run with an easy run");
+                    Check(week.Days.Where((n, d) => n != null && d != request1.RunLongDay).All(n => n is "easy-20" or "recovery-20"), "a 20-minute weekday replaces the proposed key run with an easy run");
                 }
             }
         }
