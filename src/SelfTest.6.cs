@@ -131,7 +131,7 @@ public static partial class SelfTest
                 int runWeeks2 = 0;
                 // A plan with only one run day has coarser weekly totals, which the rounding below
                 // allows for.
-                bool oneDay = Enumerable.Range(0, 7).Count(d => request.RunDays[d]) == 1;
+                bool oneDay = Enumerable.Range(0, 7).Count(d => plan.Weeks.Any(w => w.SessionsOf(d).Any(s => s.Sport == "run"))) == 1;
                 for (int w = 0; w < plan.Weeks.Count; w++)
                 {
                     PlanWeek week = plan.Weeks[w];
