@@ -3,7 +3,7 @@ namespace FtpBuilder.Tests;
 public class FeelAndStravaTests
 {
     [Fact]
-    public void A_rating_is_trimmed_described_and_kept_on_disk()
+    public void ARatingIsTrimmedDescribedAndKeptOnDisk()
     {
         var dir = Repo.TempDir();
         var feels = new FeelRepo(dir);
@@ -18,7 +18,7 @@ public class FeelAndStravaTests
     }
 
     [Fact]
-    public void A_cleared_rating_stays_as_a_tombstone_and_the_later_edit_wins()
+    public void AClearedRatingStaysAsATombstoneAndTheLaterEditWins()
     {
         var dir = Repo.TempDir();
         var feels = new FeelRepo(dir);
@@ -39,7 +39,7 @@ public class FeelAndStravaTests
     }
 
     [Fact]
-    public void Only_a_refusal_drops_the_old_token_and_only_a_matching_answer_is_accepted()
+    public void OnlyARefusalDropsTheOldTokenAndOnlyAMatchingAnswerIsAccepted()
     {
         Exception Status(int status) => new InvalidOperationException("x") { Data = { ["status"] = status } };
         Assert.True(StravaClient.OldTokenRefused(Status(409)) && StravaClient.OldTokenRefused(Status(400)));
