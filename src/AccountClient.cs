@@ -214,9 +214,9 @@ public sealed class AccountClient
                     var context = await listener.GetContextAsync().WaitAsync(cancel.Token);
                     var query = context.Request.QueryString;
                     // Requests without a state (the browser's icon) are answered and ignored.
-                    if (query["state"] is not { } received) { Answer(context, "You can close this tab."); continue; }
+                    if (query["state"] is not { } received) { Answer(context, L.T("You can close this tab.")); continue; }
                     bool accepted = received == state && query["token"] is { Length: > 0 } && query["email"] is { Length: > 0 };
-                    Answer(context, accepted ? "You can close this tab and return to FTPBuilder." : "You can close this tab and try again in FTPBuilder.");
+                    Answer(context, L.T(accepted ? "You can close this tab and return to FTPBuilder." : "You can close this tab and try again in FTPBuilder."));
                     if (!accepted) throw new InvalidOperationException("Sign-in failed – try again");
                     (token, email) = (query["token"]!, query["email"]!);
                     break;
@@ -230,9 +230,10 @@ public sealed class AccountClient
 
     public void CancelSignIn() => _signIn?.Cancel();
 
-    private static void Answer(HttpListenerContext context, string text)
+    /// <summary>Answers the browser at the loopback listener with a one-line page of (translated) text.</summary>
+    internal static void Answer(HttpListenerContext context, string text)
     {
-        var page = Encoding.UTF8.GetBytes($"<!doctype html><meta charset=\"utf-8\"><title>FTPBuilder</title><p>{WebUtility.HtmlEncode(L.T(text))}</p>");
+        var page = Encoding.UTF8.GetBytes($"<!doctype html><meta charset=\"utf-8\"><title>FTPBuilder</title><p>{WebUtility.HtmlEncode(text)}</p>");
         context.Response.ContentType = "text/html; charset=utf-8";
         context.Response.ContentLength64 = page.Length;
         context.Response.OutputStream.Write(page);

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Text.Json;
 
 namespace FtpBuilder;
@@ -49,7 +48,7 @@ public sealed class StravaClient
                 // an earlier attempt or another account) is answered and the wait goes on.
                 if (!AcceptCallback(session, Core.Account.SessionVersion, state, query["state"] ?? ""))
                 {
-                    Answer(context, L.T("You can close this tab."));
+                    AccountClient.Answer(context, L.T("You can close this tab."));
                     continue;
                 }
                 try
@@ -62,10 +61,10 @@ public sealed class StravaClient
                 }
                 catch (Exception e)
                 {
-                    Answer(context, L.Dynamic(e.Message) + " " + L.T("You can close this tab and try again in FTPBuilder."));
+                    AccountClient.Answer(context, L.Dynamic(e.Message) + " " + L.T("You can close this tab and try again in FTPBuilder."));
                     throw;
                 }
-                Answer(context, L.T("Connected to Strava") + ". " + L.T("You can close this tab and return to FTPBuilder."));
+                AccountClient.Answer(context, L.T("Connected to Strava") + ". " + L.T("You can close this tab and return to FTPBuilder."));
                 break;
             }
         }
@@ -77,14 +76,6 @@ public sealed class StravaClient
         finally { _signIn = null; }
         _s.StravaConnected = true;
         _s.Save();
-    }
-
-    private static void Answer(HttpListenerContext context, string text)
-    {
-        var page = Encoding.UTF8.GetBytes($"<!doctype html><meta charset=\"utf-8\"><title>FTPBuilder</title><p>{WebUtility.HtmlEncode(text)}</p>");
-        context.Response.ContentType = "text/html; charset=utf-8";
-        context.Response.OutputStream.Write(page);
-        context.Response.Close();
     }
 
     /// <summary>DELETE /strava; on failure the connection stays and the reason is shown.</summary>
