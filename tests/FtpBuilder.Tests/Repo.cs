@@ -1,3 +1,7 @@
+// The self-test switches the app-wide language (L.Language) to Polish and back; tests that read
+// English texts must not run beside it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace FtpBuilder.Tests;
 
 /// <summary>Paths of the repository the tests run in, and temporary data folders.</summary>
