@@ -10,7 +10,7 @@ public static partial class SelfTest
     static readonly List<string> Failures = [];
 
     /// <summary>Options of the golden JSON files: indented, names as declared, letters such as × kept as they are.</summary>
-    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, NewLine = "\n", Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>intervals.json uses the camelCase names a ride summary is synced with.</summary>
     static readonly JsonSerializerOptions IntervalJson = new(Indented) { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };

@@ -3,7 +3,7 @@ namespace FtpBuilder.Tests;
 public class SelfTestTests
 {
     /// <summary>The built-in self-test, run on the repository: every check that needs neither Core nor WPF passes.
-    /// The others (and the copies this repository does not hold: web/, tests/golden) are left to the Windows run.</summary>
+    /// The others (tests/golden among them, whose files are made through Core) are left to the Windows run.</summary>
     [Fact]
     public void ChecksWithoutCoreOrWpfPass()
     {
@@ -15,7 +15,8 @@ public class SelfTestTests
         var lines = text.Split('\n').Select(line => line.TrimEnd()).ToHashSet();
         string[] portable =
         [
-            "race plan taper and recovery", "workout library", ".zwo reading", "export round trip", "export details",
+            "race plan taper and recovery", "web copy of the library", "workout library", "running workout library and export",
+            ".zwo reading", "export round trip", "export details",
             "plan generator", "plan helpers", "lighter sessions", "completion of planned sessions",
             "fitness, fatigue and form", "interval analysis", "interval countdown sounds", "Polish texts",
             "usage event fields use the shared contract",
