@@ -14,7 +14,7 @@ public sealed class DashboardPage : AppPage
     protected override string Signature()
     {
         var p = Core.Settings.Profile;
-        return $"{Core.Plans.Version}|{Core.History.Version}|{Core.Activities.Version}|{Core.Workouts.Version}|{Core.Intervals.Version}|{Core.PowerCurve.Version}|{PlanRepo.Today}|{p.Ftp}|{p.WeightKg}|{p.Name}|{Core.Settings.RunProfileUpdated}|{Core.Settings.FtpHistory.Count}|{Core.Settings.DismissedAdvice.Count}|{Core.Engine.State}";
+        return $"{Core.Plans.Version}|{Core.History.Version}|{Core.Activities.Version}|{Core.Workouts.Version}|{Core.Intervals.Version}|{Core.PowerCurve.Version}|{PlanRepo.Today}|{p.Ftp}|{p.WeightKg}|{p.Name}|{Core.Settings.RunProfileUpdated}|{Core.Settings.FtpHistory.Count}|{Core.Settings.DismissedAdvice.LastOrDefault()}|{Core.Engine.State}";
     }
 
     protected override UIElement Build()

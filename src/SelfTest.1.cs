@@ -113,7 +113,7 @@ public static partial class SelfTest
         var ramp = WorkoutLibrary.All.First(x => x.RampTest);
         Equal(100, Completion.Score(ramp, Ride(ramp, 0) with { Seconds = 8 * 60 }, 250).Percent, "eight minutes complete a ramp test");
         Check(Completion.Score(ramp, Ride(ramp, 0.3), 250).TimeOnly, "a ramp test is scored by its time");
-        Equal("best", Completion.Best(w, [Ride(w, 0.5), Ride(w, 1, name: "best"), Ride(w, 3) with { Seconds = 299 },
+        Equal("best", Completion.Best(w, [Ride(w, 0.5), Ride(w, 1, name: "best"), Ride(w, 3, 4) with { Seconds = 299 },
             Ride(w, 3) with { Sport = "run" }], 250)?.Ride.Name, "the best ride counts; short rides and runs do not");
     }
 

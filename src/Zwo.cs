@@ -13,6 +13,7 @@ public static class Zwo
     /// </summary>
     public static Workout Parse(string xml, string fallbackName, string? file = null, bool import = false)
     {
+        if (string.IsNullOrWhiteSpace(xml)) throw new InvalidDataException(L.T("Empty file"));
         var root = XDocument.Parse(xml).Root!;
         string sport = root.Element("sportType")?.Value.Trim().ToLowerInvariant() == "run" ? "run" : "ride";
         if (import && sport == "run") throw new InvalidDataException(L.T("Running .zwo files cannot be imported here."));

@@ -83,6 +83,8 @@ public class ModelTests
         Assert.Same(w, repo.All[0]);
         Assert.Same(w, repo.Find("Hill repeats"));
 
+        File.WriteAllText(source, "");
+        Assert.Equal("Empty file", Assert.Throws<InvalidDataException>(() => repo.Import(source)).Message);
         File.WriteAllText(source, "<workout_file><workout/></workout_file>");
         Assert.Equal("The file contains no workout segments", Assert.Throws<InvalidDataException>(() => repo.Import(source)).Message);
         var run = "<workout_file><name>Run</name><sportType>run</sportType><workout><SteadyState Duration=\"60\" Power=\"1\"/></workout></workout_file>";
