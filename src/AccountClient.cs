@@ -339,8 +339,9 @@ public sealed class AccountClient
                     _coachProfileVersion = updated;
                     break;
                 case "plans":
-                    // Local edits since the last synced version are kept beside the account's plans.
-                    Core.Plans.ImportSync(data, updated, Core.Plans.Updated != Core.Plans.BaseVersion);
+                    // Local edits since the last synced version are kept beside the account's plans; the
+                    // document the server has just taken from this device (its stamp) is adopted exactly.
+                    Core.Plans.ImportSync(data, updated, Core.Plans.Updated != Core.Plans.BaseVersion && Core.Plans.Updated != updated);
                     break;
                 case "races":
                     // {id: race}; a deleted race is null
@@ -356,11 +357,13 @@ public sealed class AccountClient
     private static T? Field<T>(JsonElement data, string name) =>
         data.TryGetProperty(name, out var value) ? value.Deserialize<T>(Web) : default;
 
-    /// <summary>The current value with the given camelCase fields replaced.</summary>
+    /// <summary>The current value with the given camelCase fields replaced; a null field takes the value a new T has.</summary>
     private static T Merge<T>(T current, JsonElement data)
     {
         var merged = JsonSerializer.SerializeToNode(current, Web)!.AsObject();
-        foreach (var field in data.EnumerateObject()) merged[field.Name] = JsonNode.Parse(field.Value.GetRawText());
+        foreach (var field in data.EnumerateObject())
+            if (field.Value.ValueKind == JsonValueKind.Null) merged.Remove(field.Name);
+            else merged[field.Name] = JsonNode.Parse(field.Value.GetRawText());
         return merged.Deserialize<T>(Web)!;
     }
 
@@ -432,18 +435,25 @@ public sealed class AccountClient
     /// <summary>
     /// POST /coach/change {kind, confirmed:true, who, ...} -> {changed, docs?, event?, fields?, race?}; 409 (a
     /// stale base or guard) carries the same body. Applies the docs and tracks the server's event
-    /// as it is; other failures throw as RequestAsync does.
+    /// as it is, on the caller's thread; other failures throw as RequestAsync does.
     /// </summary>
     internal async Task<(bool Conflict, JsonElement Reply)> ChangeAsync(object body)
     {
+        var caller = SynchronizationContext.Current;
         var (status, reply) = await ExchangeAsync(HttpMethod.Post, "/coach/change", body, default).ConfigureAwait(false);
         bool conflict = status == HttpStatusCode.Conflict;
         if (!conflict && !Ok(status)) throw Failure(status, reply);
-        ApplyDocs(reply);
-        if (reply.TryGetProperty("event", out var ev) && ev.ValueKind == JsonValueKind.Object)
-            Events.Track(ev.GetProperty("name").GetString()!, ev.TryGetProperty("fields", out var fields) ? fields : null);
+        OnCaller(caller, () =>
+        {
+            ApplyDocs(reply);
+            if (reply.TryGetProperty("event", out var ev) && ev.ValueKind == JsonValueKind.Object)
+                Events.Track(ev.GetProperty("name").GetString()!, ev.TryGetProperty("fields", out var fields) ? fields : null);
+        });
         return (conflict, reply);
     }
+
+    /// <summary>What a coach change that conflicts with a later edit shows.</summary>
+    internal const string ConflictText = "Your account data changed. The coach change conflicts with a later edit.";
 
     private static bool Changed(JsonElement reply) => reply.TryGetProperty("changed", out var c) && c.ValueKind == JsonValueKind.True;
 
@@ -466,17 +476,18 @@ public sealed class AccountClient
     /// A change to the coach's memory, the rider's or an approved AI proposal: notes (a section's text
     /// against the version it was loaded from), profile (field -> value or null), undo, or the AI's
     /// plan_edit (base, revision, edit). False when nothing changed; a conflict with a later edit is
-    /// shown and gives false.
+    /// shown (or handed to onConflict) and gives false.
     /// </summary>
     public async Task<bool> ChangeCoachMemoryAsync(string kind, string? section = null, string? text = null, long? guard = null,
         bool confirmHealth = false, Dictionary<string, JsonElement>? deletions = null, long? undoId = null,
-        string who = "rider", long? planBase = null, string? revision = null, JsonElement? edit = null)
+        string who = "rider", long? planBase = null, string? revision = null, JsonElement? edit = null, Action? onConflict = null)
     {
         // {kind, confirmed:true, who, section, text, guard, confirmHealth, profile, undoId, base, revision, edit} -> {changed, docs}
         var (conflict, reply) = await ChangeAsync(new { kind, confirmed = true, who, section, text, guard, confirmHealth, profile = deletions, undoId, @base = planBase, revision, edit });
         if (conflict)
         {
-            Core.Message(L.T("Your account data changed. The coach change conflicts with a later edit."));
+            if (onConflict is null) Core.Message(L.T(ConflictText));
+            else onConflict();
             return false;
         }
         if (confirmHealth && Changed(reply) && !_settings.CoachHealthSharingConfirmed)
@@ -540,14 +551,7 @@ public sealed class AccountClient
         string text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            if (session == SessionVersion && _token.Length > 0)
-            {
-                _token = "";
-                _settings.AccountToken = "";
-                _settings.Save();
-                Error = "Your session has expired.";
-                SessionVersion++;
-            }
+            Expired(session);
             throw Failure(response.StatusCode, default);
         }
         try
@@ -556,6 +560,18 @@ public sealed class AccountClient
             return (response.StatusCode, json.RootElement.Clone());
         }
         catch (JsonException) when (!Ok(response.StatusCode)) { return (response.StatusCode, default); }
+    }
+
+    /// <summary>A 401 of that session, when it is still the current one, signs out locally: rides and the
+    /// recorded owner stay, the token goes.</summary>
+    internal void Expired(int session)
+    {
+        if (session != SessionVersion || _token.Length == 0) return;
+        _token = "";
+        _settings.AccountToken = "";
+        _settings.Save();
+        Error = "Your session has expired.";
+        SessionVersion++;
     }
 
     private static bool Ok(HttpStatusCode status) => (int)status is >= 200 and <= 299;

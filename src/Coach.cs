@@ -175,7 +175,9 @@ public static class Coach
             Error = e is HttpRequestException { StatusCode: { } status } ? ErrorText(status) : ErrorText(null);
             _messages.Remove(sent);
             Unsent = text;
-            Core.Account.TrackError("coach", e);
+            // A 401 signs out locally, as every request through the account client does; its error is dropped.
+            if (e is HttpRequestException { StatusCode: System.Net.HttpStatusCode.Unauthorized }) Core.Account.Expired(session);
+            Core.Account.TrackError("coach", e, session);
         }
         finally
         {
@@ -186,6 +188,7 @@ public static class Coach
 
     static string ErrorText(System.Net.HttpStatusCode? status) => (int?)status switch
     {
+        401 => "Your session has expired.",
         404 or 501 => "The coach is not set up yet",
         413 => "Too much data for the coach",
         422 => "I can't help with that one. Try asking about your training in a different way.",
@@ -344,16 +347,18 @@ public static class Coach
         m.Status = "applying";
         Version++;
         var session = Core.Account.SessionVersion;
+        var conflict = false;
         try
         {
             var changed = p.Kind switch
             {
-                "notes" => await Core.Account.ChangeCoachMemoryAsync("notes", p.Section, p.Notes, Core.Settings.CoachNotesUpdated, confirmHealth, who: "ai"),
-                "profile" => await Core.Account.ChangeCoachMemoryAsync("profile", deletions: p.Profile, who: "ai"),
-                _ => await Core.Account.ChangeCoachMemoryAsync("plan_edit", who: "ai", planBase: p.Base, revision: p.Revision, edit: p.Edit),
+                "notes" => await Core.Account.ChangeCoachMemoryAsync("notes", p.Section, p.Notes, Core.Settings.CoachNotesUpdated, confirmHealth, who: "ai", onConflict: () => conflict = true),
+                "profile" => await Core.Account.ChangeCoachMemoryAsync("profile", deletions: p.Profile, who: "ai", onConflict: () => conflict = true),
+                _ => await Core.Account.ChangeCoachMemoryAsync("plan_edit", who: "ai", planBase: p.Base, revision: p.Revision, edit: p.Edit, onConflict: () => conflict = true),
             };
             m.Status = changed ? "applied" : "";
-            if (!changed) return L.T("The proposal changes nothing");
+            // A conflict shows its own text alone.
+            if (!changed) return L.T(conflict ? AccountClient.ConflictText : "The proposal changes nothing");
             m.Lines = lines;
             // The AI's approved changes are tracked here by name only (a plan edit's event is the server's own,
             // which the account client tracks); the health section is reported as "private".

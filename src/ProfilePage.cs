@@ -346,7 +346,7 @@ public sealed class ProfilePage : AppPage
 				profile.WeightKg = weightValue;
 				// Only the names of changed fields are tracked, never their values; an FTP or name
 				// change alone sends no event.
-				if (changedFields.Count > 0) Core.Account.Events.Track("profile_set", new { changedFields, source = "rider" });
+				if (changedFields.Count > 0) Core.Account.Events.Track("profile_set", new { fields = changedFields, source = "rider" });
 
 				Core.ProfileChanged(ftpChanged ? "manual" : null);
 				Core.Message(L.T("Profile saved"));

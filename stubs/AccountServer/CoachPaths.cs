@@ -194,7 +194,9 @@ static class CoachPaths
                 if (who != "rider") target["changedAt"] = NowMs;
                 target = (JsonObject)(target["fields"] ??= new JsonObject());
             }
-            if (p.Value.ValueKind == JsonValueKind.Null) target.Remove(p.Name); else target[p.Name] = Node(p.Value);
+            // A cleared coachProfile field is removed; a cleared profile or runProfile field is answered as null,
+            // as an undo does, since the client applies these two field by field.
+            if (p.Value.ValueKind == JsonValueKind.Null && doc == "coachProfile") target.Remove(p.Name); else target[p.Name] = Node(p.Value);
             fields.Add(p.Name);
         }
         return Reply(Commit(a, "profile", who, [.. fields], data), new { fields });

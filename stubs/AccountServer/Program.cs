@@ -10,12 +10,12 @@ var builder = WebApplication.CreateBuilder(args);
 if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://localhost:5080");
 var app = builder.Build();
 
-// Every path needs a live token, except the two browser pages and the calendar feed; without one
-// the answer is 401 with no body.
+// Every path needs a live token, except the two browser pages, reports and the calendar feed;
+// without one the answer is 401 with no body.
 app.Use(async (c, next) =>
 {
     var path = c.Request.Path.Value ?? "";
-    if (path is "/auth/start" or "/strava/consent" || path.StartsWith("/calendar/")) { await next(); return; }
+    if (path is "/auth/start" or "/strava/consent" or "/reports" || path.StartsWith("/calendar/")) { await next(); return; }
     var header = c.Request.Headers.Authorization.ToString();
     var token = header.StartsWith("Bearer ") ? header[7..] : "";
     lock (Gate)
@@ -64,23 +64,27 @@ app.MapDelete("/account", (HttpContext c) =>
 });
 
 // Documents: newer ones from the client are kept; the answer holds every document newer than the
-// client's copy (or one it does not have).
+// client's copy (or one it does not have), and those just taken from it, which become its base.
 app.MapPost("/sync", (HttpContext c, JsonElement body) =>
 {
     var a = Me(c);
     lock (Gate)
     {
         var held = new Dictionary<string, long>();
+        var taken = new HashSet<string>();
         if (body.TryGetProperty("docs", out var docs) && docs.ValueKind == JsonValueKind.Object)
             foreach (var d in docs.EnumerateObject())
             {
                 var updated = held[d.Name] = Long(d.Value, "updated") ?? 0;
                 if (d.Value.TryGetProperty("data", out var data) && updated > (a.Docs.GetValueOrDefault(d.Name)?.Updated ?? 0))
+                {
                     a.Docs[d.Name] = new Doc(Node(data), updated);
+                    taken.Add(d.Name);
+                }
             }
         var answer = new JsonObject();
         foreach (var (name, doc) in a.Docs)
-            if (doc.Updated > held.GetValueOrDefault(name, -1)) answer[name] = doc.Json();
+            if (doc.Updated > held.GetValueOrDefault(name, -1) || taken.Contains(name)) answer[name] = doc.Json();
         return Results.Json(new { docs = answer });
     }
 });
