@@ -1,6 +1,7 @@
 // Stand-in for the product's account server: the AI coach's memory edits (/coach/change), its change
 // list with undo (/coach/changes) and the coach chat (/coach/chat). The chat answers from the message
-// and the training context it is sent (no AI model here) and proposes nothing.
+// and the training context it is sent (no AI model here); it proposes a notes change only when the
+// message begins with "Remember" (or "Zapamiętaj").
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using static State;
@@ -8,6 +9,7 @@ using static State;
 static class CoachPaths
 {
     const int DailyMessages = 30;
+    const int NoteLimit = 8000; // CoachMemory.NoteLimit
     static readonly string[] Sections = ["seasonGoal", "events", "health", "timeEquipment", "preferences", "discussion"];
     static readonly string[] ProfileDoc = ["name", "ftp", "weightKg", "maxHr", "restingHr"];
     static readonly string[] RunProfileDoc = ["thresholdPace"];
@@ -65,8 +67,10 @@ static class CoachPaths
                 if (a.ChatCount < DailyMessages) left = DailyMessages - ++a.ChatCount;
             }
             if (left < 0) { await Write(c, Fail(429, "You have used today's coach messages – try again tomorrow")); return; }
+            (string Line, object Proposal)? remember;
+            lock (Gate) remember = Remember(a, text);
             c.Response.ContentType = "application/x-ndjson";
-            var words = Answer(text, Str(body, "prompt"), body.TryGetProperty("context", out var ctx) ? ctx : default).Split(' ');
+            var words = Answer(text, Str(body, "prompt"), body.TryGetProperty("context", out var ctx) ? ctx : default, remember?.Line).Split(' ');
             // Streamed a few words at a time, as a model's reply would arrive.
             for (int i = 0; i < words.Length; i += 4)
             {
@@ -74,14 +78,33 @@ static class CoachPaths
                 await c.Response.Body.FlushAsync();
                 await Task.Delay(40);
             }
-            await c.Response.WriteAsync(JsonSerializer.Serialize(new { done = true, left, proposal = (object?)null }) + "\n");
+            await c.Response.WriteAsync(JsonSerializer.Serialize(new { done = true, left, proposal = remember?.Proposal }) + "\n");
+        });
+    }
+
+    /// <summary>"Remember …": the rest of the message added on a new line to the account's discussion notes.</summary>
+    static (string Line, object Proposal)? Remember(Account a, string text)
+    {
+        var said = text.Trim();
+        var word = new[] { "Remember", "Zapamiętaj" }.FirstOrDefault(w => said.StartsWith(w, StringComparison.OrdinalIgnoreCase)
+            && (said.Length == w.Length || !char.IsLetter(said[w.Length])));
+        var rest = word is null ? "" : said[word.Length..].TrimStart(' ', ':', ',', '-', '–').Trim();
+        if (rest.Length == 0) return null;
+        var notes = Data(a, "notes");
+        var current = (string?)notes["sections"]?["discussion"] ?? (string?)notes["text"] ?? "";
+        var added = current.Length > 0 ? current + "\n" + rest : rest;
+        var title = rest.ReplaceLineEndings(" ");
+        return (rest, new
+        {
+            kind = "notes", title = title.Length > 80 ? title[..80] + "…" : title, section = "discussion",
+            notes = added.Length > NoteLimit ? added[..NoteLimit] : added,
         });
     }
 
     static Task Write(HttpContext c, IResult result) => result.ExecuteAsync(c);
 
-    /// <summary>The reply: what was asked, then the numbers found in the context.</summary>
-    static string Answer(string text, string? prompt, JsonElement context)
+    /// <summary>The reply: what was asked, then the numbers found in the context, and what it proposes to remember.</summary>
+    static string Answer(string text, string? prompt, JsonElement context, string? remember)
     {
         var asked = text.Trim().ReplaceLineEndings(" ");
         var lines = new List<string> { $"You asked: \"{(asked.Length > 160 ? asked[..160] + "…" : asked)}\"." };
@@ -100,7 +123,8 @@ static class CoachPaths
             lines.Add(next.Count > 0 ? "Next in your plan: " + string.Join("; ", next) + "." : "Your active plan has nothing left to do.");
         }
         if (lines.Count == 1) lines.Add("I have no training data from you yet.");
-        lines.Add("(Stand-in coach: no AI model answers here and it proposes no changes.)");
+        if (remember is not null) lines.Add($"I propose adding \"{remember.ReplaceLineEndings(" ")}\" to your conversation agreements.");
+        lines.Add("(Stand-in coach: no AI model answers here; it proposes only what a message beginning with \"Remember\" asks.)");
         return string.Join(" ", lines);
     }
 
