@@ -41,22 +41,30 @@ public sealed class Workout
         or WorkoutLibrary.Tests) ? Kind.Hard : Kind.Easy;
 
     /// <summary>
-    /// Normalised power of the per-second target trace over FTP, computed as the engine scores a
-    /// ride: 30-second rolling means, their fourth-power mean and its fourth root; the plain mean
-    /// under 30 seconds. A free step counts with its stored target.
+    /// Normalised power of the per-second target trace over FTP, as the engine scores a ride. A
+    /// free step counts with its stored target.
     /// </summary>
-    static double Normalized(IReadOnlyList<Step> steps)
+    static double Normalized(IReadOnlyList<Step> steps) => NormalizedPower(steps.SelectMany(s => Enumerable.Range(0, s.Duration)
+        .Select(t => s.Start + (s.End - s.Start) * t / s.Duration)).ToList());
+
+    /// <summary>
+    /// Normalised power of a per-second trace: 30-second rolling averages raised to the fourth
+    /// power, averaged, then the fourth root taken; the plain mean under 30 seconds, 0 for none.
+    /// </summary>
+    internal static double NormalizedPower(IReadOnlyList<double> trace)
     {
-        var trace = steps.SelectMany(s => Enumerable.Range(0, s.Duration)
-            .Select(t => s.Start + (s.End - s.Start) * t / s.Duration)).ToList();
         if (trace.Count == 0) return 0;
         if (trace.Count < 30) return trace.Average();
+        // The first window holds the sum of seconds 0 to 29. Each later pass slides it one
+        // second forward, so a trace of n seconds gives n - 29 windows.
         double rolling = trace.Take(30).Sum(), fourth = 0;
         int windows = 0;
         for (int i = 30; ; i++)
         {
             fourth += Math.Pow(rolling / 30, 4);
             windows++;
+            // The break comes after the window is counted, so the window ending on the last
+            // sample is included.
             if (i >= trace.Count) break;
             rolling += trace[i] - trace[i - 30];
         }

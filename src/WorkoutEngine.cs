@@ -363,25 +363,7 @@ public sealed partial class WorkoutEngine
         // Normalised power: 30-second rolling averages raised to the fourth power,
         // averaged, then the fourth root taken.
         double avg = powers.Average();
-        double np = avg;
-        if (powers.Count >= 30)
-        {
-            // The first window holds the sum of seconds 0 to 29. Each later pass slides it one
-            // second forward, so a ride of n seconds gives n - 29 windows.
-            double rollingAvg = powers.Take(30).Sum();
-            double fourth = 0;
-            int windows = 0;
-            for (int i = 30; ; i++)
-            {
-                fourth += Math.Pow(rollingAvg / 30, 4);
-                windows++;
-                // The break comes after the window is counted, so the window ending on the last
-                // sample is included.
-                if (i >= powers.Count) break;
-                rollingAvg += powers[i] - powers[i - 30];
-            }
-            np = Math.Pow(fourth / windows, 0.25);
-        }
+        double np = Workout.NormalizedPower(powers.ConvertAll(p => (double)p));
 
         // Zero and missing heart rate or cadence readings are left out, so dropouts don't pull
         // down the averages.
