@@ -69,7 +69,8 @@ public sealed class BleLink
         try
         {
             _device = await BluetoothLEDevice.FromBluetoothAddressAsync(Address);
-            if (_closed) return;
+            // A device or session that arrives after Close is released here, as Close would have.
+            if (_closed) { _device?.Dispose(); _device = null; return; }
             if (_device is null)
             {
                 Status = "Device not found – search again";
@@ -78,6 +79,7 @@ public sealed class BleLink
 
             _device.ConnectionStatusChanged += OnConnectionStatusChanged;
             _session = await GattSession.FromDeviceIdAsync(_device.BluetoothDeviceId);
+            if (_closed) { _session.Dispose(); _session = null; return; }
             _session.MaintainConnection = true;
             await SetupAsync();
         }

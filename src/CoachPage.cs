@@ -512,8 +512,7 @@ public sealed class CoachPage : AppPage
                 Ui.Add(stack, Ui.Muted(L.T("Saving…"), 13.5), 12);
                 break;
             default:
-                // A "changes" proposal is never applied from this card.
-                if (proposal.Kind is "changes" || !Coach.CanApply(proposal))
+                if (!Coach.CanApply(proposal))
                     Ui.Add(stack, Ui.Muted(L.T("This can no longer be applied."), 13.5), 12);
                 else
                     Ui.Add(stack, Ui.Row(10,

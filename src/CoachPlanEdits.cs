@@ -231,7 +231,7 @@ internal sealed class CoachPlanEdits
                     }).FirstOrDefault(choice => choice.Item2 is not null);
                     // If no run can be eased, the run on the latest remaining day is removed
                     // outright.
-                    var selected = choice.Item2 is null ? candidates[0] : choice.day;
+                    var selected = choice.Item2 is null ? candidates.Max() : choice.day;
                     candidates.Remove(selected);
                     var previous = week.SessionsOf(selected).ToArray();
                     if (choice.Item2 is { } easier)

@@ -340,7 +340,7 @@ public static class Export
                 uint high = (uint)Math.Round(Math.Max(step.Start, step.End) * 100);
                 // A steady step would give an empty range, so it is widened to ±2 % with the lower
                 // end kept at 1 or more. For example, 75 gives 73–77.
-                if (low == high) { low = Math.Max(1, low - 2); high += 2; }
+                if (low == high) { low = (uint)Math.Max(1, (int)low - 2); high += 2; }
                 // Warm-up and cool-down apply only to the first and last step records, and only
                 // when the power is below 80 % FTP. Below 60 % counts as recovery.
                 int intensity = first && step.End >= step.Start && step.Start < 0.8 ? 2

@@ -208,18 +208,19 @@ public sealed class ItemSync
             sent[key] = fingerprint;
         }
 
-        // An empty local history while the manifest remembers several rides
+        // An empty local history while the manifest remembers several rides or runs
         // looks like a wiped or fresh install, not a batch of deletions;
-        // those rides are left alone on the account.
+        // those are left alone on the account.
         var missing = _state.Known.Keys.Where(k => !local.ContainsKey(k)).ToList();
-        // A wiped or fresh install is assumed only when local history holds no rides at all and
-        // more than three remembered "ride:" keys are missing. Only those ride keys are then kept
-        // off the account; every other missing key is still sent as a deletion.
+        // A wiped or fresh install is assumed only when local history holds no rides or runs at all
+        // and more than three remembered "ride:" or "run:" keys are missing. Only those keys are
+        // then kept off the account; every other missing key is still sent as a deletion.
+        static bool ActivityKey(string k) => k.StartsWith("ride:") || k.StartsWith("run:");
         bool seeded = _history.Rides.Count == 0
-                      && missing.Count(k => k.StartsWith("ride:")) > 3;
+                      && missing.Count(ActivityKey) > 3;
         foreach (var k in missing)
         {
-            if (seeded && k.StartsWith("ride:")) continue;
+            if (seeded && ActivityKey(k)) continue;
             // The key is split at the first colon. "ride:abc" gives kind "ride" and id "abc", and
             // any later colons stay in the id.
             var sep = k.IndexOf(':');

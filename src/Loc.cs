@@ -136,7 +136,7 @@ public static partial class L
     /// of built-in workouts.</summary>
     public static object WebTexts()
     {
-        var wasPolish = Polish;
+        var was = Language;
         Language = "pl";
         var bulk = new SortedDictionary<string, string>(StringComparer.Ordinal);
         foreach (var workout in WorkoutLibrary.All)
@@ -144,7 +144,7 @@ public static partial class L
             if (workout.Description.Length > 0 && Description(workout) != workout.Description)
                 bulk[workout.Description] = Description(workout);
         }
-        Language = wasPolish ? "pl" : "en"; // back to the language used before
+        Language = was; // back to the language used before
         return new
         {
             note = "Polish texts of FTPBuilder for the web app. Generated from windows/Loc.Pl.cs with "

@@ -34,7 +34,7 @@ public static class PlanLibrary
         T("First Steps – 6 weeks", "For riders new to structured training: three rides a week, gentle progression.",
             Goal.Fitness, Level.Beginner, 6, [1, 3, 5], 5, 45, 60),
         T("Time-Crunched 30 – 6 weeks", "Four 30-minute sessions on weekdays and one hour at the weekend.",
-            Goal.Ftp, Level.Intermediate, 6, [0, 1, 3, 5], 5, 30, 60),
+            Goal.Ftp, Level.Intermediate, 6, [0, 1, 3, 4, 5], 5, 30, 60),
         T("FTP Builder – low volume", "8 weeks, three rides a week: sweet spot, then threshold and VO2max.",
             Goal.Ftp, Level.Intermediate, 8, [1, 3, 5], 5, 60, 90),
         T("FTP Builder – mid volume", "8 weeks, four rides a week with a two-hour weekend ride.",

@@ -50,7 +50,12 @@ public sealed class PlanRepo
             if (File.Exists(_path))
                 _store = JsonSerializer.Deserialize<Store>(File.ReadAllText(_path)) ?? new Store();
         }
-        catch { /* start empty */ }
+        catch (Exception e)
+        {
+            // An unreadable file is kept beside it, so the next save does not overwrite its plans.
+            Log.Error("Plans file could not be read", e);
+            try { File.Copy(_path, _path + ".unreadable", true); } catch { /* start empty */ }
+        }
         // Runs on every loaded week, so later code can index Days and Days2 from 0 to 6 without
         // checks.
         foreach (var w in _store.Plans.SelectMany(p => p.Weeks)) Normalize(w);

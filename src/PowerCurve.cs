@@ -91,7 +91,12 @@ public sealed class PowerCurve
             if (todo.Count == 0) return;
 
             var fresh = await Task.Run(() => todo.Select(r =>
-                (r.Id, new Entry { StartEpoch = r.StartEpoch, Best = Bests(ReadPower(r.File)) })).ToList());
+            {
+                // A ride whose file cannot be read is left for a later pass, so the other rides'
+                // bests are still saved.
+                try { return (r.Id, Entry: new Entry { StartEpoch = r.StartEpoch, Best = Bests(ReadPower(r.File)) }); }
+                catch (Exception ex) { Log.Error("Power curve could not read ride " + r.Id, ex); return (r.Id, Entry: null!); }
+            }).Where(r => r.Entry is not null).ToList());
 
             // A Clear during the read makes these results stale, and they are dropped.
             if (generation != _generation) return;

@@ -123,7 +123,7 @@ public sealed class ProfilePage : AppPage
 		cancel.IsCancel = true;
 		cancel.IsDefault = true;
 		var confirm = Ui.Btn(accept, () => dialog.DialogResult = true);
-		UIElement choices = Ui.Row(10, cancel, confirm);
+		UIElement choices;
 		if (alternative != null)
 		{
 			// With three choices the buttons are stacked and the accept label wraps, because it
@@ -133,6 +133,7 @@ public sealed class ProfilePage : AppPage
 			// only through onAlternative.
 			choices = Ui.Col(8, confirm, Ui.Btn(alternative, () => { onAlternative?.Invoke(); dialog.DialogResult = false; }), cancel);
 		}
+		else choices = Ui.Row(10, cancel, confirm);
 		dialog.Content = new StackPanel {
 			Width = 390,
 			Margin = new Thickness(20),

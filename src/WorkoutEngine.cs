@@ -216,6 +216,8 @@ public sealed partial class WorkoutEngine
         // The trainer is released before the state is cleared, while _ergActive still shows
         // whether a target was set.
         ReleaseErg();
+        // A ride that is cleared away does not end in Finish, so its keep-awake request is withdrawn here.
+        if (State is RideState.Running or RideState.Paused) KeepAwake(false);
         Selected = null;
         Workout = null;
         LastRide = null;

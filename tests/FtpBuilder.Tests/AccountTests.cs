@@ -91,6 +91,29 @@ public class AccountTests
     }
 
     [Fact]
+    public async Task AWipedHistorySendsNoRememberedRunAsADeletion()
+    {
+        var dir = Repo.TempDir();
+        var history = new HistoryRepo(dir);
+        for (int i = 0; i < 4; i++)
+            history.Save(new RideRecord($"run-{i}", "Run", 1000 + i, new Summary(1800, 0, 0, 0), false, Sport: "run"));
+        var sent = new List<string>();
+        Task<JsonElement> Post(object request)
+        {
+            sent.Add(JsonSerializer.Serialize(request));
+            return Task.FromResult(JsonSerializer.SerializeToElement(new { cursor = 1, items = Array.Empty<object>(), more = false }));
+        }
+        // No wellness comes back, so the sync never reaches the intervals.icu client.
+        await new ItemSync(dir, history, new WorkoutRepo(dir), null!).RunAsync(Post);
+        Assert.Contains("\"kind\":\"run\"", sent[0]);
+
+        Directory.Delete(Path.Combine(dir, "activities"), true);
+        await new ItemSync(dir, new HistoryRepo(dir), new WorkoutRepo(dir), null!).RunAsync(Post);
+        Assert.DoesNotContain("\"deleted\":true", sent[1]);
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public void DiagnosticCodesNeverCarryTheMessage()
     {
         Assert.Equal("http_503", AccountClient.DiagnosticCode(new HttpRequestException("private", null, HttpStatusCode.ServiceUnavailable)));

@@ -87,5 +87,18 @@ public class PlanTests
             PlanLibrary.All[0].Plan.Weeks.Select(w => w.Label));
     }
 
+    [Fact]
+    public void AnUnreadablePlansFileIsNotOverwritten()
+    {
+        var dir = Repo.TempDir();
+        var text = "{\"ActiveId\":\"a\",\"Plans\":[{\"Id\":\"a\",\"Name\":\"Mine\"}],\"Updated\":\"soon\"}";
+        File.WriteAllText(Path.Combine(dir, "plans.json"), text);
+        var repo = new PlanRepo(dir);
+        Assert.Empty(repo.Plans);
+        repo.Save();
+        Assert.Contains(Directory.GetFiles(dir), file => File.ReadAllText(file) == text);
+        Directory.Delete(dir, true);
+    }
+
     static bool Hard(string? name) => name != null && WorkoutLibrary.All.Single(w => w.Name == name).Kind == Kind.Hard;
 }

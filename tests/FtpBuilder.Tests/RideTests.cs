@@ -49,6 +49,24 @@ public class RideTests
         Assert.Empty(Fitness.Series([Ride(200, 400)], 250, Day, 7));
     }
 
+    [Fact]
+    public void AnUnreadableRideLeavesThePowerCurveOfTheOthers()
+    {
+        var dir = Repo.TempDir();
+        var history = new HistoryRepo(dir);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        history.SaveTcx("good", "<TrainingCenterDatabase>" + string.Concat(Enumerable.Repeat("<Trackpoint><Extensions><TPX><Watts>300</Watts></TPX></Extensions></Trackpoint>", 5)) + "</TrainingCenterDatabase>");
+        history.SaveTcx("cut", "<TrainingCenterDatabase><Trackpoint><Watts>3");
+        history.Save(new RideRecord("good", "Good", now, new Summary(5, 300, 300, 300), false));
+        history.Save(new RideRecord("cut", "Cut", now, new Summary(5, 300, 300, 300), false));
+
+        var curve = new PowerCurve(history, dir);
+        curve.Update();
+        Assert.True(SpinWait.SpinUntil(() => curve.Version > 0, 5000));
+        Assert.Equal(300, curve.Curve(DateOnly.FromDateTime(DateTime.Now), DateOnly.FromDateTime(DateTime.Now))[0]);
+        Directory.Delete(dir, true);
+    }
+
     // Three 5-min efforts at FTP; a ramp, a 10 s burst and a "free" step with a stored target are not intervals.
     static readonly Workout Efforts = new("t", "", [new(300, 0.5, 0.5), new(300, 1, 1), new(120, 0.5, 0.5), new(300, 1, 1),
         new(120, 0.5, 0.5), new(300, 1, 1), new(300, 0.7, 0.9), new(10, 1.5, 1.5), new(300, 1, 1, true), new(300, 0.5, 0.5)]);
