@@ -479,11 +479,11 @@ public sealed class AccountClient
     /// shown (or handed to onConflict) and gives false.
     /// </summary>
     public async Task<bool> ChangeCoachMemoryAsync(string kind, string? section = null, string? text = null, long? guard = null,
-        bool confirmHealth = false, Dictionary<string, JsonElement>? deletions = null, long? undoId = null,
+        bool confirmHealth = false, Dictionary<string, JsonElement>? profile = null, long? undoId = null,
         string who = "rider", long? planBase = null, string? revision = null, JsonElement? edit = null, Action? onConflict = null)
     {
         // {kind, confirmed:true, who, section, text, guard, confirmHealth, profile, undoId, base, revision, edit} -> {changed, docs}
-        var (conflict, reply) = await ChangeAsync(new { kind, confirmed = true, who, section, text, guard, confirmHealth, profile = deletions, undoId, @base = planBase, revision, edit });
+        var (conflict, reply) = await ChangeAsync(new { kind, confirmed = true, who, section, text, guard, confirmHealth, profile, undoId, @base = planBase, revision, edit });
         if (conflict)
         {
             if (onConflict is null) Core.Message(L.T(ConflictText));

@@ -339,7 +339,7 @@ public partial class App : Application
         // at 0.62 + 2 * 0.05 = 0.72 of FTP.
         for (var d = 12; d <= 70; d += 2) typical.Add(DemoActivity(monday.AddDays(-d), "Ride", 40 + d % 7 * 12, 0.62 + d % 5 * 0.05));
         Core.Activities.Demo(typical);
-        // Three entries rising by 22 and 9 watts to the current FTP so the progress chart has a
+        // Three entries, 22 and 9 watts below the current FTP and then at it, so the progress chart has a
         // trend to draw.
         Core.Settings.FtpHistory = [new FtpEntry { Date = monday.AddDays(-80).ToString("yyyy-MM-dd"), Ftp = demoFtp - 22 },
             new FtpEntry { Date = monday.AddDays(-38).ToString("yyyy-MM-dd"), Ftp = demoFtp - 9 },
@@ -357,14 +357,14 @@ public partial class App : Application
         await Save("ride-with-plan");
         // Up to two upcoming days with a planned session in the next 13 days; 1 and 2 are appended
         // as a fallback so run[0] and run[1] always exist.
-        var run = Enumerable.Range(1, 13).Where(d => active.Locate(PlanRepo.Today.AddDays(d)) is { } spotFor && active.Weeks[spotFor.Item1].Days[spotFor.Item2] is not null).Take(2)
+        var run = Enumerable.Range(1, 13).Where(d => active.Locate(PlanRepo.Today.AddDays(d)) is { } spotFor && active.Weeks[spotFor.Week].Days[spotFor.Day] is not null).Take(2)
             .Concat([1, 2]).ToList();
         var messages = new List<CoachMessage> { new CoachMessage { Role = "user", Text = L.T("I'm tired this week – what should I change?") },
             new CoachMessage { Role = "assistant", Text = L.Polish
                 ? "Twoja forma (TSB) to -18, a w zeszłym tygodniu pominąłeś jeden kluczowy trening. Proponuję lżejsze dwa najbliższe dni, a mocniejszą sesję przenieść na weekend, kiedy odpoczniesz."
                 : "Your form (TSB) is -18 and you missed one key session last week. I suggest two lighter days now and moving the harder session to the weekend, when you are rested.",
                 Proposal = new CoachProposal { Kind = "changes", Title = L.Polish ? "Lżejszy początek tygodnia" : "A lighter start to the week",
-                    Changes = [new CoachChange { Date = Ate(run[0]), Action = "rest" }, new CoachChange { Date = Ate(run[1]), Action = "replace", Category = "Endurance", Minutes = 45 }] } } };
+                    Changes = [new CoachChange { Date = DateAhead(run[0]), Action = "rest" }, new CoachChange { Date = DateAhead(run[1]), Action = "replace", Category = "Endurance", Minutes = 45 }] } } };
         Coach.Demo(messages, 27);
         window.Navigate(4);
         await Save("coach");
@@ -435,8 +435,8 @@ public partial class App : Application
             for (var w = 0; w < template.Plan.Weeks.Count; w++)
             {
                 var week = template.Plan.Weeks[w];
-                var (sec, tss) = PlanGenerator.WeekLoad(week);
-                log.AppendLine($"  {w + 1,2} {week.Label,-13} {PlanGenerator.Hours(sec),7} TSS {tss,4} | " + string.Join(" | ", week.Days.Select(d => d ?? "-")));
+                var (minutes, tss) = PlanGenerator.WeekLoad(week);
+                log.AppendLine($"  {w + 1,2} {week.Label,-13} {PlanGenerator.Hours(minutes),7} TSS {tss,4} | " + string.Join(" | ", week.Days.Select(d => d ?? "-")));
             }
         }
         // Event plans at a few lengths, event days and levels.
@@ -452,7 +452,7 @@ public partial class App : Application
             for (var i = 0; i < plan.Weeks.Count; i++)
             {
                 var week = plan.Weeks[i];
-                log.AppendLine($"  {i + 1,2} {week.Label,-12} {PlanGenerator.Hours(PlanGenerator.WeekLoad(week).Item1),7}  " + string.Join(" | ", week.Days.Select(d => d ?? "-")));
+                log.AppendLine($"  {i + 1,2} {week.Label,-12} {PlanGenerator.Hours(PlanGenerator.WeekLoad(week).TimeMin),7}  " + string.Join(" | ", week.Days.Select(d => d ?? "-")));
             }
         }
         // Library descriptions that are still in English in a Polish window.
@@ -492,7 +492,7 @@ public partial class App : Application
     }
 
     /// <summary>Today plus <paramref name="ahead"/> days, as yyyy-MM-dd.</summary>
-    internal static string Ate(int ahead) => PlanRepo.Today.AddDays(ahead).ToString("yyyy-MM-dd");
+    internal static string DateAhead(int ahead) => PlanRepo.Today.AddDays(ahead).ToString("yyyy-MM-dd");
 
     /// <summary>A demo ride for the activity list.</summary>
     private Activity DemoActivity(DateOnly date, string name, int minutes, double intensity)

@@ -247,7 +247,7 @@ public static class Coach
         var recovery = Core.Intervals.AllDays.Where(d => string.CompareOrdinal(d.Id, Iso(today.AddDays(-13))) >= 0)
             .Select(d => new { date = d.Id, hrv = d.Hrv, restingHr = d.RestingHr, sleepSecs = d.SleepSecs, readiness = d.Readiness }).ToList();
         if (recovery.Count > 0) context["recovery"] = recovery;
-        return (object)context;
+        return context;
     });
 
     /// <summary>The plan's days with a session, in date order. A plain single ride leaves out its sport.</summary>
@@ -353,7 +353,7 @@ public static class Coach
             var changed = p.Kind switch
             {
                 "notes" => await Core.Account.ChangeCoachMemoryAsync("notes", p.Section, p.Notes, Core.Settings.CoachNotesUpdated, confirmHealth, who: "ai", onConflict: () => conflict = true),
-                "profile" => await Core.Account.ChangeCoachMemoryAsync("profile", deletions: p.Profile, who: "ai", onConflict: () => conflict = true),
+                "profile" => await Core.Account.ChangeCoachMemoryAsync("profile", profile: p.Profile, who: "ai", onConflict: () => conflict = true),
                 _ => await Core.Account.ChangeCoachMemoryAsync("plan_edit", who: "ai", planBase: p.Base, revision: p.Revision, edit: p.Edit, onConflict: () => conflict = true),
             };
             m.Status = changed ? "applied" : "";

@@ -177,7 +177,7 @@ public sealed class CoachPage : AppPage
     /// <summary>
     /// These profile keys hold yes/no values, entered as 1 or 0.
     /// </summary>
-    internal static bool ReasoningField(string key) =>
+    internal static bool YesNoField(string key) =>
         key is "trainer" or "powerMeter" or "hrMonitor" or "treadmill";
 
     sealed class ProfileForm
@@ -220,7 +220,7 @@ public sealed class CoachPage : AppPage
                 _ => ""
             };
             hint.Text = key == "trainingDays" ? L.T("Enter seven 0s or 1s, starting on Monday.") :
-                ReasoningField(key) ? L.T("Enter 1 for Yes or 0 for No.") : "";
+                YesNoField(key) ? L.T("Enter 1 for Yes or 0 for No.") : "";
         }
 
         public async Task Save(bool clear)
@@ -236,11 +236,11 @@ public sealed class CoachPage : AppPage
                 // finite, and every other field must be an integer.
                 if (key == "trainingDays" && raw.Length == 7 && raw.All(day => day is '0' or '1'))
                     replacement = raw.Select(day => day == '1').ToArray();
-                else if (ReasoningField(key) && raw is "0" or "1")
+                else if (YesNoField(key) && raw is "0" or "1")
                     replacement = raw == "1";
                 else if (key == "weightKg" && double.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, out var weight) && double.IsFinite(weight))
                     replacement = weight;
-                else if (key != "trainingDays" && !ReasoningField(key) && int.TryParse(raw, out var number))
+                else if (key != "trainingDays" && !YesNoField(key) && int.TryParse(raw, out var number))
                     replacement = number;
                 // A clear skips validation and sends a JSON null for the field.
                 if (replacement is null)
@@ -253,8 +253,8 @@ public sealed class CoachPage : AppPage
             try
             {
                 // Sends one key with its new value, or null when clearing, for the profile change.
-                var deletions = new Dictionary<string, JsonElement> { [key] = JsonSerializer.SerializeToElement(replacement) };
-                if (await Core.Account.ChangeCoachMemoryAsync("profile", deletions: deletions))
+                var profile = new Dictionary<string, JsonElement> { [key] = JsonSerializer.SerializeToElement(replacement) };
+                if (await Core.Account.ChangeCoachMemoryAsync("profile", profile: profile))
                 {
                     Refresh();
                     Core.Message(L.T("Saved"));
@@ -301,7 +301,7 @@ public sealed class CoachPage : AppPage
             // text came from.
             if (!_noteBoxes.TryGetValue(section, out var row))
             {
-                TextBox fresh = new() { MaxLength = 8000, Height = 75, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Theme.Panel, Foreground = Theme.Text, BorderBrush = Theme.Line, Text = loaded };
+                TextBox fresh = new() { MaxLength = CoachMemory.NoteLimit, Height = 75, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Theme.Panel, Foreground = Theme.Text, BorderBrush = Theme.Line, Text = loaded };
                 row = (fresh, loaded, Core.Settings.CoachNotesUpdated);
                 _noteBoxes[section] = row;
             }
@@ -425,7 +425,7 @@ public sealed class CoachPage : AppPage
             Ui.Add(stack, Bubble(message), 18);
         if (Coach.Busy)
             Ui.Add(stack, string.IsNullOrEmpty(Coach.Partial)
-                ? (UIElement)Ui.Muted(L.T("The coach is thinking…"), 14)
+                ? Ui.Muted(L.T("The coach is thinking…"), 14)
                 : Bubble(new CoachMessage { Role = "assistant", Text = Coach.Partial + " ▍" }), 18);
         if (Coach.Error is not null)
             Ui.Add(stack, Ui.Text(L.Dynamic(Coach.Error), 14, false, Theme.Error), 18);
@@ -466,7 +466,7 @@ public sealed class CoachPage : AppPage
     {
         if (message.Role == "user")
         {
-            var text = new Border
+            return new Border
             {
                 Background = Theme.Line,
                 CornerRadius = new CornerRadius(12),
@@ -475,7 +475,6 @@ public sealed class CoachPage : AppPage
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Child = Ui.Text(message.Text, 14)
             };
-            return text;
         }
         var stack = Ui.Col(12, Ui.Text(L.T("Coach"), 12.5, true, Theme.Accent), Ui.Text(message.Text, 14));
         if (message.Proposal is { } proposal)
@@ -526,8 +525,7 @@ public sealed class CoachPage : AppPage
                         Ui.Btn(L.T("Reject"), () => Coach.Reject(message))), 12);
                 break;
         }
-        var border = new Border { BorderBrush = Theme.Accent, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(14), Child = stack };
-        return border;
+        return new Border { BorderBrush = Theme.Accent, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(14), Child = stack };
     }
 
     async void Send() => await SendMessageAsync();

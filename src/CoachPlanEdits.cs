@@ -73,7 +73,7 @@ internal sealed class CoachPlanEdits
         string? sport = null, string? workout = null, string? category = null, int? minutes = null)
     {
         // A day with any session marked done cannot be edited.
-        if (before.Locate(date) is not { } located || IsMarkedDone(before, located.Item1 * 7 + located.Item2)) return null;
+        if (before.Locate(date) is not { } located || IsMarkedDone(before, located.Week * 7 + located.Day)) return null;
         var (week, day) = located;
         var plan = before.CopyForEdit();
         var planned = plan.Weeks[week];

@@ -47,7 +47,7 @@ internal sealed class DataFolderInstance : IDisposable
     }
 
     public void OnActivate(Action activate) =>
-        _wait = ThreadPool.RegisterWaitForSingleObject(_activation, (_, _) => activate(), null, -1, false);
+        _wait = ThreadPool.RegisterWaitForSingleObject(_activation, (_, _) => activate(), null, Timeout.Infinite, false);
 
     public void Dispose()
     {

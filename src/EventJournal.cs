@@ -133,7 +133,7 @@ public sealed class EventJournal
         _ => "fitness",
     };
 
-    /// <summary>Buckets of ride length; each upper bound is inclusive (7200 s is still 60_120).</summary>
+    /// <summary>Buckets of ride length; only the last upper bound is inclusive (7200 s is still 60_120).</summary>
     public static string RideDuration(int seconds) => seconds switch
     {
         < 1800 => "0_30",

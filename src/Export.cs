@@ -195,13 +195,13 @@ public static class Export
                     Invalid32, Invalid32, (byte)intensity);
             // The target is a speed, the inverse of pace scaled by 1,000,000, so a slower pace
             // gives a lower value.
-            double pace = 1_000_000 / step.Pace(threshold.Value);
-            // Easy steps, and steps paced faster than 101 %, get a ±6 % window; all others get ±2
+            double speed = 1_000_000 / step.Pace(threshold.Value);
+            // Easy steps, and steps paced slower than 101 %, get a ±6 % window; all others get ±2
             // %. For example, a speed of 3000 with a 2 % band gives a range of 2940 to 3060.
             double band = step.Kind is "Warm-up" or "Cool-down" or "Recovery" || step.PacePercent > 101 ? 0.06 : 0.02;
             return new FitStep((byte)(meters ? 1 : 0), duration, 0, 0,
-                (uint)Math.Round(pace * (1 - band), MidpointRounding.AwayFromZero),
-                (uint)Math.Round(pace * (1 + band), MidpointRounding.AwayFromZero), (byte)intensity);
+                (uint)Math.Round(speed * (1 - band), MidpointRounding.AwayFromZero),
+                (uint)Math.Round(speed * (1 + band), MidpointRounding.AwayFromZero), (byte)intensity);
         }).ToArray();
     }
 

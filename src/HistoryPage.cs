@@ -42,7 +42,7 @@ public sealed class HistoryPage : AppPage
             // drawn, and shows a dash when no score comes back.
             int? runTss = run
                 ? RunLoad.Score(summary.Seconds, ride.PaceSecondsPerKm, ride.GradePercent, summary.AvgHr, profile.RunProfile,
-                    profile.MaxHr, profile.RestingHr)?.Item1
+                    profile.MaxHr, profile.RestingHr)?.Load
                 : null;
             var load = !run
                 ? L.T("{0}  •  {1} W avg  •  TSS {2}", Ui.Time(summary.Seconds), summary.AvgPower, summary.Tss)

@@ -38,10 +38,10 @@ internal static class IntervalSound
             for (var i = 0; i < samples; i++)
             {
                 var local = i % SampleRate;
-                var toneMs = (i / SampleRate < shortTones ? ShortMs : lastToneMs) * SampleRate / 1000;
-                // A 10 ms linear ramp at each end of a tone; past toneMs the envelope clamps to
+                var toneSamples = (i / SampleRate < shortTones ? ShortMs : lastToneMs) * SampleRate / 1000;
+                // A 10 ms linear ramp at each end of a tone; past toneSamples the envelope clamps to
                 // zero, leaving silence for the rest of the slot.
-                var envelope = Math.Clamp(Math.Min(local, toneMs - local) / (SampleRate / 100.0), 0, 1);
+                var envelope = Math.Clamp(Math.Min(local, toneSamples - local) / (SampleRate / 100.0), 0, 1);
                 var v = 8000 * envelope * Math.Sin(2 * Math.PI * 880 * local / SampleRate);
                 w.Write((short)v);
             }

@@ -129,7 +129,7 @@ public static partial class SelfTest
         Check(Options("ride_finished", "duration").SequenceEqual(
             new[] { 29 * 60 + 59, 1800, 3600, 7201 }.Select(EventJournal.RideDuration)),
             "Windows uses the shared duration buckets");
-        // Upper bounds are inclusive: 7200 s stays in 60_120, while 7201 s goes to the next
+        // The last upper bound is inclusive: 7200 s stays in 60_120, while 7201 s goes to the next
         // bucket.
         Equal("60_120", EventJournal.RideDuration(7200), "exactly 120 minutes is in the 60–120 minute bucket");
         foreach (var exception in new Exception[] {

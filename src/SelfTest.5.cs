@@ -37,7 +37,7 @@ public static partial class SelfTest
         // runs2, and the "unscored" row has no pace or heart rate, so it carries null load.
         var activities = runs.Select((a, i) => new Activity(
             a.date, i, a.sport, a.seconds, a.runTss, "healthconnect", null, null, null,
-            a.runTss is null ? "run" : "ride", null, runs2[i]?.Item1, null, null)).ToList();
+            a.runTss is null ? "run" : "ride", null, runs2[i]?.Load, null, null)).ToList();
         var series = Fitness.Series(activities, 250, d, 3);
         return new
         {
@@ -50,7 +50,7 @@ public static partial class SelfTest
             threshold = RunLoad.ThresholdHr(null, 185, 55),
             paceZones = RunLoad.PaceZoneCuts(runProfile.ThresholdPace.Value),
             hrZones = RunLoad.HrZoneCuts(runProfile.Lthr.Value),
-            score = RunLoad.Score(3600, 300, null, 150, new RunProfile(null, null), 185, 55)?.Item1,
+            score = RunLoad.Score(3600, 300, null, 150, new RunProfile(null, null), 185, 55)?.Load,
             runs = runs.Select((a, i) => new
             {
                 a.sport,
@@ -62,7 +62,7 @@ public static partial class SelfTest
                 manualTss = a.runTss,
                 resolved = activities[i].Sport,
                 derivedTss = activities[i].Tss(250),
-                paceZone = runs2[i]?.Item2
+                paceZone = runs2[i]?.Source
             }).ToList(),
             series = series.Select(d => new
             {
@@ -84,13 +84,13 @@ public static partial class SelfTest
         // Threshold pace 300 s/km (5:00) and threshold heart rate 170 make both scoring paths land
         // on 100 TSS for an hour at threshold.
         var profile = new RunProfile(300, 170);
-        Equal(100, RunLoad.Score(3600, 300, null, 150, profile, 185, 55)!.Value.Item1,
+        Equal(100, RunLoad.Score(3600, 300, null, 150, profile, 185, 55)!.Value.Load,
             "an hour at threshold pace");
         // There is no pace here, so the heart-rate path alone must give 100 at LTHR.
-        Equal(100, RunLoad.Score(3600, null, null, 170, profile, 185, 55)!.Value.Item1,
+        Equal(100, RunLoad.Score(3600, null, null, 170, profile, 185, 55)!.Value.Load,
             "an hour at threshold HR");
-        Check(RunLoad.Score(1800, 360, 5, null, profile, 185, 55)!.Value.Item1 >
-              RunLoad.Score(1800, 360, 0, null, profile, 185, 55)!.Value.Item1,
+        Check(RunLoad.Score(1800, 360, 5, null, profile, 185, 55)!.Value.Load >
+              RunLoad.Score(1800, 360, 0, null, profile, 185, 55)!.Value.Load,
             "uphill grade increases load");
         Equal(300, RunLoad.ParsePace("5:00"), "pace input");
         // A seconds field of 60 or more is rejected rather than rolled into the next minute.
@@ -121,7 +121,7 @@ public static partial class SelfTest
                 Check(!Core.SaveRunProfile(new RunProfile(null, 170)),
                     "no event when saving the same profile");
                 Core.Account.Events.FlushAsync().GetAwaiter().GetResult();
-                using var batch = JsonDocument.Parse(server.EventBatches.Single().Item2);
+                using var batch = JsonDocument.Parse(server.EventBatches.Single().Body);
                 var profileSave = batch.RootElement.GetProperty("events")
                     .EnumerateArray().Single(e => e.GetProperty("name").GetString() == "run_profile_set");
                 // The event carries only the source, never the threshold value itself.

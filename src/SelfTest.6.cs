@@ -179,7 +179,7 @@ public static partial class SelfTest
         Check(!PlanGenerator.ChooseDays(ridesFirst, 4, request0.LongDay).Where((c, d) => c && runAvailable[d]).Any(), "the questionnaire excludes main-sport days from the secondary sport");
         // Five rides out of seven leave only two days for three runs, which the questionnaire has
         // to notice.
-        Equal(2, PlanPage.WeekAvailability(request0, twoSelected, 5, twoSelected, 3).Item2.Count(f => f), "the questionnaire can detect too few free days");
+        Equal(2, PlanPage.WeekAvailability(request0, twoSelected, 5, twoSelected, 3).Running.Count(f => f), "the questionnaire can detect too few free days");
         foreach (PlanWeek week in PlanGenerator.Generate(request0).Weeks)
         {
             Equal(3, Enumerable.Range(0, 7).SelectMany(week.SessionsOf).Count(s => s.Sport == "run"), "overlapping choices still give three runs");

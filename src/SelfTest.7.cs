@@ -256,7 +256,7 @@ public static partial class SelfTest
             Core.Account.Events.FlushAsync(false).GetAwaiter().GetResult();
 
             var upload = server.EventBatches.Single();
-            using var document = JsonDocument.Parse(upload.Item2);
+            using var document = JsonDocument.Parse(upload.Body);
             var events = document.RootElement.GetProperty("events")
                 .EnumerateArray()
                 .Where(item => item.GetProperty("name").GetString() == "plan_created")

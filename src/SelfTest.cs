@@ -313,7 +313,7 @@ public static partial class SelfTest
         // must otherwise match the defaults. Zip stops at the shorter plan, so a difference in
         // week count passes this check.
         Check(PlanGenerator.Generate(withC).Weeks.Zip(PlanGenerator.Generate(new()).Weeks)
-            .All(week => week.Item1.Label == week.Item2.Label && week.Item1.Days.SequenceEqual(week.Item2.Days)),
+            .All(week => week.First.Label == week.Second.Label && week.First.Days.SequenceEqual(week.Second.Days)),
             "a C race leaves the plan alone");
 
         // Two A races.
@@ -334,7 +334,7 @@ public static partial class SelfTest
         var target = PlanGenerator.Generate(races[5]);
         var bRace = PlanGenerator.Generate(bOnly);
         Equal(bRace.Name, target.Name, "a B race keeps the target event name");
-        Check(target.Weeks.Zip(bRace.Weeks).All(week => week.Item1.Label == week.Item2.Label),
+        Check(target.Weeks.Zip(bRace.Weeks).All(week => week.First.Label == week.Second.Label),
             "a B race keeps the target event phases");
         for (var i = 0; i < bOnly.Weeks * 7; i++)
         {
