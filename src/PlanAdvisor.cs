@@ -36,17 +36,17 @@ public static class PlanAdvisor
         // Wellness from yesterday still counts, so a reading taken late the day before can trigger
         // the swap.
         if (wellness is { LowSignal: true } && wellness.Date >= today.AddDays(-1) &&
-            week.Sport(at.Day) == "ride" && Core.Workouts.Find(week.Days[at.Day]) is { } today0 && IsKey(today0))
+            week.Sport(at.Day) == "ride" && Core.Workouts.Find(week.Days[at.Day]) is { } todayWorkout && IsKey(todayWorkout))
         {
             // A ride of five minutes or more today means the session is already under way or done,
             // so no swap is offered.
             var hasRide = Core.Activities.On(today).Any(r => r.Sport == "ride" && r.Seconds >= 5 * 60);
             if (!hasRide)
             {
-                var lighter = PlanGenerator.Easier(today0);
+                var lighter = PlanGenerator.Easier(todayWorkout);
                 // When the easier version has the same name there is nothing to change, so no
                 // advice is added.
-                if (lighter.Name != today0.Name)
+                if (lighter.Name != todayWorkout.Name)
                 {
                     var why = new List<string>();
                     // HRV counts as low below 90% of normal, e.g. 54 against a normal of 62 (limit
@@ -62,7 +62,7 @@ public static class PlanAdvisor
                     advice.Add(new Advice(
                         $"recovery:{plan.Id}:{today:yyyy-MM-dd}",
                         L.T("Recovery is low today"),
-                        L.T("Your body is not fully recovered ({0}). A hard session on a day like this brings less and tires you more. Ride {1} instead of {2} today.", string.Join(", ", why), lighter.Name, today0.Name),
+                        L.T("Your body is not fully recovered ({0}). A hard session on a day like this brings less and tires you more. Ride {1} instead of {2} today.", string.Join(", ", why), lighter.Name, todayWorkout.Name),
                         L.T("Ride {0} today", lighter.Name),
                         () =>
                         {
@@ -82,7 +82,7 @@ public static class PlanAdvisor
             // from yesterday and stops after the first one handled.
             if (IsMissed(at.Week, d) && IsKey(Workout(d)) && week.Days2[d] == null)
             {
-                var id = Workout(d);
+                var missedWorkout = Workout(d);
                 var ridToday = Core.Activities.On(today).Any(r => r.Sport == "ride" && r.Seconds >= 5 * 60);
                 // Neither the longest ride of the week nor the ramp test is displaced.
                 var longest = Enumerable.Range(0, 7)
@@ -108,7 +108,7 @@ public static class PlanAdvisor
                 var source = d;
                 advice.Add(new Advice(
                     $"move:{plan.Id}:{at.Week}:{d}",
-                    L.T("Catch up on {0}", id!.Name),
+                    L.T("Catch up on {0}", missedWorkout!.Name),
                     L.T("You missed it on {0}. Move it to {1}", L.DayTo(d), L.DayTo(to)) +
                     (occupant == null ? L.T(", which is a rest day.") : L.T(" in place of {0}, which is an easier session.", occupant)),
                     L.T("Move to {0}", L.DayTo(to)),

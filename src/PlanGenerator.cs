@@ -281,7 +281,7 @@ public static class PlanGenerator
             : new[] { "steady", "waves", "progressive" };
         // Last week's workouts (avoided by Pick), and how many weeks of each phase so far, for labels.
         var lastWeek = new List<string>();
-        var runs = new Dictionary<Phase, int>();
+        var phaseCounts = new Dictionary<Phase, int>();
 
         for (int w = 0; w < weeks; w++)
         {
@@ -321,7 +321,7 @@ public static class PlanGenerator
             if (event_) week.Label = "Event week";
             else if (ramp) week.Label = r.RampTest && !hasEvent ? "Taper + test" : "Taper";
             else if (cut) week.Label = "Recovery";
-            else { runs[phase] = runs.GetValueOrDefault(phase) + 1; week.Label = $"{phase} {runs[phase]}"; }
+            else { phaseCounts[phase] = phaseCounts.GetValueOrDefault(phase) + 1; week.Label = $"{phase} {phaseCounts[phase]}"; }
             var keys = KeyCategories(r.Goal, phase);
 
             var usedThisWeek = new List<string>();
@@ -345,7 +345,7 @@ public static class PlanGenerator
             }
 
             // Easier weeks keep one key session and shorten the easy rides.
-            int box = back ? System.Math.Min(1, keySessions) : keySessions;
+            int weekKeySessions = back ? System.Math.Min(1, keySessions) : keySessions;
             // Easier weeks cut easy rides to three quarters, with a 30-minute floor.
             int cap = back ? System.Math.Max(30, normal * 3 / 4) : normal;
             // In a week of five or more rides with room for it, the first easy day is a recovery ride;
@@ -356,14 +356,14 @@ public static class PlanGenerator
             {
                 int i = hard.IndexOf(day);
                 Workout pick;
-                if (i >= 0 && i < box)
+                if (i >= 0 && i < weekKeySessions)
                     pick = Pick(keys[i], ramp ? System.Math.Min(normal, 60) : normal, setIntensity, lastWeek.Concat(usedThisWeek).ToList());
                 else
                 {
                     taken++;
                     // A recovery ride needs at least two easy days, five rides in the week, and
                     // applies only to the first easy day.
-                    var easy = others.Count - box >= 2 && taken == 1 && plannedDays.Count >= 5;
+                    var easy = others.Count - weekKeySessions >= 2 && taken == 1 && plannedDays.Count >= 5;
                     // Adding w shifts the style rotation each week, so the same weekday doesn't
                     // repeat its style.
                     pick = easy ? recovery : PickEndurance(cap, easyStyles[(w + taken) % easyStyles.Length]);
@@ -440,16 +440,16 @@ public static class PlanGenerator
             workout.Load(threshold), workout.DisplayDescription);
     }
 
-    public static (int TimeMin, int IfSec) RunWeekLoad(PlanWeek week, int threshold)
+    public static (int TimeMin, int Load) RunWeekLoad(PlanWeek week, int threshold)
     {
-        int min = 0, txss = 0;
+        int min = 0, load = 0;
         foreach (var name in week.Days.Concat(week.Days2))
             if (RunWorkoutLibrary.Find(name) is { } workout)
             {
                 min += workout.Duration(threshold) / 60;
-                txss += workout.Load(threshold);
+                load += workout.Load(threshold);
             }
-        return (min, txss);
+        return (min, load);
     }
 
     /// <summary>
@@ -461,7 +461,7 @@ public static class PlanGenerator
     /// A hard session of either sport, by ride name or run id: a hard ride, or a run of a
     /// demanding category, long runs included. A name in neither library is not hard.
     /// </summary>
-    public static bool RunIsHard(string name) =>
+    public static bool IsHard(string name) =>
         WorkoutLibrary.All.FirstOrDefault(w => w.Name == name)?.Kind == Kind.Hard ||
         RunWorkoutLibrary.Find(name)?.Category is "Tempo runs" or "Threshold runs" or "VO2max runs"
             or "Hill repeats" or "Strides" or "Running tests" or "Long runs";

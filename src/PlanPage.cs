@@ -267,7 +267,7 @@ public sealed class PlanPage : AppPage
 
             foreach (var session in todays)
             {
-                var done0 = PlanRepo.IsDone(plan, here.Week, here.Day, ridden, session.Second);
+                var sessionDone = PlanRepo.IsDone(plan, here.Week, here.Day, ridden, session.Second);
                 // Runs come from the run library and are never ridden on the trainer; they count
                 // once the activity arrives.
                 if (session.Sport == "run")
@@ -284,7 +284,7 @@ public sealed class PlanPage : AppPage
                     }
                     Ui.Add(panel, Ui.Text("🏃 " + run.DisplayName, 18, true), 4);
                     Ui.Add(panel, Ui.Muted(RunWorkoutBrowser.Facts(run, threshold)), 4);
-                    Ui.Add(panel, done0 ? Ui.Text(L.T("Done ✓"), 15, true, Theme.Good)
+                    Ui.Add(panel, sessionDone ? Ui.Text(L.T("Done ✓"), 15, true, Theme.Good)
                         : Ui.Muted(L.T("Your run is counted when it arrives from Strava or Health Connect.")), 6);
                     Ui.Add(panel, Ui.Btn(L.T("Open workout"), () => RunWorkoutBrowser.Show(run, threshold, Window.GetWindow(this))), 8);
                     continue;
@@ -299,7 +299,7 @@ public sealed class PlanPage : AppPage
                     Ui.Add(panel, Ui.Text("🚴 " + workout.Name, 18, true), 4);
                     Ui.Add(panel, Ui.Muted(WorkoutBrowser.Facts(workout, Core.Settings.Profile.Ftp)), 4);
                     Ui.Add(panel, new WorkoutChart { Workout = workout, Height = 90 }, 8);
-                    Ui.Add(panel, (done0 ? Ui.Text(L.T("Done ✓"), 15, true, Theme.Good) : Ui.Btn(L.T("Ride this workout"), () => Ride(workout), true)), 10);
+                    Ui.Add(panel, (sessionDone ? Ui.Text(L.T("Done ✓"), 15, true, Theme.Good) : Ui.Btn(L.T("Ride this workout"), () => Ride(workout), true)), 10);
                 }
             }
             // A day without sessions is a rest day; the next planned session, if any, is shown.
@@ -347,9 +347,9 @@ public sealed class PlanPage : AppPage
         _planId = plan.Id;
         // The first day of week 1 that has a workout, or 0 when there is none; a plan without
         // weeks uses seven empty days, and FindIndex's -1 becomes 0.
-        var firstWeek = Math.Max(0, Array.FindIndex(plan.Weeks.FirstOrDefault()?.Days ?? new string[7], d => d is not null));
+        var firstDay = Math.Max(0, Array.FindIndex(plan.Weeks.FirstOrDefault()?.Days ?? new string[7], d => d is not null));
         _selWeek = 0;
-        _selDay = firstWeek;
+        _selDay = firstDay;
         // For the active plan, today's cell is selected instead, when today is inside it.
         if (ReferenceEquals(plan, Core.Plans.Active) && plan.Locate(PlanRepo.Today) is var (week, day))
         {
@@ -894,8 +894,8 @@ public sealed class PlanPage : AppPage
                 Ui.Row(10, reading, ours),
                 Core.Strava.IsConnected ? null : Ui.Muted(L.T("Connect Strava in the Profile tab to read your rides from there.")));
             if (_history is { } history)
-                Ui.Add(suggestion, Ui.Text(history.Rides == 0 ? L.T("No rides found on {0} in the last {1} weeks – choose the answers yourself.", history.Source, 6)
-                    : L.T("{0}, last {1} weeks: {2}, {3:0.#} a week, {4:0.#} h a week, longest ride {5} h.", history.Source, 6,
+                Ui.Add(suggestion, Ui.Text(history.Rides == 0 ? L.T("No rides found on {0} in the last {1} weeks – choose the answers yourself.", history.Source, TrainingHistory.Weeks)
+                    : L.T("{0}, last {1} weeks: {2}, {3:0.#} a week, {4:0.#} h a week, longest ride {5} h.", history.Source, TrainingHistory.Weeks,
                         L.Count(history.Rides, "ride", "rides"), history.RidesPerWeek, history.HoursPerWeek, WorkoutLibrary.Clock(history.LongestMinutes)), 14, true, Theme.Accent), 8);
             var bar = Ui.Card(suggestion, 16);
             bar.MaxWidth = 700;
@@ -1312,8 +1312,8 @@ public sealed class PlanPage : AppPage
         // Key of this session's own done mark; first and second sessions have separate marks.
         var key = TrainingPlan.Key(w, d, session.Second);
         var done = plan.Done.Contains(key);
-        // Done because a matching activity was recorded, separate from the manual mark.
-        var ranToday = PlanRepo.IsDone(plan, w, d, ridden, session.Second);
+        // Done by the manual mark or by a matching activity.
+        var completed = PlanRepo.IsDone(plan, w, d, ridden, session.Second);
         // Every session has a chooser: changing one day never changes others. The second session may be removed.
         var remove = Ui.Btn(L.T("Remove the second session"), () =>
         {
@@ -1337,7 +1337,7 @@ public sealed class PlanPage : AppPage
         }, primary);
         // Marking is only offered on the active plan, and not for a session already counted as
         // done from an activity, unless a manual mark can be undone.
-        var mark = isActive && (done || !ranToday) ? Ui.Btn(done ? L.T("Undo done") : L.T("Mark as done"), () =>
+        var mark = isActive && (done || !completed) ? Ui.Btn(done ? L.T("Undo done") : L.T("Mark as done"), () =>
         {
             // A toggle: Remove returns false when there was no mark, so one is added.
             if (!plan.Done.Remove(key)) plan.Done.Add(key);
@@ -1356,7 +1356,7 @@ public sealed class PlanPage : AppPage
                 return panel;
             }
             Ui.Add(panel, Ui.Text("🏃 " + L.T(run.Category).ToUpperInvariant(), 11, true, PlanText.RunBrush), 6);
-            Ui.Add(panel, Ui.Text(run.DisplayName + (ranToday ? L.T("   ✓ done") : ""), 18, true), 2);
+            Ui.Add(panel, Ui.Text(run.DisplayName + (completed ? L.T("   ✓ done") : ""), 18, true), 2);
             if (isActive && Core.Activities.Completion(plan, w, d, Core.Settings.Profile.Ftp, session.Second) is { } runResult)
                 Ui.Add(panel, Ui.Text(runResult.Percent == runResult.DurationPercent
                         ? L.T("Run: {0}% of the planned time ({1}, {2})", runResult.Percent, runResult.Ride.Name, runResult.Ride.Source)
@@ -1378,7 +1378,7 @@ public sealed class PlanPage : AppPage
         }
 
         Ui.Add(panel, Ui.Text("🚴 " + L.Category(workout.Category).ToUpperInvariant(), 11, true, Theme.Category(workout.Category)), 6);
-        Ui.Add(panel, Ui.Text(workout.Name + (ranToday ? L.T("   ✓ done") : ""), 18, true), 2);
+        Ui.Add(panel, Ui.Text(workout.Name + (completed ? L.T("   ✓ done") : ""), 18, true), 2);
         if (isActive && Core.Activities.Completion(plan, w, d, Core.Settings.Profile.Ftp, session.Second) is { } result)
         {
             Ui.Add(panel, Ui.Text(result.TimeOnly
@@ -1414,7 +1414,7 @@ public sealed class PlanPage : AppPage
         }
 
         // Sessions before today that are not done count as missed.
-        var first = PlanRepo.Today;
+        var todayDate = PlanRepo.Today;
 
         for (var w = 0; w < plan.Weeks.Count; w++)
         {
@@ -1469,7 +1469,7 @@ public sealed class PlanPage : AppPage
                         else
                         {
                             var date = isActive ? plan.DateOf(w, d) : null;
-                            var missed = isActive && date is { } onDate && onDate < first;
+                            var missed = isActive && date is { } onDate && onDate < todayDate;
                             sub = missed ? Ui.Text(hours + L.T("  •  missed"), 11.5, false, Theme.Warn)
                                 : Ui.Muted(hours + (isToday ? L.T("  •  today") : ""), 11.5);
                         }

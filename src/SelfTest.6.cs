@@ -68,7 +68,7 @@ public static partial class SelfTest
         {
             TrainingPlan plan = PlanGenerator.Generate(request);
             // A day is hard if any of its sessions, ride or run, has a hard name.
-            bool HardDay(int weekIndex, int dayIndex) => plan.Weeks[weekIndex].SessionsOf(dayIndex).Any(s => PlanGenerator.RunIsHard(s.Name));
+            bool HardDay(int weekIndex, int dayIndex) => plan.Weeks[weekIndex].SessionsOf(dayIndex).Any(s => PlanGenerator.IsHard(s.Name));
             string label = $"{request.Sport}/{request.MainSport}/{request.RunLevel}/ride {string.Join("", request.Days.Select(d => d ? 1 : 0))} run {string.Join("", request.RunDays.Select(d => d ? 1 : 0))}";
             ++checkedPlans;
             for (int w = 0; w < plan.Weeks.Count; w++)
@@ -77,7 +77,7 @@ public static partial class SelfTest
                 for (int day = 0; day < 7; day++)
                 {
                     IEnumerable<PlanSession> sessions = week.SessionsOf(day);
-                    Check(sessions.Count(s => PlanGenerator.RunIsHard(s.Name)) <= 1, $"{label}: more than one hard session on day {day}");
+                    Check(sessions.Count(s => PlanGenerator.IsHard(s.Name)) <= 1, $"{label}: more than one hard session on day {day}");
                     foreach (PlanSession session in sessions)
                     {
                         if (session.Sport == "run")
@@ -116,8 +116,8 @@ public static partial class SelfTest
                     {
                         continue;
                     }
-                    bool hardAfterRun = plan.Weeks[w].SessionsOf(day).Any(s => s.Sport == "run" && PlanGenerator.RunIsHard(s.Name));
-                    bool nextDayHard = plan.Weeks[nextWeek].SessionsOf(nextDay).Any(s => PlanGenerator.RunIsHard(s.Name));
+                    bool hardAfterRun = plan.Weeks[w].SessionsOf(day).Any(s => s.Sport == "run" && PlanGenerator.IsHard(s.Name));
+                    bool nextDayHard = plan.Weeks[nextWeek].SessionsOf(nextDay).Any(s => PlanGenerator.IsHard(s.Name));
                     Check(!HardDay(w, day) || !HardDay(nextWeek, nextDay), $"{label}: week {w + 1}, hard days {day} and {nextDay} in a row");
                     // A hard run is followed by no hard session of either sport, which is stricter
                     // than the check above when a day holds two sessions.
