@@ -63,7 +63,7 @@ public sealed class BleLink
         _watchdog.Start();
     }
 
-    /// <summary>Findet das Gerät, baut die Verbindung auf und hält sie aufrecht.</summary>
+    /// <summary>Finds the device, sets up the connection and keeps it up.</summary>
     public async void Connect()
     {
         try
@@ -189,7 +189,7 @@ public sealed class BleLink
                 ? heartRate is not null
                 : power is not null || bike is not null;
 
-            // Steuerung: FTMS, sonst Wahoo-Steuerung des Dienstes 1818.
+            // Control: FTMS, otherwise Wahoo control through service 1818.
             _mode = ControlMode.None;
             // FTMS control is tried first; the Wahoo control is used only when no FTMS control
             // point subscribes.
@@ -205,7 +205,7 @@ public sealed class BleLink
                 if (_controlPoint is not null)
                 {
                     _mode = ControlMode.Wahoo;
-                    await WriteAsync([0x20, 0xEE, 0xFC]); // Wahoo: Kontrolle einschalten
+                    await WriteAsync([0x20, 0xEE, 0xFC]); // Wahoo: take control
                     _hasControl = true;
                 }
             }
@@ -317,7 +317,7 @@ public sealed class BleLink
         if (_role == Role.Power && _dataSubscribed) return;
         var silence = DateTime.UtcNow - _lastData;
         if (_dataSubscribed && silence < TimeSpan.FromSeconds(20)) return;
-        // einen erst kürzlich abgeschlossenen Aufbau nicht gleich wiederholen
+        // do not repeat a setup that has only just finished
         if (DateTime.UtcNow - _lastSetup < TimeSpan.FromSeconds(_dataSubscribed ? 30 : 6)) return;
         Log(_dataSubscribed
             ? $"no data for {silence.TotalSeconds:0} s, subscribing again"
@@ -325,7 +325,7 @@ public sealed class BleLink
         _ = SetupAsync();
     }
 
-    // ----- Steuerung -------------------------------------------------------
+    // ----- Control ---------------------------------------------------------
 
     private void Log(string text) => FtpBuilder.Log.Info($"Bluetooth [{_role}] {Name}: {text}");
 
@@ -374,7 +374,7 @@ public sealed class BleLink
                 }
                 else
                 {
-                    await WriteAsync([0x42, lo, hi]); // Wahoo: Ziel-Leistung
+                    await WriteAsync([0x42, lo, hi]); // Wahoo: target power
                 }
                 // _sent is set only after a successful write, so a failed write leaves the target
                 // pending for the next pump.
@@ -383,7 +383,7 @@ public sealed class BleLink
         }
         catch
         {
-            // beendet die Verbindung meistens ohnehin; dann wird neu entschieden
+            // this usually ends the connection anyway; the next setup decides again
         }
         finally
         {
@@ -406,7 +406,7 @@ public sealed class BleLink
             }
             else if (_mode == ControlMode.Wahoo)
             {
-                await WriteAsync([0x41, 0x02]); // Wahoo: Kontrolle zurück an den Trainer
+                await WriteAsync([0x41, 0x02]); // Wahoo: hand control back to the trainer
             }
         }
         catch
@@ -418,11 +418,11 @@ public sealed class BleLink
     {
         // Only Response Code packets (0x80) with a result byte at index 2 are handled.
         if (v.Length < 3 || v[0] != 0x80) return;
-        if (v[2] == 0x01) // Erfolg
+        if (v[2] == 0x01) // Success
         {
             _controlRetries = 0;
         }
-        else if (v[2] == 0x05 && _controlRetries < 3) // Kontrolle nicht mehr erlaubt – neu beantragen
+        else if (v[2] == 0x05 && _controlRetries < 3) // Control no longer allowed – request it again
         {
             _controlRetries++;
             _hasControl = false;

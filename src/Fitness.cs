@@ -5,9 +5,9 @@ public sealed record FitnessDay(DateOnly Date, int Tss, double Fitness, double F
 
 public static class Fitness
 {
-    /// <summary>四十二日（Fitness）與七日（Fatigue）指數加權平均的 Performance Management Chart（Coggan）。
-    /// 時間常數：Fitness 42 天、Fatigue 7 天；Form = 昨日 Fitness − 昨日 Fatigue（Coggan 慣例）。
-    /// 同一天多筆活動的 TSS 加總；沒有活動的日子當作 0，所以平靜日子 Form 會趨近 0。</summary>
+    /// <summary>Performance Management Chart (Coggan): exponentially weighted averages over 42 days (Fitness) and 7 days (Fatigue).
+    /// Time constants: Fitness 42 days, Fatigue 7 days; Form = yesterday's Fitness − yesterday's Fatigue (Coggan's convention).
+    /// The TSS of several activities on one day is summed; a day without activity counts as 0, so Form approaches 0 over quiet days.</summary>
     public static List<FitnessDay> Series(IReadOnlyList<Activity> rides, int ftp, DateOnly today, int days)
     {
         var daily = rides.Where(r => r.HasDuration)
@@ -46,7 +46,7 @@ public static class Fitness
         return outList;
     }
 
-    /// <summary>Form（TSB）的狀態說明。</summary>
+    /// <summary>A description of the Form (TSB) state.</summary>
     public static string FormWord(double form)
     {
         if (form > 15) return L.T("very fresh – you may be losing fitness");
@@ -57,7 +57,7 @@ public static class Fitness
     }
 }
 
-/// <summary>多序列折線圖。</summary>
+/// <summary>A line chart of several series.</summary>
 public sealed class LineChart : System.Windows.FrameworkElement
 {
     public IReadOnlyList<Series> Lines { get; set; } = [];

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace FtpBuilder;
 
-/// Un'intenzione di obiettivo da trasformare in un piano FtpBuilder.
+/// A goal to be turned into an FtpBuilder plan.
 public sealed class PlanRequest
 {
     public Goal Goal { get; set; }
@@ -21,24 +21,24 @@ public sealed class PlanRequest
     public int LongMinutes { get; set; } = 90;
     public int Weeks { get; set; } = 8;
     public bool RampTest { get; set; } = true;
-    /// Giorno di gara/evento.
-    public int? EventDay { get; set; }          // null = nessun evento
+    /// Race or event day.
+    public int? EventDay { get; set; }          // null = no event
     /// <summary>
     /// Starts empty rather than null, so it can be read without a null check even when EventDay is
     /// null.
     /// </summary>
     public string EventLabel { get; set; } = "";
-    /// Ore/settimana attuali.
+    /// Current hours per week.
     public double? CurrentHours { get; set; }
 
-    /// Sport aggiuntivo e relazione col sport principale del goal scelto.
+    /// The added sport, and how it relates to the main sport of the chosen goal.
     public string Sport { get; set; } = "ride";
     /// <summary>
     /// A free string, not an enum, so any value can be stored and nothing here checks it.
     /// </summary>
     public string MainSport { get; set; } = "equal";
 
-    // Obiettivo e gestione della corsa
+    // Running goal and settings
     public RunGoal RunGoal { get; set; }
     public Level RunLevel { get; set; } = Level.Intermediate;
     /// <summary>
@@ -52,12 +52,12 @@ public sealed class PlanRequest
     public double? RunCurrentHours { get; set; }
     public bool TwoSessionDays { get; set; } = false;
 
-    /// Data di inizio della preparazione (null = nessuna data pianificata).
+    /// Start date of the preparation (null = no date planned).
     public DateOnly? StartDate { get; set; }
 
-    /// Eventi/gare del periodo.
+    /// Events and races in the period.
     public IReadOnlyList<Race> Races { get; set; } = Array.Empty<Race>();
-    /// Copia difensiva per non modificare richieste già salvate o in uso.
+    /// A defensive copy, so requests already saved or in use are not changed.
     public PlanRequest Clone() => new()
     {
         Goal = Goal, Level = Level, Days = (bool[])Days.Clone(), LongDay = LongDay,
