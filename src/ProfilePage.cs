@@ -270,10 +270,10 @@ public sealed class ProfilePage : AppPage
 				return (name, range);
 			}).ToArray()), 0);
 		}
-		if (estimated is int hrFirst)
+		if (estimated is int thresholdHr)
 		{
 			Ui.Add(boxes, Ui.Text(L.T("Running heart-rate zones"), 14, true), 4);
-			var cuts = RunLoad.HrZoneCuts(hrFirst);
+			var cuts = RunLoad.HrZoneCuts(thresholdHr);
 			Ui.Add(boxes, Ui.Table(Enumerable.Range(0, 6).Select(i =>
 			{
 				var name = $"Z{i + 1}";
@@ -287,7 +287,7 @@ public sealed class ProfilePage : AppPage
 		return Ui.Card(Ui.Col(10,
 			Ui.Heading(L.T("Run")),
 			Ui.Row(12, pace.Element, hr.Element),
-			run.Lthr == null && estimated is int estimatedFirst ? Ui.Muted(L.T("Estimated threshold heart rate: {0} bpm", estimatedFirst), 12.5) : null!,
+			run.Lthr == null && estimated is int estimatedHr ? Ui.Muted(L.T("Estimated threshold heart rate: {0} bpm", estimatedHr), 12.5) : null!,
 			Ui.Btn(L.T("Save"), () =>
 			{
 				var paceText = pace.Box.Text.Trim();

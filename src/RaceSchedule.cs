@@ -96,7 +96,7 @@ public static class RaceSchedule
 		for (var w = 0; w < weeks.Count; w++)
 		{
 			var week = weeks[w];
-			var hasA = false; var hasB = false; var aNext = false; var coverage = false; var aGap = false;
+			var hasA = false; var hasB = false; var aNext = false; var hasTraining = false; var aGap = false;
 			for (var i = 0; i < 7; i++)
 			{
 				var day = w * 7 + i;
@@ -114,7 +114,7 @@ public static class RaceSchedule
 				}
 				// This flags the week as still holding normal training outside any window. That
 				// flag stops a week with only partial taper from being labelled "Taper".
-				coverage |= !inCoverage && !inRecovery && week.Days[i] != null;
+				hasTraining |= !inCoverage && !inRecovery && week.Days[i] != null;
 				if (inCoverage) week.Clear(i);
 				else if (inRecovery && week.Days[i] != null)
 				{
@@ -122,11 +122,11 @@ public static class RaceSchedule
 					// session of the same sport. A run-walk is used when RunLevel is 0.
 					var sport = week.Sport(i); week.Clear(i);
 					if (sport == "ride") week.SetRide(i, "Recovery Spin 20");
-					else week.SetRun(i, (int)r.RunLevel == 0 ? "run-walk-6x30" : "recovery-15");
+					else week.SetRun(i, r.RunLevel == Level.Beginner ? "run-walk-6x30" : "recovery-15");
 				}
 			}
 			if (hasA) week.Label = "Event week";
-			else if (aNext && !coverage) week.Label = "Taper";
+			else if (aNext && !hasTraining) week.Label = "Taper";
 			else if (aGap) week.Label = "Recovery";
 			else if (hasB && request.EventDay is null) week.Label = "Event week";
 		}

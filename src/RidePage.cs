@@ -87,7 +87,7 @@ public sealed class RidePage : AppPage
                 : !link.Connected ? L.T("Trainer: {0} – {1}", link.Name, L.Dynamic(link.Status))
                 : link.CanControl ? L.T("Trainer: {0} ✓", link.Name) : L.T("Trainer: {0} (no resistance control)", link.Name);
             liveLine.Text = L.T("Power: {0}     Heart rate: {1}     Cadence: {2}",
-                ble.Power is int p0 ? $"{p0} W" : "—", ble.HeartRate?.ToString() ?? "—", ble.Cadence?.ToString() ?? "—");
+                ble.Power is int power ? $"{power} W" : "—", ble.HeartRate?.ToString() ?? "—", ble.Cadence?.ToString() ?? "—");
             // The hint is blank unless a workout is selected and auto-ride is on; a null Pedaling
             // means no device reports pedalling, so riders are asked to connect one.
             hint.Text = workout == null || !Core.Settings.AutoRide ? ""

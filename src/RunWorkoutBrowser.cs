@@ -84,13 +84,12 @@ public sealed class RunWorkoutBrowser : ContentControl
 				: $"{duration} · {workout.Load(300)} rTSS";
 		}
 		var seconds = workout.Duration(threshold.Value);
-		var meters = workout.Distance(threshold.Value);
+		var km = workout.Distance(threshold.Value);
 		// With a fixed distance, the duration depends on pace, so it is marked as approximate. The
-		// average pace is seconds divided by meters, which is seconds per meter rather than per
-		// km.
+		// average pace is seconds divided by kilometres, which gives seconds per km.
 		return $"{(workout.FixedMeters > 0 ? "≈ " : "")}{Ui.Time(seconds)} · {workout.Load(threshold.Value)} rTSS\n" +
-			L.T("≈ {0} km · ≈ {1} min/km · ≈ {2} km/h", meters.ToString("F1", L.Culture),
-				RunLoad.PaceText(seconds / meters), (meters * 3600 / seconds).ToString("F1", L.Culture));
+			L.T("≈ {0} km · ≈ {1} min/km · ≈ {2} km/h", km.ToString("F1", L.Culture),
+				RunLoad.PaceText(seconds / km), (km * 3600 / seconds).ToString("F1", L.Culture));
 	}
 	static string StepText(RunStep step, int? threshold)
 	{

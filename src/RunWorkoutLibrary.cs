@@ -53,14 +53,14 @@ public static class RunWorkoutLibrary
 
         foreach (var minutes in new[] { 20, 25, 30, 35, 40, 45, 50, 55, 60, 65 })
         {
-            // The main block is minutes − 13 because Bar adds 7 warm-up and 6 cool-down minutes.
+            // The main block is minutes − 13 because WithWarmUpAndCoolDown adds 7 warm-up and 6 cool-down minutes.
             // For example, easy-20 gets a 7-minute middle and 20 minutes in total.
             Add(
                 $"easy-{minutes}",
                 "Easy running",
                 "Easy run · {0} min",
                 "Run at conversational effort. Keep the middle section even and finish feeling you could keep going.",
-                Bar([Step((minutes - 13) * 60, 122)], warm: 7, cool: 6),
+                WithWarmUpAndCoolDown([Step((minutes - 13) * 60, 122)], warm: 7, cool: 6),
                 minutes);
         }
 
@@ -73,7 +73,7 @@ public static class RunWorkoutLibrary
                 "Easy running",
                 "Recovery jog · {0} min",
                 "Keep this jog relaxed after a hard day. Walk the opening and closing minutes if your legs feel heavy.",
-                Bar([Step((minutes - 10) * 60, 139, "Run", 0)], warm: 5, cool: 5, warmPace: 145, coolPace: 145), minutes);
+                WithWarmUpAndCoolDown([Step((minutes - 10) * 60, 139, "Run", 0)], warm: 5, cool: 5, warmPace: 145, coolPace: 145), minutes);
         }
 
         foreach (var minutes in new[] { 55, 60, 65, 70, 75, 80, 90, 100, 110, 120, 135, 150 })
@@ -93,7 +93,7 @@ public static class RunWorkoutLibrary
                 finalEasyMinutes == 0
                     ? "Keep a conversational pace throughout. Start gently and keep the effort steady on rolling terrain."
                     : "Keep the bulk of the run easy. Lift to a steady aerobic pace for the last 15 minutes before cooling down. Practise your race fuelling.",
-                Bar(main, warm: 12, cool: 8),
+                WithWarmUpAndCoolDown(main, warm: 12, cool: 8),
                 minutes);
         }
 
@@ -108,7 +108,7 @@ public static class RunWorkoutLibrary
                 "Tempo runs",
                 "Tempo · {0} × {1} min",
                 "Run {0} × {1} min at a controlled tempo with {2} min of easy jogging between efforts. You should be able to speak in short phrases.",
-                Bar(Repeat(rounds, Step(minutes * 60, 108), Step(recoveryMinutes * 60, 135, "Recovery"))),
+                WithWarmUpAndCoolDown(Repeat(rounds, Step(minutes * 60, 108), Step(recoveryMinutes * 60, 135, "Recovery"))),
                 rounds, minutes, recoveryMinutes);
         }
 
@@ -124,7 +124,7 @@ public static class RunWorkoutLibrary
                 "Threshold runs",
                 "Threshold · {0} × {1} min",
                 "Run {0} × {1} min near threshold with {2} min of easy jogging between efforts. Match the first and last repetitions.",
-                Bar(Repeat(rounds, Step(minutes * 60, 101), Step(recoveryMinutes * 60, 138, "Recovery")), 15, 10),
+                WithWarmUpAndCoolDown(Repeat(rounds, Step(minutes * 60, 101), Step(recoveryMinutes * 60, 138, "Recovery")), 15, 10),
                 rounds, minutes, recoveryMinutes);
         }
 
@@ -140,7 +140,7 @@ public static class RunWorkoutLibrary
                 "VO2max runs",
                 "VO2max · {0} × {1} s",
                 "Run {0} × {1} s hard with {2} s of easy jogging between efforts. Start under control and aim for even repetitions.",
-                Bar(Repeat(rounds, Step(seconds, seconds <= 90 ? 89 : 92), Step(recoverySeconds, 142, "Recovery")), 16, 10),
+                WithWarmUpAndCoolDown(Repeat(rounds, Step(seconds, seconds <= 90 ? 89 : 92), Step(recoverySeconds, 142, "Recovery")), 16, 10),
                 rounds, seconds, recoverySeconds);
         }
 
@@ -155,7 +155,7 @@ public static class RunWorkoutLibrary
                 "Hill repeats",
                 "Hill repeats · {0} × {1} s",
                 "Run {0} × {1} s uphill at {2}% grade. Keep steps short and jog easily on the flat or downhill between efforts.",
-                Bar(Repeat(rounds, Step(seconds, 116, "Uphill", grade), Step(seconds + 45, 145, "Recovery")), 15, 10),
+                WithWarmUpAndCoolDown(Repeat(rounds, Step(seconds, 116, "Uphill", grade), Step(seconds + 45, 145, "Recovery")), 15, 10),
                 rounds, seconds, grade);
         }
 
@@ -170,7 +170,7 @@ public static class RunWorkoutLibrary
                 "Strides",
                 "Easy run with {0} × {1} s strides",
                 "After an easy run, do {0} × {1} s of relaxed strides. Accelerate smoothly, stay tall and jog easily for 75 seconds between strides.",
-                Bar(new[] { Step(600, 125) }
+                WithWarmUpAndCoolDown(new[] { Step(600, 125) }
                     .Concat(Repeat(count, Step(seconds, 86, "Stride"), Step(75, 145, "Recovery"))), 10, 7),
                 count, seconds);
         }
@@ -198,7 +198,7 @@ public static class RunWorkoutLibrary
             "Running tests",
             "30-minute threshold test",
             "After warming up, run 30 minutes at your best even effort. Use the average pace of the full 30-minute effort as your threshold pace.",
-            Bar([
+            WithWarmUpAndCoolDown([
                 Step(30, 94, "Stride", 0), Step(90, 137, "Recovery", 0),
                 Step(30, 94, "Stride", 0), Step(120, 135, "Recovery", 0),
                 Step(1800, 100, "Test effort", 0)
@@ -208,7 +208,7 @@ public static class RunWorkoutLibrary
             "Running tests",
             "5 km threshold test",
             "After warming up, run 5 km at your best even effort. Your threshold pace is about 6% slower than your average 5 km pace.",
-            Bar([
+            WithWarmUpAndCoolDown([
                 Step(30, 94, "Stride", 0), Step(90, 137, "Recovery", 0),
                 Step(30, 94, "Stride", 0), Step(120, 135, "Recovery", 0),
                 new RunStep(0, 5000, 94, 0, "Test effort")
@@ -239,7 +239,7 @@ public static class RunWorkoutLibrary
     private static string Text(string text, object[] args)
         => string.Format(CultureInfo.InvariantCulture, text, args);
 
-    internal static IEnumerable<RunStep> Bar(
+    internal static IEnumerable<RunStep> WithWarmUpAndCoolDown(
         IEnumerable<RunStep> main,
         int warm = 12,
         int cool = 8,

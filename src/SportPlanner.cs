@@ -412,17 +412,17 @@ public static class SportPlanner
 		var weeks = Math.Max(r.EventDay.HasValue && !allowSingleEventWeek ? 2 : 1, r.Weeks);
 		// With an event, the lighter week is the one before the event week; without one, it is the
 		// last week. Plans under 6 weeks get no such week.
-		var peakWeek = raceTraining.HasValue ? -1 : r.EventDay.HasValue ? weeks >= 6 ? weeks - 2 : -1 : weeks >= 6 ? weeks - 1 : -1;
+		var taperWeek = raceTraining.HasValue ? -1 : r.EventDay.HasValue ? weeks >= 6 ? weeks - 2 : -1 : weeks >= 6 ? weeks - 1 : -1;
 
 		// The last week holds the event.
 		var eventWeek = r.EventDay.HasValue ? weeks - 1 : -1;
 		// Only these weeks count toward phase progress; the lighter week and the event week come
 		// after them.
-		var work = weeks - (eventWeek >= 0 ? 1 : 0) - (peakWeek >= 0 ? 1 : 0);
-		var beginnerSport = hasRide && r.Level == Level.Beginner;
+		var work = weeks - (eventWeek >= 0 ? 1 : 0) - (taperWeek >= 0 ? 1 : 0);
+		var beginnerRide = hasRide && r.Level == Level.Beginner;
 		var beginnerRun = hasRun && r.RunLevel == Level.Beginner;
 		// Beginners recover every third week, others every fourth.
-		var cycle = beginnerSport || beginnerRun ? 3 : 4;
+		var cycle = beginnerRide || beginnerRun ? 3 : 4;
 
 		double baseEnd, buildEnd;
 		if (!runFirst && r.Goal == Goal.Base)
@@ -456,7 +456,7 @@ public static class SportPlanner
 		// The ride scale starts from the current hours plus 20 %, relative to the full planned
 		// week, and is kept between 0.5 and 1. Without current hours it is 1, so rides start at
 		// full length.
-		var ride = r.CurrentHours is double hours ? Math.Clamp(Math.Max(hours, 1.5) * 60 * 1.2 / rideWeekly, 0.5, 1) : 1;
+		var rideScale = r.CurrentHours is double hours ? Math.Clamp(Math.Max(hours, 1.5) * 60 * 1.2 / rideWeekly, 0.5, 1) : 1;
 		var runWeekly = (runDays.Count > 1 ? (runDays.Count - 1) * r.RunWeekdayMinutes + r.RunLongMinutes : r.RunLongMinutes) * 60L;
 		// Current hours plus 10 % gives the starting run week, kept between half and all of the
 		// planned week. For example, 2 hours gives 7920 s.
@@ -482,27 +482,27 @@ public static class SportPlanner
 		var firstSport = equalSports ? "ride" : mainSport;
 		for (var w = 0; w < weeks; w++)
 		{
-			var peak = w == peakWeek;
-			var travelWeek = w == eventWeek;
+			var taper = w == taperWeek;
+			var isEventWeek = w == eventWeek;
 			// Every cycle-th week is a recovery week, but never the last work week. With cycle 4
 			// these are weeks 3, 7 and so on.
-			var taper = w < work - 1 && (w + 1) % cycle == 0;
-			var easy = taper || peak || travelWeek;
+			var recovery = w < work - 1 && (w + 1) % cycle == 0;
+			var easy = recovery || taper || isEventWeek;
 			// A recovery week takes its phase from the week before it, so it does not count as the
 			// first week of a new phase.
-			var phase = PhaseOf(Math.Clamp(taper ? w - 1 : w, 0, Math.Max(0, work - 1)));
+			var phase = PhaseOf(Math.Clamp(recovery ? w - 1 : w, 0, Math.Max(0, work - 1)));
 			var workWeeks = Enumerable.Range(0, work).Where(i => PhaseOf(i) == phase).ToList();
 			// p is the week's position within its phase, from 0 to 1. A phase of only one week
 			// sits at 0.5.
 			double p = workWeeks.Count > 1 ? (double)workWeeks.IndexOf(Math.Min(w, work - 1)) / (workWeeks.Count - 1) : 0.5;
 
 			// Difficulty rises through each phase; easy weeks stay at the starting level.
-			var interp = easy ? rideStart : rideStart + (rideEnd - rideStart) * p;
-			var runInter = easy ? runStart : runStart + (runEnd - runStart) * p;
+			var rideDifficulty = easy ? rideStart : rideStart + (rideEnd - rideStart) * p;
+			var runDifficulty = easy ? runStart : runStart + (runEnd - runStart) * p;
 			var progress = work > 1 ? (double)Math.Min(w, work - 1) / (work - 1) : 1.0;
 			// Rides reach full length halfway through the plan. For example, a scale of 0.6 at
 			// progress 0.25 gives 0.6 + 0.4 × 0.5 = 0.8.
-			var ramp = ride + (1 - ride) * Math.Min(1, progress / 0.5);
+			var ramp = rideScale + (1 - rideScale) * Math.Min(1, progress / 0.5);
 			var weekday = Math.Max(30, (int)Math.Round(r.WeekdayMinutes * ramp / 5.0) * 5);
 			var longDay = Math.Max(weekday, (int)Math.Round(r.LongMinutes * ramp / 5.0) * 5);
 			var weekTarget = 0L;
@@ -511,8 +511,8 @@ public static class SportPlanner
 				// Lighter and recovery weeks cut last week's run time to 60 % and 75 %. Other
 				// weeks grow by the growth limit, capped at the planned weekly time.
 				weekTarget = previousWeekSeconds == 0 ? runBase
-					: peak ? previousWeekSeconds * 60 / 100
-					: taper ? previousWeekSeconds * 75 / 100
+					: taper ? previousWeekSeconds * 60 / 100
+					: recovery ? previousWeekSeconds * 75 / 100
 					: Math.Min(runWeekly, GrowthLimit(previousWeekSeconds, runDays.Count == 1));
 			}
 
@@ -523,7 +523,7 @@ public static class SportPlanner
 			var late = w * 3 >= work * 2;
 			var week = new PlanWeek
 			{
-				Label = travelWeek ? "Event week" : peak ? "Taper" : taper ? "Recovery" : phase + " " + (phaseCounts[phase] = phaseCounts.GetValueOrDefault(phase) + 1),
+				Label = isEventWeek ? "Event week" : taper ? "Taper" : recovery ? "Recovery" : phase + " " + (phaseCounts[phase] = phaseCounts.GetValueOrDefault(phase) + 1),
 			};
 			var keyCategories = PlanGenerator.KeyCategories(r.Goal, phase);
 			var runKeyCategories = RunKeyCategories(r.RunGoal, phase);
@@ -539,7 +539,7 @@ public static class SportPlanner
 			}
 
 			// An event at the end: everything before it stays easy and short.
-			if (travelWeek)
+			if (isEventWeek)
 			{
 				var eventDay = r.EventDay!.Value;
 				// Only the days before the event get sessions.
@@ -549,21 +549,21 @@ public static class SportPlanner
 				foreach (var slot in before)
 				{
 					// One key session still goes in, but not on the day before the event.
-					var race = slot.Day == eventDay - 1;
+					var dayBefore = slot.Day == eventDay - 1;
 					var chosen = !keySet
-						&& !slot.Second && slot.Sport == firstSport && !race
+						&& !slot.Second && slot.Sport == firstSport && !dayBefore
 						&& !(previousSundayHard && slot.Day == 0)
 						&& (slot.Sport == "ride" || !beginnerRun);
 					if (chosen)
 						keySet = true;
 					if (slot.Sport == "ride")
-						slot.Name = race || slot.Second ? PlanGenerator.PickEndurance(30, "recovery").Name
+						slot.Name = dayBefore || slot.Second ? PlanGenerator.PickEndurance(30, "recovery").Name
 							: chosen ? PlanGenerator.Pick(keyCategories[0], Math.Min(weekday, 45), rideStart, lastWeek).Name
 							: PlanGenerator.PickEndurance(Math.Min(weekday, 45), "steady").Name;
 					else
 					{
-						slot.RunCap = race ? 20 : slot.Second ? 30 : 45;
-						slot.Recovery = race;
+						slot.RunCap = dayBefore ? 20 : slot.Second ? 30 : 45;
+						slot.Recovery = dayBefore;
 						if (chosen)
 							slot.Key = 0;
 					}
@@ -623,10 +623,10 @@ public static class SportPlanner
 					workout = PlanGenerator.PickEndurance(30, "recovery");
 				else if (slot.Key >= 0)
 				{
-					var cap = peak ? Math.Min(weekday, 60) : weekday;
+					var cap = taper ? Math.Min(weekday, 60) : weekday;
 					// Excluding this week's earlier picks and last week's keeps key rides from
 					// repeating back to back.
-					workout = PlanGenerator.Pick(keyCategories[slot.Key], cap, interp, lastWeek.Concat(usedKeys).ToList());
+					workout = PlanGenerator.Pick(keyCategories[slot.Key], cap, rideDifficulty, lastWeek.Concat(usedKeys).ToList());
 				}
 				else if (slot.Long)
 				{
@@ -659,12 +659,12 @@ public static class SportPlanner
 			{
 				// The long run grows from last week's longest run, within the long-run time.
 				var longTarget = previousLongSeconds == 0 ? runLongDay * 60L
-					: Math.Min(runLongDay * 60L, previousLongSeconds * (peak ? 60 : taper ? 75 : 115) / 100);
+					: Math.Min(runLongDay * 60L, previousLongSeconds * (taper ? 60 : recovery ? 75 : 115) / 100);
 				Slot? test = null;
 				// The 30-minute test goes on a key day, the only run day, or an easy day with no hard day beside it.
 				if (r.Sport == "run" && r.RampTest && w == 0 && !beginnerRun)
 					test = slots.FirstOrDefault(s => s.Key >= 0) ?? (runDays.Count == 1 ? slots[0] : null) ?? slots.FirstOrDefault(d => !d.Hard && !slots.Any(o => o.Hard && Neighbours(o.Day, d.Day)));
-				var (runTotal, longestRun) = FillRuns(slots, runWeekday, longTarget, peak ? Math.Min(runMin, 60) : runMin, beginnerRun, late, weekTarget, runKeyCategories, runInter, lastWeek, usedKeys, test);
+				var (runTotal, longestRun) = FillRuns(slots, runWeekday, longTarget, taper ? Math.Min(runMin, 60) : runMin, beginnerRun, late, weekTarget, runKeyCategories, runDifficulty, lastWeek, usedKeys, test);
 				// Easy weeks leave the reference values alone, so the next week grows from the
 				// last full week.
 				if (!easy)
@@ -761,7 +761,7 @@ public static class SportPlanner
 		// Key runs (and the 30-minute test, where there is one). Each is capped at what the day has time for.
 		foreach (var f in flexes.Where(f => f.Slot.Key >= 0 || f.Slot == test))
 		{
-			var onTest = test is not null && f.Slot == test ? RunWorkoutLibrary.Find("test-30-min") : null;
+			var testWorkout = test is not null && f.Slot == test ? RunWorkoutLibrary.Find("test-30-min") : null;
 			var limit = f.Slot.Long ? longCap : weekday * 60L;
 
 			// Returns the long run's first option, from its current index, that is at least as
@@ -781,7 +781,7 @@ public static class SportPlanner
 				return index >= 0 && total + w.TimedSeconds - f.Seconds + (longest is null || f == longest ? 0 : longest.Options[index].TimedSeconds - longest.Seconds) <= target;
 			}
 
-			var workout = onTest is not null && onTest.TimedSeconds <= limit && OK(onTest) ? onTest
+			var workout = testWorkout is not null && testWorkout.TimedSeconds <= limit && OK(testWorkout) ? testWorkout
 				: f.Slot.Key >= 0 ? RunPick(categories[f.Slot.Key], keyMinutes, difficulty, lastWeek.Concat(used).ToList(), OK) : null;
 			if (workout is null)
 			{
@@ -867,8 +867,8 @@ public static class SportPlanner
 			return RunGoalName(r.RunGoal);
 		if (hasRide && !hasRun)
 			return PlanGenerator.GoalName(r.Goal);
-		var sport = r.RunGoal != RunGoal.Fitness ? RunGoalName(r.RunGoal) : PlanGenerator.GoalName(r.Goal);
-		return L.T("{0} (ride + run)", sport);
+		var goal = r.RunGoal != RunGoal.Fitness ? RunGoalName(r.RunGoal) : PlanGenerator.GoalName(r.Goal);
+		return L.T("{0} (ride + run)", goal);
 	}
 
 	static string Hint(PlanRequest r, bool hasRide, bool hasRun)

@@ -370,7 +370,7 @@ public sealed partial class WorkoutEngine
         // Zero and missing heart rate or cadence readings are left out, so dropouts don't pull
         // down the averages.
         var hrs = Samples.Where(s => s.Hr is > 0).Select(s => s.Hr!.Value).ToList();
-        var caps = Samples.Where(s => s.Cadence is > 0).Select(s => s.Cadence!.Value).ToList();
+        var cadences = Samples.Where(s => s.Cadence is > 0).Select(s => s.Cadence!.Value).ToList();
 
         int[] pz = new int[Zones.PowerNames.Length];
         foreach (var p in powers) pz[Zones.PowerZone(p, Ftp)]++;
@@ -388,24 +388,22 @@ public sealed partial class WorkoutEngine
         // Clamped to 1 so an FTP of zero can't divide by zero.
         double intensity = np / Math.Max(1, Ftp);
 
-        int id = Samples.Count;
+        int seconds = Samples.Count;
         int avgPower = (int)Math.Round(avg);
         int npRound = (int)Math.Round(np);
         int maxPower = powers.Max();
         int? avgHr = hrs.Count > 0 ? (int)Math.Round(hrs.Average()) : null;
         int? maxHr = hrs.Count > 0 ? hrs.Max() : null;
-        int? avgCadence = caps.Count > 0 ? (int)Math.Round(caps.Average()) : null;
+        int? avgCadence = cadences.Count > 0 ? (int)Math.Round(cadences.Average()) : null;
         // One Sample per second, so the sum of watts is joules, and /1000 gives kilojoules.
         int kj = (int)Math.Round(powers.Sum() / 1000.0);
         // Training load is hours times the square of intensity times 100, which reduces to seconds
         // times IF squared over 36. For example, an hour at IF 1.0 gives 3600 / 36 = 100.
         int tss = (int)Math.Round(Samples.Count * intensity * intensity / 36);
         double km = _distance / 1000;
-        int[] pzOut = pz;
-        int[]? hzOut = hz;
-        var steps = Workout is null ? null : IntervalReport.Analyze(Workout, powers, Ftp, exact: true, Samples.Select(s => s.Pos).ToList());
-        return new Summary(id, avgPower, npRound, maxPower, avgHr, maxHr, avgCadence,
-                           kj, tss, km, pzOut, hzOut, steps?.ToSummary(Samples.Select(s => s.Hr).ToList()));
+        var report = Workout is null ? null : IntervalReport.Analyze(Workout, powers, Ftp, exact: true, Samples.Select(s => s.Pos).ToList());
+        return new Summary(seconds, avgPower, npRound, maxPower, avgHr, maxHr, avgCadence,
+                           kj, tss, km, pz, hz, report?.ToSummary(Samples.Select(s => s.Hr).ToList()));
     }
 
     int? EstimateFtpFromRamp()
@@ -423,8 +421,8 @@ public sealed partial class WorkoutEngine
         }
         // Only the best full 60-second window counts. For example, a best minute of 400 W gives
         // 300.
-        int eta = (int)Math.Round((best / 60) * 0.75);
-        return eta > 0 ? eta : null;
+        int estimate = (int)Math.Round((best / 60) * 0.75);
+        return estimate > 0 ? estimate : null;
     }
 
     string BuildTcx(Summary s)

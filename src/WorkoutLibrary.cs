@@ -178,7 +178,7 @@ public static class WorkoutLibrary
             if (w.RampTest) b.Append(",\"rampTest\":true");
             b.Append(",\"steps\":[");
             b.Append(string.Join(",", w.Steps.Select(s =>
-                s.Free ? $"[{s.Duration},0,0,1]" : $"[{s.Duration},{bcd(s.Start)},{bcd(s.End)}]")));
+                s.Free ? $"[{s.Duration},0,0,1]" : $"[{s.Duration},{RoundTrip(s.Start)},{RoundTrip(s.End)}]")));
             b.Append("]}");
             return b.ToString();
         });
@@ -201,7 +201,7 @@ public static class WorkoutLibrary
     }
 
     /// <summary>Formats a number round-trippably with the invariant culture.</summary>
-    internal static string bcd(double v) => v.ToString("R", CultureInfo.InvariantCulture);
+    internal static string RoundTrip(double v) => v.ToString("R", CultureInfo.InvariantCulture);
 
     public static readonly IReadOnlyList<Workout> All = Build();
 
@@ -293,27 +293,27 @@ public static class WorkoutLibrary
         // Endurance with short efforts mixed in through the ride.
         foreach (int m in new[] { 60, 90, 120, 150, 180 })
         {
-            var hr = new List<Step> { Ramp(10 * Min, 0.45, 0.65) };
-            for (int i = 0; i < (m - 15) / 10; i++) { hr.Add(Steady(590, 0.65)); hr.Add(Steady(10, 2.0)); }
-            hr.Add(Steady((m - 15) % 10 * Min, 0.65));
-            hr.Add(CoolDown());
+            var sprints = new List<Step> { Ramp(10 * Min, 0.45, 0.65) };
+            for (int i = 0; i < (m - 15) / 10; i++) { sprints.Add(Steady(590, 0.65)); sprints.Add(Steady(10, 2.0)); }
+            sprints.Add(Steady((m - 15) % 10 * Min, 0.65));
+            sprints.Add(CoolDown());
             list.Add(new Workout($"Endurance + Sprints {m}",
                 $"{Clock(m)} at 65% FTP with a 10 s sprint at 200% FTP every 10 minutes.",
-                hr.Where(s => s.Duration > 0).ToList())
+                sprints.Where(s => s.Duration > 0).ToList())
             { Category = Endurance, Family = "sprints" });
         }
 
         foreach (int m in new[] { 90, 120, 150, 180, 240 })
         {
-            var sp = new List<Step> { Ramp(10 * Min, 0.45, 0.65) };
-            for (int i = 0; i < (m - 15) / 20; i++) { sp.Add(Steady(15 * Min, 0.65)); sp.Add(Steady(5 * Min, 0.85)); }
+            var hills = new List<Step> { Ramp(10 * Min, 0.45, 0.65) };
+            for (int i = 0; i < (m - 15) / 20; i++) { hills.Add(Steady(15 * Min, 0.65)); hills.Add(Steady(5 * Min, 0.85)); }
             // Integer division drops any remainder, so pad back up to the full
             // length – otherwise a 110-minute ride would come out at 105.
-            sp.Add(Steady((m - 15) % 20 * Min, 0.65));
-            sp.Add(CoolDown());
+            hills.Add(Steady((m - 15) % 20 * Min, 0.65));
+            hills.Add(CoolDown());
             list.Add(new Workout($"Endurance Hills {m}",
                 $"{Clock(m)} at 65% FTP with a 5 min climb at 85% FTP every 20 minutes.",
-                sp.Where(s => s.Duration > 0).ToList())
+                hills.Where(s => s.Duration > 0).ToList())
             { Category = Endurance, Family = "hills" });
         }
 

@@ -15,7 +15,7 @@ public sealed class WorkoutsPage : AppPage
         var browser = new WorkoutBrowser(workout =>
         {
             Core.Engine.Selected = workout;
-            Core.Navigate(1); // straight to Ride
+            Core.Navigate(Tab.Trainer); // straight to Ride
         }, () => Core.Engine.Selected, true);
         var count = Ui.Muted("", 13);
 

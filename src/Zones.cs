@@ -102,7 +102,7 @@ public static class Zones
         // A null or all-zero array yields no element; this also keeps the divisions below away
         // from zero.
         if (seconds is null || seconds.Sum() == 0) return null;
-        int walk = seconds.Sum(), highest = seconds.Max();
+        int total = seconds.Sum(), highest = seconds.Max();
         var grid = new System.Windows.Controls.Grid();
         grid.ColumnDefinitions.Add(new() { Width = new(150) });
         grid.ColumnDefinitions.Add(new() { Width = new(1, System.Windows.GridUnitType.Star) });
@@ -120,7 +120,7 @@ public static class Zones
                 Width = Math.Max(seconds[z] > 0 ? 3 : 0, 260d * seconds[z] / highest),
             };
             // Integer division truncates, so the percentages can sum to less than 100.
-            var time = Ui.Text($"{Ui.Time(seconds[z])}   {seconds[z] * 100 / walk}%", 12.5,
+            var time = Ui.Text($"{Ui.Time(seconds[z])}   {seconds[z] * 100 / total}%", 12.5,
                 seconds[z] > 0);
             time.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             var cells = new System.Windows.UIElement[] { label, bar, time };
