@@ -152,7 +152,7 @@ public static partial class SelfTest
         }
     }
 
-    private static void ReviewSignOut()
+    private static void SignOutEdgeCases()
     {
         string dir = Path.Combine(Path.GetTempPath(), "ftpbuilder-selftest-" + Guid.NewGuid().ToString("N"));
         using var server = new SignOutServer();

@@ -101,7 +101,7 @@ public static partial class SelfTest
         Check(Completion.Best(WorkoutLibrary.All.First(), [run], 250) is null,
             "a run never completes a bike workout");
 
-        var dir = Directory.CreateTempSubdirectory("ftpbuilder-run-review-").FullName;
+        var dir = Directory.CreateTempSubdirectory("ftpbuilder-running-load-").FullName;
         var server = new SignOutServer();
         try
         {

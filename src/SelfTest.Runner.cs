@@ -39,7 +39,7 @@ public static partial class SelfTest
         }
 
         // Race plans. Every date is a parameter, and the generator is pure, so the output does not contain today's date.
-        files["race-plans-t3-review.json"] = enc.GetBytes(JsonSerializer.Serialize(
+        files["race-plans.json"] = enc.GetBytes(JsonSerializer.Serialize(
             RacePlansGolden(), Indented) + "\n");
 
         // Other plans. It contains no status, completion time or device, so it does not depend on today's date or progress.
@@ -47,7 +47,7 @@ public static partial class SelfTest
             SportPlansGolden(), Indented) + "\n");
         // This file alone uses camelCase names. Changing these options changes every byte of it
         // and of its stored copy.
-        files["coach-plan-edits-t2-review.json"] = enc.GetBytes(JsonSerializer.Serialize(
+        files["coach-plan-edits.json"] = enc.GetBytes(JsonSerializer.Serialize(
             CoachPlanEditsGolden(), new JsonSerializerOptions(Indented) { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }) + "\n");
 
         // Everything the timed sessions do is decided from these numbers.
@@ -148,7 +148,7 @@ public static partial class SelfTest
             ("sign-out clears account data", SignOutClearsData),
             ("account ownership and cleanup retry", AccountOwnershipAndCleanup),
             ("recordings follow their account", RecordingsFollowOwner),
-            ("sign-out review cases", ReviewSignOut),
+            ("sign-out edge cases", SignOutEdgeCases),
             ("rides from Strava through the account", StravaRides),
         };
 
