@@ -380,7 +380,7 @@ public static partial class SelfTest
         var targets = new List<int>();
         var hearts = new List<int?>();
         var rideSeconds = new List<int>();
-        int after = 0, second = 0;
+        int earlierSurges = 0, second = 0;
         for (int i = 0; i < w.Steps.Count; i++)
         {
             Step s = w.Steps[i];
@@ -394,7 +394,7 @@ public static partial class SelfTest
                          && Math.Abs(s.End - s.Start) < 0.06;
             // Each earlier surge lowers this one by three points of FTP: the third surge is held
             // at 0.94, so a 1.00 target at 250 W becomes 235 W.
-            double held = surge ? 1 - 0.03 * after : 1; // 3 % per block already held
+            double held = surge ? 1 - 0.03 * earlierSurges : 1; // 3 % per block already held
             // A skipped step records no seconds but still counts as a surge and still advances the
             // ride clock, so later targets and ride seconds match an unskipped ride.
             bool skipped = skippedSteps != null && skippedSteps.Contains(i);
@@ -415,7 +415,7 @@ public static partial class SelfTest
             }
             // Counted after the step is modelled, so the first surge itself is always held at full
             // strength.
-            if (surge) after++;
+            if (surge) earlierSurges++;
             second += s.Duration;
         }
         return (targets, hearts, rideSeconds);

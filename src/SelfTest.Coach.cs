@@ -129,20 +129,20 @@ public static partial class SelfTest
             // from the plan start.
             Equal(firstHardWorkout, unsafeWeek.Days[0], "the hard ride moves after the rest edit clears Sunday");
 
-            var unavailableDays = new[] { true, false, false, false, false, false, false };
+            var mondayOnly = new[] { true, false, false, false, false, false, false };
             // Index 0 is Monday; both sports are available on Monday only, so the plan needs two
             // sessions on one day.
-            var singleSportPlan = new CoachPlan { Sport = "both", Days = unavailableDays, RunDays = unavailableDays, RunLevel = "beginner", Weeks = 4 };
-            var singleSportProposal = new CoachProposal { Kind = "new_plan", Plan = singleSportPlan };
-            Check(!Coach.CanApply(singleSportProposal), "overlapping availability needs consent");
+            var mondayPlan = new CoachPlan { Sport = "both", Days = mondayOnly, RunDays = mondayOnly, RunLevel = "beginner", Weeks = 4 };
+            var mondayProposal = new CoachProposal { Kind = "new_plan", Plan = mondayPlan };
+            Check(!Coach.CanApply(mondayProposal), "overlapping availability needs consent");
             Equal(L.T("Choose different days for riding and running, or allow two sessions on the same day."),
-                Coach.Describe(singleSportProposal).Single(), "the preview asks for different days or consent");
-            singleSportPlan.TwoSessionDays = true;
+                Coach.Describe(mondayProposal).Single(), "the preview asks for different days or consent");
+            mondayPlan.TwoSessionDays = true;
             // The preview is taken before Apply so it reflects the proposal, not the plan it
             // creates.
-            var twoSessionPreview = Coach.Describe(singleSportProposal);
-            Check(Coach.CanApply(singleSportProposal), "two sessions are allowed on Monday");
-            Coach.Apply(new CoachMessage { Proposal = singleSportProposal });
+            var twoSessionPreview = Coach.Describe(mondayProposal);
+            Check(Coach.CanApply(mondayProposal), "two sessions are allowed on Monday");
+            Coach.Apply(new CoachMessage { Proposal = mondayProposal });
             foreach (var agreedWeek in Core.Plans.Active!.Weeks)
                 Check(agreedWeek.SessionsOf(0).Count() == 2
                     && agreedWeek.Days.Skip(1).All(day => day is null), "the two sports stay on the agreed day");
@@ -212,7 +212,7 @@ public static partial class SelfTest
             // earlier statements, so nothing after this line runs.
             return;
 
-            static Boolean SaveRace(AccountClient account, Object change, long expectedVersion,
+            static bool SaveRace(AccountClient account, object change, long expectedVersion,
                 Action<AccountClient.RaceConflict?>? onConflict) =>
                 account.ChangeRaceAsync(change, expectedVersion, "rider", onConflict)
                     .GetAwaiter().GetResult() == "";
@@ -293,7 +293,7 @@ public static partial class SelfTest
     }
 
     /// <summary>Deterministic golden of the dashboard.</summary>
-    private static Object DashboardGolden()
+    private static object DashboardGolden()
     {
         // The Advice cards are translated like every other string: English is pinned here, so the
         // golden does not depend on the host's locale.
@@ -346,7 +346,7 @@ public static partial class SelfTest
 
             var powerDirectory = Path.Combine(directory, "power");
             var history = new HistoryRepo(powerDirectory);
-            var bests = new Dictionary<String, Object>();
+            var bests = new Dictionary<string, object>();
             // Ages sit on both sides of each window edge: 41 and 42 around the season start, 59
             // and 60 around the FTP window, 364 and 365 around the all-time start, and -1 for a
             // future date; these show which samples each query includes.
@@ -378,9 +378,9 @@ public static partial class SelfTest
         }
     }
 
-    private static Object CoachPlanEditsGolden()
+    private static object CoachPlanEditsGolden()
     {
-        Object Weeks(TrainingPlan plan) => plan.Weeks.Select(week => new
+        object Weeks(TrainingPlan plan) => plan.Weeks.Select(week => new
         {
             label = week.Label,
             days = Enumerable.Range(0, 7).Select(day => week.SessionsOf(day)
@@ -393,7 +393,7 @@ public static partial class SelfTest
         plan.Id = "coach-golden";
         plan.Start = start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         plan.Done = ["0:0", "2:1"];
-        // The fixed seed makes the editor's choices repeatable between runs.
+        // The fixed threshold pace makes the editor's choices repeatable between runs.
         var editor = new CoachPlanEdits(313);
         var illnessFrom = start.AddDays(8);
         var illnessTo = start.AddDays(12);
@@ -434,7 +434,7 @@ public static partial class SelfTest
         rideEvent.EventDay = 4;
         var eventPlan = new TrainingPlan { Id = "event", Start = plan.Start, Weeks = [new PlanWeek(), new PlanWeek()] };
 
-        Object BreakCase(TrainingPlan old, DateOnly date)
+        object BreakCase(TrainingPlan old, DateOnly date)
         {
             var edited = editor.Unavailable(old, date, date, "vacation", "none")
                 ?? throw new InvalidOperationException("The break fixture is invalid.");
@@ -445,7 +445,7 @@ public static partial class SelfTest
             };
         }
 
-        Object EventCase(PlanRequest request, Object wire)
+        object EventCase(PlanRequest request, object wire)
         {
             var rebuilt = editor.Rebuild(eventPlan, eventFrom, request)
                 ?? throw new InvalidOperationException("The event fixture is invalid.");
@@ -460,13 +460,13 @@ public static partial class SelfTest
         };
         return new
         {
-            breaks = new Object[]
+            breaks = new object[]
             {
                 BreakCase(breakPlan, start),
                 BreakCase(insertedPlan, start.AddDays(7)),
                 BreakCase(movePlan, start),
             },
-            events = new Object[]
+            events = new object[]
             {
                 EventCase(rideEvent, new
                 {

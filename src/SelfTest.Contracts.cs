@@ -13,12 +13,12 @@ public static partial class SelfTest
     {
         // Keep the bundled copies identical: they are bundled independently
         // in the Windows and website packages.
-        var root = Path.Combine(repository, "shared", "run-workouts.json");
+        var shared = Path.Combine(repository, "shared", "run-workouts.json");
         var web = Path.Combine(repository, "web", "run-workouts.json");
         // Line endings are normalised so a checkout with CRLF still matches the generated JSON.
         Equal(RunWorkoutLibrary.ToJson(),
-            File.ReadAllText(root).Replace("\r\n", "\n"), "generated running catalogue");
-        Check(File.ReadAllBytes(root).SequenceEqual(File.ReadAllBytes(web)),
+            File.ReadAllText(shared).Replace("\r\n", "\n"), "generated running catalogue");
+        Check(File.ReadAllBytes(shared).SequenceEqual(File.ReadAllBytes(web)),
             "web runs are copied from shared");
         var catalogue = RunWorkoutLibrary.All;
         int count = catalogue.Count;
@@ -79,17 +79,17 @@ public static partial class SelfTest
         try { Export.RunFitSteps(catalogue.Single(w => w.Id == "test-5-km")); }
         catch (ArgumentOutOfRangeException) { missingPace = true; }
         Check(missingPace, "a distance workout needs the threshold pace for FIT");
-        foreach (var run2 in catalogue)
+        foreach (var run in catalogue)
         {
-            int[] warm = run2.Steps.Where(s =>
+            int[] warm = run.Steps.Where(s =>
                 s.Kind is "Warm-up" or "Cool-down").Select(s => s.PacePercent).ToArray();
-            int[] main = run2.Steps.Where(s =>
+            int[] main = run.Steps.Where(s =>
                 s.Kind is not ("Warm-up" or "Cool-down" or "Walk" or "Recovery"))
                 .Select(s => s.PacePercent).ToArray();
             // Warm-up and cool-down are compared only when a workout has both them and main-part
             // steps.
             if (warm.Length > 0 && main.Length > 0)
-                Check(warm.Min() >= main.Max(), run2.Id +
+                Check(warm.Min() >= main.Max(), run.Id +
                     " warm-up and cool-down are not faster than the main part");
         }
         var timeTrial = catalogue.Single(w => w.Id == "test-5-km");
@@ -256,9 +256,9 @@ public static partial class SelfTest
             Core.Settings.Profile.Name = "Rider A";
             Core.Settings.RecordFtp();
             Core.Settings.SetCoachNotes("Notes A");
-            var summaries = new Summary(600, 120, 130, 200, null, null, null, 72, 10, 5, null, null, null);
+            var summary = new Summary(600, 120, 130, 200, null, null, null, 72, 10, 5, null, null, null);
             var unsent = new RideRecord("synced", "Rider A", 100L,
-                summaries, false, null, false, null, null, null, "ride", null, null);
+                summary, false, null, false, null, null, null, "ride", null, null);
             Core.History.Save(unsent);
             Log.Info("Ride started: Rider A");
             Core.History.Save(unsent with { Id = "strava-1", Remote = true, Source = "strava" });

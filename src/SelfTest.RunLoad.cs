@@ -14,7 +14,7 @@ public static partial class SelfTest
     static object RunLoadGolden()
     {
         var d = new DateOnly(2026, 1, 5);
-        var runs = new (string sport, DateOnly date, int seconds, double? pace, double? grade, int? hr, int? runTss)[]
+        var runs = new (string sport, DateOnly date, int seconds, double? pace, double? grade, int? hr, int? manualTss)[]
         {
             ("bike", d.AddDays(-2), 3600, null, null, null, 200),
             ("flat", d.AddDays(-2), 3600, 300, null, 150, null),
@@ -27,17 +27,17 @@ public static partial class SelfTest
         var runProfile = new RunProfile(300, 170);
 
         // Only rows without a manual TSS are scored from pace or heart rate. The "bike" row keeps
-        // its given 200 and gets null here, so runs2 stays index-aligned with runs.
-        var runs2 = runs
-            .Select(a => !a.runTss.HasValue
+        // its given 200 and gets null here, so scores stays index-aligned with runs.
+        var scores = runs
+            .Select(a => !a.manualTss.HasValue
                 ? RunLoad.Score(a.seconds, a.pace, a.grade, a.hr, runProfile, 185, 55)
                 : null)
             .ToList();
         // A manual TSS marks the row as a ride. Every other row is a run whose load comes from
-        // runs2, and the "unscored" row has no pace or heart rate, so it carries null load.
+        // scores, and the "unscored" row has no pace or heart rate, so it carries null load.
         var activities = runs.Select((a, i) => new Activity(
-            a.date, i, a.sport, a.seconds, a.runTss, "healthconnect", null, null, null,
-            a.runTss is null ? "run" : "ride", null, runs2[i]?.Load, null, null)).ToList();
+            a.date, i, a.sport, a.seconds, a.manualTss, "healthconnect", null, null, null,
+            a.manualTss is null ? "run" : "ride", null, scores[i]?.Load, null, null)).ToList();
         var series = Fitness.Series(activities, 250, d, 3);
         return new
         {
@@ -57,12 +57,12 @@ public static partial class SelfTest
                 date = a.date,
                 a.seconds,
                 pace = a.pace,
-                grade = (double?)a.grade,
+                grade = a.grade,
                 a.hr,
-                manualTss = a.runTss,
+                manualTss = a.manualTss,
                 resolved = activities[i].Sport,
                 derivedTss = activities[i].Tss(250),
-                paceZone = runs2[i]?.Source
+                paceZone = scores[i]?.Source
             }).ToList(),
             series = series.Select(d => new
             {
@@ -139,9 +139,9 @@ public static partial class SelfTest
                 Core.History.Save(new RideRecord("strava-1", "Strava copy", when,
                     summary, false, null, true, "strava", null, day, "run", 300, null));
                 // Both iterations save the same id "hc-1", so the second replaces the first and
-                // the coach sees one run each time. expectedTss and runTss are the ATL and TSB
+                // the coach sees one run each time. expectedAtl and expectedTsb are the ATL and TSB
                 // expected after rounding.
-                foreach (var (duration, expectedTss, runTss) in new[]
+                foreach (var (duration, expectedAtl, expectedTsb) in new[]
                 {
                     (21, 3, -2),
                     (7, 1, -1)
@@ -174,12 +174,12 @@ public static partial class SelfTest
                     Equal(duration, coachRun.GetProperty("tss").GetInt32(), "coach run load");
                     Equal(JsonValueKind.Null, coachRun.GetProperty("paceSecondsPerKm").ValueKind, "unknown pace");
 
-                    var history = context.GetProperty("fitness");
-                    Equal(0, history.GetProperty("fitnessCtl").GetInt32(),
+                    var fitness = context.GetProperty("fitness");
+                    Equal(0, fitness.GetProperty("fitnessCtl").GetInt32(),
                         "coach CTL ties round to even");
-                    Equal(expectedTss, history.GetProperty("fatigueAtl").GetInt32(),
+                    Equal(expectedAtl, fitness.GetProperty("fatigueAtl").GetInt32(),
                         "coach ATL uses end of day");
-                    Equal(runTss, history.GetProperty("formTsb").GetInt32(),
+                    Equal(expectedTsb, fitness.GetProperty("formTsb").GetInt32(),
                         "coach TSB ties round to even");
                     // Index 7 is expected to be the week holding today. The merged duplicate must
                     // add its load only once.

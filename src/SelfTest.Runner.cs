@@ -352,8 +352,7 @@ public static partial class SelfTest
         // This assumes the extra requests have at least two items, and that the second one has an
         // event date.
         var late = PlanGenerator.Generate(ExtraRequests().ElementAt(1));
-        var at = "Event week";
-        Equal(at, late.Weeks[^1].Label, "event plan ends with the event week");
+        Equal("Event week", late.Weeks[^1].Label, "event plan ends with the event week");
         // Weeks run from Monday, so index 5 is Saturday, the event day in this request, and index
         // 6 must stay empty.
         Equal(null, late.Weeks[^1].Days[5], "nothing on the event day");

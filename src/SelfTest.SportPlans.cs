@@ -116,19 +116,19 @@ public static partial class SelfTest
                     {
                         continue;
                     }
-                    bool hardAfterRun = plan.Weeks[w].SessionsOf(day).Any(s => s.Sport == "run" && PlanGenerator.IsHard(s.Name));
+                    bool hardRun = plan.Weeks[w].SessionsOf(day).Any(s => s.Sport == "run" && PlanGenerator.IsHard(s.Name));
                     bool nextDayHard = plan.Weeks[nextWeek].SessionsOf(nextDay).Any(s => PlanGenerator.IsHard(s.Name));
                     Check(!HardDay(w, day) || !HardDay(nextWeek, nextDay), $"{label}: week {w + 1}, hard days {day} and {nextDay} in a row");
                     // A hard run is followed by no hard session of either sport, which is stricter
                     // than the check above when a day holds two sessions.
-                    Check(!(hardAfterRun && nextDayHard), $"{label}: week {w + 1}, a hard run the day after hard intervals");
+                    Check(!(hardRun && nextDayHard), $"{label}: week {w + 1}, a hard run the day after hard intervals");
                 }
             }
             if (request.Sport != "ride")
             {
                 // The volume goes up by at most ten percent a week, and full weeks are followed by an easier one.
                 long? previous = null;
-                int runWeeks2 = 0;
+                int fullWeeksInRow = 0;
                 // A plan with only one run day has coarser weekly totals, which the rounding below
                 // allows for.
                 bool oneDay = Enumerable.Range(0, 7).Count(d => plan.Weeks.Any(w => w.SessionsOf(d).Any(s => s.Sport == "run"))) == 1;
@@ -138,10 +138,10 @@ public static partial class SelfTest
                     bool ordinary = week.Label.StartsWith("Base") || week.Label.StartsWith("Build") || week.Label.StartsWith("Peak");
                     // The count of full weeks restarts at any week whose label is not Base, Build
                     // or Peak, so such a week counts as the easier one.
-                    runWeeks2 = ordinary ? runWeeks2 + 1 : 0;
+                    fullWeeksInRow = ordinary ? fullWeeksInRow + 1 : 0;
                     // Beginners get at most three full weeks before an easier one, other levels
                     // four.
-                    Check(runWeeks2 <= (request.RunLevel == Level.Beginner ? 3 : 4), $"{label}: week {w + 1}, more than {(request.RunLevel == Level.Beginner ? 3 : 4)} full weeks in a row");
+                    Check(fullWeeksInRow <= (request.RunLevel == Level.Beginner ? 3 : 4), $"{label}: week {w + 1}, more than {(request.RunLevel == Level.Beginner ? 3 : 4)} full weeks in a row");
                     // Easier weeks are left out of the volume chain, so the next full week is
                     // compared with the last full week before it.
                     if (!ordinary)
@@ -172,24 +172,24 @@ public static partial class SelfTest
         Check(checkedPlans > 80, "enough plans were checked");
 
         // The questionnaire and the calendar.
-        PlanRequest request0 = SportRequests().First(r => r.Sport == "both");
+        PlanRequest combined = SportRequests().First(r => r.Sport == "both");
         bool[] twoSelected = On(0, 1, 2, 3, 4, 5, 6);
-        (bool[] ridesFirst, bool[] runAvailable) = PlanPage.WeekAvailability(request0, twoSelected, 4, twoSelected, 3);
+        (bool[] ridesFirst, bool[] runAvailable) = PlanPage.WeekAvailability(combined, twoSelected, 4, twoSelected, 3);
         Equal(3, runAvailable.Count(f => f), "the questionnaire leaves three days for running after four rides");
-        Check(!PlanGenerator.ChooseDays(ridesFirst, 4, request0.LongDay).Where((c, d) => c && runAvailable[d]).Any(), "the questionnaire excludes main-sport days from the secondary sport");
+        Check(!PlanGenerator.ChooseDays(ridesFirst, 4, combined.LongDay).Where((c, d) => c && runAvailable[d]).Any(), "the questionnaire excludes main-sport days from the secondary sport");
         // Five rides out of seven leave only two days for three runs, which the questionnaire has
         // to notice.
-        Equal(2, PlanPage.WeekAvailability(request0, twoSelected, 5, twoSelected, 3).Running.Count(f => f), "the questionnaire can detect too few free days");
-        foreach (PlanWeek week in PlanGenerator.Generate(request0).Weeks)
+        Equal(2, PlanPage.WeekAvailability(combined, twoSelected, 5, twoSelected, 3).Running.Count(f => f), "the questionnaire can detect too few free days");
+        foreach (PlanWeek week in PlanGenerator.Generate(combined).Weeks)
         {
             Equal(3, Enumerable.Range(0, 7).SelectMany(week.SessionsOf).Count(s => s.Sport == "run"), "overlapping choices still give three runs");
         }
 
         // There is always room for the second sport when the questionnaire offers one.
-        request0.Days = twoSelected;
+        combined.Days = twoSelected;
         // Folding DisplayOrder with i % 7 gives each weekday once, so every day of the week still
         // appears in the order.
-        Check(PlanGenerator.Generate(request0).Weeks.All(week => week.DisplayOrder.Select(i => i % 7).Distinct().Count() == 7), "even a direct request with seven main-sport days leaves space for the secondary sport");
+        Check(PlanGenerator.Generate(combined).Weeks.All(week => week.DisplayOrder.Select(i => i % 7).Distinct().Count() == 7), "even a direct request with seven main-sport days leaves space for the secondary sport");
 
         // The last Sunday before the event week is a long run, the Monday after it easy.
         TrainingPlan eventPlan = PlanGenerator.Generate(SportRequests().Single(r => r.Weeks == 2));
@@ -199,8 +199,8 @@ public static partial class SelfTest
         Equal("Easy running", RunWorkoutLibrary.Find(eventPlan.Weeks[1].Days[0])?.Category, "Monday is easy after a long Sunday before the event");
 
         // On shared days of the event week the main sport goes first and the other sport gets a short session.
-        List<PlanWeek> event2 = PlanGenerator.Generate(SportRequests().Single(r => r.Sport == "both" && r.MainSport == "run" && r.EventDay != null)).Weeks;
-        PlanWeek lastWeek = event2[^1];
+        List<PlanWeek> eventWeeks = PlanGenerator.Generate(SportRequests().Single(r => r.Sport == "both" && r.MainSport == "run" && r.EventDay != null)).Weeks;
+        PlanWeek lastWeek = eventWeeks[^1];
         foreach (int day in new[] { 1, 3 })
         {
             PlanSession[] sessions = [.. lastWeek.SessionsOf(day)];
@@ -211,39 +211,39 @@ public static partial class SelfTest
         }
 
         // Every run fits the long run and the day's time.
-        foreach (PlanRequest request1 in SportRequests().Where(r => r.Sport == "run"))
+        foreach (PlanRequest runRequest in SportRequests().Where(r => r.Sport == "run"))
         {
-            foreach (PlanWeek week in PlanGenerator.Generate(request1).Weeks)
+            foreach (PlanWeek week in PlanGenerator.Generate(runRequest).Weeks)
             {
                 // The long-run day's session is the upper bound for every other run in the same
                 // week; an event week, with the event on that day, has none.
-                int ceiling = RunWorkoutLibrary.Find(week.Days[request1.RunLongDay] ?? "")?.TimedSeconds ?? int.MaxValue;
+                int ceiling = RunWorkoutLibrary.Find(week.Days[runRequest.RunLongDay] ?? "")?.TimedSeconds ?? int.MaxValue;
                 foreach ((string? name, int day) in week.Days.Select((name, i) => (name, i)).Where(s => s.name != null))
                 {
                     int seconds = RunWorkoutLibrary.Find(name).TimedSeconds;
                     Check(seconds <= ceiling, $"{name} fits the length of the long run");
                     // The long-run day uses the long-run minutes as its limit and every other day
                     // uses the weekday minutes.
-                    Check(seconds <= (day == request1.RunLongDay ? request1.RunLongMinutes : request1.RunWeekdayMinutes) * 60, $"{name} fits the day's time limit");
+                    Check(seconds <= (day == runRequest.RunLongDay ? runRequest.RunLongMinutes : runRequest.RunWeekdayMinutes) * 60, $"{name} fits the day's time limit");
                 }
-                if (request1.RunWeekdayMinutes == 20)
+                if (runRequest.RunWeekdayMinutes == 20)
                 {
                     // At 20 weekday minutes, every run except the long one is one of these two
                     // easy sessions.
-                    Check(week.Days.Where((n, d) => n != null && d != request1.RunLongDay).All(n => n is "easy-20" or "recovery-20"), "a 20-minute weekday replaces the proposed key run with an easy run");
+                    Check(week.Days.Where((n, d) => n != null && d != runRequest.RunLongDay).All(n => n is "easy-20" or "recovery-20"), "a 20-minute weekday replaces the proposed key run with an easy run");
                 }
             }
         }
 
         // Riding only ignores the running questions; a shared day holds a second session only when asked.
         PlanRequest ridesOnly = new() { Goal = Goal.Climbing, Level = Level.Advanced, Weeks = 14, Days = On(1, 2, 3, 4, 5), LongDay = 5, WeekdayMinutes = 90, LongMinutes = 240, EventDay = 5, EventLabel = "X" };
-        PlanRequest ridesOnly2 = ridesOnly.Clone();
-        ridesOnly2.RunDays = On(0, 2, 4, 6);
-        ridesOnly2.RunGoal = RunGoal.Marathon;
-        ridesOnly2.TwoSessionDays = true;
+        PlanRequest withRunAnswers = ridesOnly.Clone();
+        withRunAnswers.RunDays = On(0, 2, 4, 6);
+        withRunAnswers.RunGoal = RunGoal.Marathon;
+        withRunAnswers.TwoSessionDays = true;
         // Comparing serialized weeks shows that the running fields leave a riding-only plan
         // exactly as it was.
-        Equal(JsonSerializer.Serialize(PlanGenerator.Generate(ridesOnly).Weeks), JsonSerializer.Serialize(PlanGenerator.Generate(ridesOnly2).Weeks), "riding only ignores the running answers");
+        Equal(JsonSerializer.Serialize(PlanGenerator.Generate(ridesOnly).Weeks), JsonSerializer.Serialize(PlanGenerator.Generate(withRunAnswers).Weeks), "riding only ignores the running answers");
         Check(PlanGenerator.Generate(ridesOnly).Weeks.All(w => w.Days.All(d => d == null || WorkoutLibrary.RideExercise.IsMatch(d))), "riding only has no run days");
 
         PlanRequest running = new() { Sport = "both", MainSport = "ride", Days = On(1, 3, 5), LongDay = 5, RunDays = On(1, 2, 4, 6), RunLongDay = 6, Weeks = 8, RampTest = false };

@@ -139,8 +139,7 @@ public static partial class SelfTest
          Equal(8, before.Of("y")?.Rpe, "an older deletion sent later loses to the newer rating");
 
          // Signing out forgets the ratings here.
-         var before2 = new FeelRepo(dir);
-         before2.Clear();
+         new FeelRepo(dir).Clear();
          // Clear must also remove the file, or a new repo would load the old ratings again.
          Equal(0, new FeelRepo(dir).All.Count, "signed out: the ratings are forgotten here");
 
@@ -194,9 +193,9 @@ public static partial class SelfTest
          // Whose load the plan counts: what the phone found where there is no power, its own where there is.
          var bare = new Activity(new DateOnly(2026, 11, 20), 0, "Garmin ride", 3600, null, "Garmin Connect", null, "hc-1", 70);
          // Without NP the load the phone found (70) is used as it is.
-         Equal((int?)70, bare.Tss(250), "without power the load the phone found counts");
+         Equal(70, bare.Tss(250), "without power the load the phone found counts");
          // With NP 200 and FTP 250 the intensity is 0.8; one hour gives 0.8² × 100 = 64.
-         Equal((int?)64, (bare with { Np = 200 }).Tss(250), "with power, from power");
+         Equal(64, (bare with { Np = 200 }).Tss(250), "with power, from power");
          // Without power the workout can only be matched on time, so the score is marked as time
          // only.
          Check(Completion.Score(WorkoutLibrary.All.First(w => w.Name == "Sweet Spot 3×10"), bare, 250).TimeOnly, "a ride without power is scored by its time");
@@ -298,10 +297,8 @@ public static partial class SelfTest
          Equal(account.EventBatches[0], account.EventBatches[1], "restart retries the batch");
          using (var firstBatch = JsonDocument.Parse(account.EventBatches[1].Body))
          {
-            const int batch = 100;
-            Equal(batch, firstBatch.RootElement.GetProperty("events").GetArrayLength(), "batch is limited to 100");
-            const string app = "windows";
-            Equal(app, firstBatch.RootElement.GetProperty("app").GetString(), "batch identifies the app");
+            Equal(100, firstBatch.RootElement.GetProperty("events").GetArrayLength(), "batch is limited to 100");
+            Equal("windows", firstBatch.RootElement.GetProperty("app").GetString(), "batch identifies the app");
             Check(firstBatch.RootElement.GetProperty("events").EnumerateArray().All(e =>
                Guid.TryParse(e.GetProperty("id").GetString(), out _) && e.GetProperty("time").GetInt64() > 0), "each event has an id and event time");
          }
@@ -317,11 +314,9 @@ public static partial class SelfTest
          {
             var events = error.RootElement.GetProperty("events");
             Equal(1, events.GetArrayLength(), "the switch drops queued and new usage");
-            const string eventName = "error";
-            Equal(eventName, events[0].GetProperty("name").GetString(), "errors are still sent");
+            Equal("error", events[0].GetProperty("name").GetString(), "errors are still sent");
             // An IOException maps to the fixed code "failed", so its message never leaves the app.
-            const string code = "failed";
-            Equal(code, events[0].GetProperty("fields").GetProperty("code").GetString(), "unknown exceptions have a fixed code");
+            Equal("failed", events[0].GetProperty("fields").GetProperty("code").GetString(), "unknown exceptions have a fixed code");
          }
 
          restarted.SetEnabled(true);
@@ -336,8 +331,7 @@ public static partial class SelfTest
          {
             var setting = profile.RootElement.GetProperty("events").EnumerateArray()
                .Single(e => e.GetProperty("name").GetString() == "run_profile_set");
-            const string fields = /*lang=json,strict*/ "{\"source\":\"manual\"}";
-            Equal(fields, setting.GetProperty("fields").GetRawText(), "running profile event contains only its source");
+            Equal(/*lang=json,strict*/ "{\"source\":\"manual\"}", setting.GetProperty("fields").GetRawText(), "running profile event contains only its source");
          }
          int batchCount = account.EventBatches.Count;
          // The token changes, so the queue of session-a must not be uploaded under session-b.

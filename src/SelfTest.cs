@@ -329,21 +329,21 @@ public static partial class SelfTest
 
         // B race: keeps the target event's name and phases.
         // Identical outside the event window.
-        var bOnly = races[5].Clone();
-        bOnly.Races = [];
+        var noRaces = races[5].Clone();
+        noRaces.Races = [];
         var target = PlanGenerator.Generate(races[5]);
-        var bRace = PlanGenerator.Generate(bOnly);
-        Equal(bRace.Name, target.Name, "a B race keeps the target event name");
-        Check(target.Weeks.Zip(bRace.Weeks).All(week => week.First.Label == week.Second.Label),
+        var baseline = PlanGenerator.Generate(noRaces);
+        Equal(baseline.Name, target.Name, "a B race keeps the target event name");
+        Check(target.Weeks.Zip(baseline.Weeks).All(week => week.First.Label == week.Second.Label),
             "a B race keeps the target event phases");
-        for (var i = 0; i < bOnly.Weeks * 7; i++)
+        for (var i = 0; i < noRaces.Weeks * 7; i++)
         {
             var weekday = i % 7;
             // Days 9 to 14 are the B race window, running from the third day of week 1 to the
             // first day of week 2; every other day must match the baseline.
             if (i < 9 || i > 14) // outside the B window
                 Check(target.Weeks[i / 7].SessionsOf(weekday).SequenceEqual(
-                    bRace.Weeks[i / 7].SessionsOf(weekday)), $"the target event plan is unchanged outside the B window on day {i}");
+                    baseline.Weeks[i / 7].SessionsOf(weekday)), $"the target event plan is unchanged outside the B window on day {i}");
         }
 
         // Overlapping races.
