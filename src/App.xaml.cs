@@ -296,18 +296,18 @@ public partial class App : Application
 
         // The plan wizard one step at a time: a ride plan, then a plan for both sports.
         var planPage = window.Plan;
-        var steps = new[] { "sport", "goal", "event", "races", "experience", "week", "time", "length", "review" };
-        for (var i = 0; i < steps.Length; i++)
+        var rideSteps = new[] { "sport", "goal", "event", "races", "experience", "week", "time", "length", "review" };
+        for (var i = 0; i < rideSteps.Length; i++)
         {
             planPage.DemoWizard(i, "ride", eventPlan: true);
-            await Save("plan-wizard-" + steps[i]);
+            await Save("plan-wizard-" + rideSteps[i]);
         }
         planPage.DemoHome();
-        var steps2 = new[] { "sport", "goal", "races", "experience", "week", "time", "length", "review" };
-        for (var i = 0; i < steps2.Length; i++)
+        var bothSteps = new[] { "sport", "goal", "races", "experience", "week", "time", "length", "review" };
+        for (var i = 0; i < bothSteps.Length; i++)
         {
             planPage.DemoWizard(i, "both", eventPlan: false);
-            await Save("plan-wizard-both-" + steps2[i]);
+            await Save("plan-wizard-both-" + bothSteps[i]);
         }
         planPage.DemoCreate();
         await Save("plan-calendar");

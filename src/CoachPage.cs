@@ -26,7 +26,7 @@ public sealed class CoachPage : AppPage
     };
     int _shownCount = -1;
     bool _changesOpen;
-    readonly Dictionary<string, (TextBox Box, string Loaded, long Marker)> _noteBoxes = [];
+    readonly Dictionary<string, (TextBox Box, string Loaded, long Version)> _noteBoxes = [];
     bool _notesOpen;
     int _notesSession = -1;
 
@@ -297,7 +297,7 @@ public sealed class CoachPage : AppPage
         {
             var loaded = Core.Settings.NoteSection(section);
             // Note boxes are kept across rebuilds so unsaved edits survive refreshes. Loaded is
-            // the text the box last matched from settings, and Marker is the notes version that
+            // the text the box last matched from settings, and Version is the notes version that
             // text came from.
             if (!_noteBoxes.TryGetValue(section, out var row))
             {
@@ -311,7 +311,7 @@ public sealed class CoachPage : AppPage
             if (box.Parent is Panel parent)
                 parent.Children.Remove(box);
             // Only a box the user has not edited takes newer server text. An edited box keeps the
-            // user's text and its old Marker, so a later save can be checked against that older
+            // user's text and its old Version, so a later save can be checked against that older
             // version.
             if (box.Text == row.Loaded)
             {
@@ -353,7 +353,7 @@ public sealed class CoachPage : AppPage
                 {
                     // The guard sends the version this box was loaded from. A false result returns
                     // without a message, leaving the user's text in the box.
-                    if (!await Core.Account.ChangeCoachMemoryAsync("notes", section, text, guard: row.Marker, confirmHealth: section == "health"))
+                    if (!await Core.Account.ChangeCoachMemoryAsync("notes", section, text, guard: row.Version, confirmHealth: section == "health"))
                         return;
                     var saved = Core.Settings.NoteSection(section);
                     // The saved text replaces the box only if the user did not type again during

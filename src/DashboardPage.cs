@@ -191,9 +191,9 @@ public sealed class DashboardPage : AppPage
 
         var planned = PlanGenerator.Totals(week);
         var monday = plan.DateOf(w, 0)!.Value;
-        var done7 = Core.Activities.All.Where(a => a.HasDuration && a.Date >= monday && a.Date <= monday.AddDays(6)).ToList();
-        var rides = done7.Where(a => a.Sport != "run").ToList();
-        var runs = done7.Where(a => a.Sport == "run").ToList();
+        var doneThisWeek = Core.Activities.All.Where(a => a.HasDuration && a.Date >= monday && a.Date <= monday.AddDays(6)).ToList();
+        var rides = doneThisWeek.Where(a => a.Sport != "run").ToList();
+        var runs = doneThisWeek.Where(a => a.Sport == "run").ToList();
         return Section(week.Label.Length > 0 ? L.T("THIS WEEK  •  {0}", L.WeekLabel(week.Label).ToUpper(L.Culture)) : L.T("THIS WEEK"),
             days,
             Ui.Text(L.T("Planned {0}, TSS {1}   •   ridden {2}, TSS {3}", PlanGenerator.Hours(planned.Ride.Minutes), planned.Ride.Load,

@@ -19,7 +19,7 @@ public static class Fitness
         if (daily.Count == 0) return new();
 
         var start = daily.Keys.Min();
-        var outList = new List<FitnessDay>();
+        var series = new List<FitnessDay>();
         double fitness = 0, fatigue = 0, runFitness = 0, runFatigue = 0;
         // The walk starts at the earliest activity, not at the window start, so the curves are
         // already warmed up when the first returned day arrives.
@@ -40,10 +40,10 @@ public static class Fitness
             // Only the last `days` days up to today are returned. With days 7 and today on the
             // 10th, the 4th through the 10th are kept.
             if (day > today.AddDays(-days))
-                outList.Add(new FitnessDay(day, tss, fitness, fatigue, formBefore,
+                series.Add(new FitnessDay(day, tss, fitness, fatigue, formBefore,
                                            runTss, runFitness, runFatigue, runFormBefore));
         }
-        return outList;
+        return series;
     }
 
     /// <summary>A description of the Form (TSB) state.</summary>

@@ -138,11 +138,11 @@ public static partial class L
     {
         var was = Language;
         Language = "pl";
-        var bulk = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        var descriptions = new SortedDictionary<string, string>(StringComparer.Ordinal);
         foreach (var workout in WorkoutLibrary.All)
         {
             if (workout.Description.Length > 0 && Description(workout) != workout.Description)
-                bulk[workout.Description] = Description(workout);
+                descriptions[workout.Description] = Description(workout);
         }
         Language = was; // back to the language used before
         return new
@@ -152,7 +152,7 @@ public static partial class L
             text = new SortedDictionary<string, string>(Pl, StringComparer.Ordinal),
             forms = PlForms.ToDictionary(f => f.Key, f => new[] { f.Value.One, f.Value.Few, f.Value.Many }),
             days = PlDaysTo,
-            workouts = bulk,
+            workouts = descriptions,
         };
     }
 }

@@ -92,7 +92,7 @@ public static class PlanAdvisor
                 // is logged.
                 var into = Enumerable.Range(at.Day, 7 - at.Day)
                     .Where(i => i != at.Day || !ridToday)
-                    .Where(i => !Due(i))
+                    .Where(i => !Occupied(i))
                     .Where(i => week.Days[i] == null || !(IsKey(Workout(i)) || i == longest || Workout(i)?.RampTest == true))
                     .OrderBy(i => week.Days[i] != null ? 1 : 0)
                     .ThenBy(i => (i > 0 && IsKey(Workout(i - 1)) ? 1 : 0) + (i < 6 && IsKey(Workout(i + 1)) ? 1 : 0))
@@ -195,7 +195,7 @@ public static class PlanAdvisor
         }
         Workout? Workout(int d) => week.Sport(d) == "ride" ? Core.Workouts.Find(week.Days[d]) : null;
         // A run or a second session makes a day unavailable as a catch-up target.
-        bool Due(int d) => week.Days[d] != null && (week.Sport(d) == "run" || week.Days2[d] != null);
+        bool Occupied(int d) => week.Days[d] != null && (week.Sport(d) == "run" || week.Days2[d] != null);
     }
 
     /// <summary>

@@ -261,8 +261,8 @@ public static class PlanGenerator
         // Starts at 120% of current hours, with hours floored at 1.5 and the share clamped to
         // 50–100% of the full week. Example: 3 h against 600 minutes gives 216/600 = 0.36, raised
         // to 0.5.
-        double perWeek = r.CurrentHours is double h1
-            ? System.Math.Clamp(System.Math.Max(h1, 1.5) * 60 * 1.2 / fullWeekMinutes, 0.5, 1.0)
+        double perWeek = r.CurrentHours is double hours
+            ? System.Math.Clamp(System.Math.Max(hours, 1.5) * 60 * 1.2 / fullWeekMinutes, 0.5, 1.0)
             : 1.0;
 
         var plan = new TrainingPlan

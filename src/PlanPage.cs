@@ -158,8 +158,8 @@ public sealed class PlanPage : AppPage
             {
                 // Reference equality: a copy of the active plan with the same content is not
                 // marked active.
-                var onAir = ReferenceEquals(existing, plan);
-                var text = $"{L.Count(existing.Weeks.Count, "week", "weeks")}  •  {L.Count(existing.Sessions(), "session", "sessions")}{(onAir ? L.T("  •  active") : "")}";
+                var isActive = ReferenceEquals(existing, plan);
+                var text = $"{L.Count(existing.Weeks.Count, "week", "weeks")}  •  {L.Count(existing.Sessions(), "session", "sessions")}{(isActive ? L.T("  •  active") : "")}";
                 var card = Ui.Card(Ui.Split(Ui.Col(3, Ui.Text(existing.Name, 16, true), Ui.Muted(text)),
                     Ui.Row(8, Ui.Btn(L.T("Open"), () => OpenPlan(existing)), Ui.Btn(L.T("Delete"), () => DeletePlan(existing)))), 14);
                 card.MaxWidth = 760;
@@ -897,10 +897,10 @@ public sealed class PlanPage : AppPage
                 Ui.Add(suggestion, Ui.Text(history.Rides == 0 ? L.T("No rides found on {0} in the last {1} weeks – choose the answers yourself.", history.Source, TrainingHistory.Weeks)
                     : L.T("{0}, last {1} weeks: {2}, {3:0.#} a week, {4:0.#} h a week, longest ride {5} h.", history.Source, TrainingHistory.Weeks,
                         L.Count(history.Rides, "ride", "rides"), history.RidesPerWeek, history.HoursPerWeek, WorkoutLibrary.Clock(history.LongestMinutes)), 14, true, Theme.Accent), 8);
-            var bar = Ui.Card(suggestion, 16);
-            bar.MaxWidth = 700;
-            bar.HorizontalAlignment = HorizontalAlignment.Left;
-            ride = Ui.Col(6, bar, Ui.Text(L.T("Structured training so far"), 15, true), levels,
+            var suggestionCard = Ui.Card(suggestion, 16);
+            suggestionCard.MaxWidth = 700;
+            suggestionCard.HorizontalAlignment = HorizontalAlignment.Left;
+            ride = Ui.Col(6, suggestionCard, Ui.Text(L.T("Structured training so far"), 15, true), levels,
                 Ui.Text(L.T("How much do you ride a week now?"), 15, true), volume,
                 Ui.Muted(L.T("If the plan asks for more than you ride now, its first weeks start lower and build up.")));
         }
@@ -1101,15 +1101,15 @@ public sealed class PlanPage : AppPage
                 Ui.Text(L.T("Week {0}", w + 1) + "  –  " + L.WeekLabel(plan.Weeks[w].Label) + "  –  " + string.Join("   ", PlanText.TotalLines(totals[w])), 14, true),
                 Ui.Muted(workouts)), 10);
         }
-        var scroll = Ui.Card(calendar, 18);
-        scroll.MaxWidth = 900;
-        scroll.HorizontalAlignment = HorizontalAlignment.Left;
+        var calendarCard = Ui.Card(calendar, 18);
+        calendarCard.MaxWidth = 900;
+        calendarCard.HorizontalAlignment = HorizontalAlignment.Left;
 
         return Ui.Col(12, summary,
             scheduled.Length == 0 ? null : Ui.Card(Ui.Col(6,
                 new[] { Ui.Heading(L.T("Races included in this plan")) }
                     .Concat(scheduled.Select(r => Ui.Text(r.Name + " · " + RacePageUi.Details(r), 14, false))).ToArray()), 18),
-            scroll,
+            calendarCard,
             Ui.Muted(L.T("After creating the plan you can change any day in the calendar.")));
     }
 

@@ -11,10 +11,10 @@ public static class PlanText
     /// The day icons: bicycle and runner.
     /// </summary>
     public const string RideIcon = "\U0001F6B4";
+    public const string RunIcon = "\U0001F3C3";
     /// <summary>
     /// The ride icon is used for anything that is not "run".
     /// </summary>
-    public const string RunIcon = "\U0001F3C3";
     public static string Icon(string sport) => sport == "run" ? RunIcon : RideIcon;
 
     public static string Name(PlanSession s) =>

@@ -33,10 +33,10 @@ public static class RunLoad
 	{
 		// Each percent of grade adds 4.5% effort. Grade is clamped to -10..20, so a 5% climb
 		// multiplies intensity by 1.225.
-		var slope = grade is { } value && double.IsFinite(value)
+		var gradeFactor = grade is { } value && double.IsFinite(value)
 			? 1 + 0.045 * Math.Clamp(value, -10, 20)
 			: 1;
-		return Math.Min(1.5, threshold / pace * slope);
+		return Math.Min(1.5, threshold / pace * gradeFactor);
 	}
 	public static int? ParsePace(string text)
 	{
